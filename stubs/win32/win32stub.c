@@ -1,0 +1,140 @@
+/* Stand-in for the Windows API functions that TeltaRio imports (kernel32, user32, advapi32,
+ * dwmapi, wtsapi32, userenv, sas), used only under Mono where Windows is absent; dllmap.config
+ * points those DLLs here. Each gives the plain answer that lets its caller go on: the start's
+ * DLL-search calls succeed, the keyboard hook gets a handle, the clipboard is empty and has no
+ * owner, the wallpaper is empty and set, no console user has a token, and file opens fail as
+ * "not supported", which every caller handles. Nothing here touches the system.
+ * Mono takes errno as the Win32 last error of a call with SetLastError. gdi32 (DeleteObject)
+ * and msvcrt (memcmp) stay with Mono's own map; DeleteObject is reached only after
+ * GetIconInfo succeeds, which it never does here. */
+#include <errno.h>
+#include <stddef.h>
+#include <stdint.h>
+
+typedef int32_t BOOL;
+typedef void *HANDLE;
+typedef uint16_t WCHAR;
+
+#define TRUE 1
+#define FALSE 0
+#define INVALID_HANDLE_VALUE ((HANDLE)(intptr_t)-1)
+#define ERROR_INVALID_HANDLE 6
+#define ERROR_CALL_NOT_IMPLEMENTED 120
+#define ERROR_NO_TOKEN 1008
+
+static char module, dll_dir, library, hook;   /* their addresses serve as handles */
+
+static BOOL fail(int err) { errno = err; return FALSE; }
+
+/* ---------- kernel32 ---------- */
+
+BOOL SetDefaultDllDirectories(uint32_t flags) { return TRUE; }
+HANDLE AddDllDirectory(const WCHAR *path) { return &dll_dir; }
+HANDLE LoadLibraryExW(const WCHAR *path, HANDLE file, uint32_t flags) { return &library; }
+
+HANDLE CreateFileW(const WCHAR *name, uint32_t access, uint32_t share, void *sa,
+                   uint32_t disposition, uint32_t flags, HANDLE tmpl)
+{
+    errno = ERROR_CALL_NOT_IMPLEMENTED;
+    return INVALID_HANDLE_VALUE;
+}
+
+/* No handle from CreateFileW ever reaches these. */
+uint32_t GetFinalPathNameByHandleW(HANDLE h, WCHAR *buf, uint32_t len, uint32_t flags)
+{ return fail(ERROR_INVALID_HANDLE); }
+BOOL GetFileInformationByHandle(HANDLE h, void *info) { return fail(ERROR_INVALID_HANDLE); }
+BOOL WriteFile(HANDLE h, const void *buf, int32_t len, int32_t *written, void *overlapped)
+{ *written = 0; return fail(ERROR_INVALID_HANDLE); }
+BOOL SetFileInformationByHandle(HANDLE h, int32_t cls, uint8_t *info, int32_t size)
+{ return fail(ERROR_INVALID_HANDLE); }
+
+/* There are no short names: the long form is the path itself. */
+uint32_t GetLongPathNameW(const WCHAR *path, WCHAR *buf, uint32_t len)
+{
+    uint32_t n = 0;
+    while (path[n]) n++;
+    if (n >= len) return n + 1;
+    for (uint32_t i = 0; i <= n; i++) buf[i] = path[i];
+    return n;
+}
+
+/* The clipboard never hands out a memory handle. */
+HANDLE GlobalLock(HANDLE h) { fail(ERROR_INVALID_HANDLE); return NULL; }
+BOOL GlobalUnlock(HANDLE h) { return fail(ERROR_INVALID_HANDLE); }
+size_t GlobalSize(HANDLE h) { return fail(ERROR_INVALID_HANDLE); }
+
+/* Mono's file handles are the descriptors: stdin 0, stdout 1, stderr 2. */
+HANDLE GetStdHandle(int32_t which)
+{
+    if (which == -10) return (HANDLE)(intptr_t)0;
+    if (which == -11) return (HANDLE)(intptr_t)1;
+    if (which == -12) return (HANDLE)(intptr_t)2;
+    return INVALID_HANDLE_VALUE;
+}
+
+HANDLE GetModuleHandle(const WCHAR *name) { return &module; }
+BOOL AttachConsole(int32_t pid) { return TRUE; }   /* the terminal is already the console */
+int32_t WTSGetActiveConsoleSessionId(void) { return -1; }   /* no session at the console */
+BOOL CloseHandle(HANDLE h) { return TRUE; }
+uint32_t WaitForSingleObject(HANDLE h, uint32_t ms) { return 0; }   /* WAIT_OBJECT_0 */
+
+/* ---------- user32 ---------- */
+
+BOOL AddClipboardFormatListener(HANDLE hwnd) { return TRUE; }
+BOOL RemoveClipboardFormatListener(HANDLE hwnd) { return TRUE; }
+BOOL OpenClipboard(HANDLE owner) { return TRUE; }
+BOOL CloseClipboard(void) { return TRUE; }
+BOOL IsClipboardFormatAvailable(uint32_t fmt) { return FALSE; }
+HANDLE GetClipboardData(uint32_t fmt) { errno = 0; return NULL; }
+uint32_t GetClipboardSequenceNumber(void) { return 1; }   /* it never changes */
+HANDLE GetClipboardOwner(void) { return NULL; }
+uint32_t GetWindowThreadProcessId(HANDLE hwnd, uint32_t *pid) { *pid = 0; return 0; }
+
+/* No cursor information: the host sends no cursor shape and draws none. */
+HANDLE LoadCursor(HANDLE inst, int32_t id) { return NULL; }
+BOOL GetCursorInfo(void *ci) { return FALSE; }
+BOOL DrawIconEx(HANDLE hdc, int32_t x, int32_t y, HANDLE icon, int32_t cx, int32_t cy,
+                int32_t step, HANDLE brush, int32_t flags) { return FALSE; }
+BOOL GetIconInfo(HANDLE icon, void *info) { return FALSE; }
+
+/* The keyboard hook is installed and never called. */
+HANDLE SetWindowsHookEx(int32_t id, void *fn, HANDLE mod, uint32_t thread) { return &hook; }
+BOOL UnhookWindowsHookEx(HANDLE h) { return TRUE; }
+intptr_t CallNextHookEx(HANDLE h, int32_t code, intptr_t wparam, intptr_t lparam) { return 0; }
+HANDLE GetForegroundWindow(void) { return NULL; }
+BOOL AllowSetForegroundWindow(int32_t pid) { return TRUE; }
+
+/* SPI_GETDESKWALLPAPER (0x73) gives an empty path; setting one succeeds. */
+BOOL SystemParametersInfo(uint32_t action, uint32_t size, void *param, uint32_t flags)
+{
+    if (action == 0x73 && param && size > 0) ((WCHAR *)param)[0] = 0;
+    return TRUE;
+}
+
+BOOL SetWindowPos(HANDLE hwnd, HANDLE after, int32_t x, int32_t y, int32_t cx, int32_t cy,
+                  uint32_t flags) { return TRUE; }
+BOOL RedrawWindow(HANDLE hwnd, const void *rect, HANDLE rgn, uint32_t flags) { return TRUE; }
+
+/* ---------- advapi32 ---------- */
+
+BOOL GetKernelObjectSecurity(HANDLE h, uint32_t info, void *sd, uint32_t len, uint32_t *needed)
+{ *needed = 0; return fail(ERROR_INVALID_HANDLE); }
+uint32_t SetSecurityInfo(HANDLE h, int32_t type, uint32_t info, void *owner, void *group,
+                         void *dacl, void *sacl) { return ERROR_INVALID_HANDLE; }
+BOOL CreateProcessAsUser(HANDLE token, const WCHAR *app, const WCHAR *cmd, void *pa, void *ta,
+                         BOOL inherit, uint32_t flags, void *env, const WCHAR *dir, void *si,
+                         void *pi) { return fail(ERROR_INVALID_HANDLE); }
+
+/* ---------- dwmapi, wtsapi32, userenv, sas ---------- */
+
+int32_t DwmSetWindowAttribute(HANDLE hwnd, int32_t attr, const int32_t *value, int32_t size)
+{ return 0; }   /* S_OK */
+
+BOOL WTSQueryUserToken(int32_t session, HANDLE *token)   /* nobody at the console */
+{ *token = NULL; return fail(ERROR_NO_TOKEN); }
+
+BOOL CreateEnvironmentBlock(void **env, HANDLE token, BOOL inherit)
+{ *env = NULL; return fail(ERROR_INVALID_HANDLE); }
+BOOL DestroyEnvironmentBlock(void *env) { return TRUE; }
+
+void SendSAS(BOOL asUser) { }
