@@ -159,9 +159,9 @@ namespace TeltaRio
             int bx = P + blockP;
             int bwid = inner - 2 * blockP;
             int cy = y + blockP;
+            var rows = v.Rows;
             int lab = LabInner(false);
             int rowGap = Math.Max(D(3), Dx(6));
-            var rows = v.Rows;
             // In the slim variants the Big row and the Code row share one
             // line, side by side, when each fits its half; the pair's height
             // is the taller side's and the shorter side is centred on it.
