@@ -17,7 +17,8 @@ namespace TeltaRio
         internal bool Yes { get; private set; }
         internal bool TimedOut { get; private set; }
 
-        const TextFormatFlags Flags = TextFormatFlags.WordBreak | TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding;
+        // TextBoxControl zalomí i slovo delší než řádek, stejně jako ConsentLayout.Approx
+        const TextFormatFlags Flags = TextFormatFlags.WordBreak | TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding | TextFormatFlags.TextBoxControl;
         readonly ConsentGeom g;
         readonly Dictionary<string, Font> fonts = new Dictionary<string, Font>();
         readonly VScrollBar bar;
@@ -38,8 +39,7 @@ namespace TeltaRio
             try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { }
             float dpi = 96; try { using (Graphics gr = CreateGraphics()) dpi = gr.DpiX; } catch { }
             Rectangle wa = Screen.PrimaryScreen.WorkingArea;
-            // odhad šířek textu chybuje do široka, skutečné písmo se tak do boxu vejde vždy
-            g = ConsentLayout.For(v, dpi, wa.X, wa.Y, wa.Width, wa.Height, ConsentLayout.Approx);
+            g = ConsentLayout.For(v, dpi, wa.X, wa.Y, wa.Width, wa.Height, Measure);
             ClientSize = new Size(g.W, g.H);
             Location = new Point(g.X, g.Y);
 
@@ -62,6 +62,21 @@ namespace TeltaRio
             ActiveControl = no;
             tick.Tick += (_s, _e) => Count();
             Shown += (_s, _e) => { clock.Start(); Count(); tick.Start(); Activate(); };
+        }
+
+        /// <summary>
+        /// Skutečná velikost textu zalomeného na maxW tak, jak ho dialog kreslí; prázdný text
+        /// zabere řádek jako v ConsentLayout.Approx.
+        /// </summary>
+        internal static (int Width, int Height) Measure(string text, CFont f, int maxW)
+        {
+            using (var font = new Font(f.Family, f.Px, f.Bold ? FontStyle.Bold : FontStyle.Regular, GraphicsUnit.Pixel))
+            {
+                var room = new Size(Math.Max(1, Math.Min(maxW, 100000)), 100000);
+                if (string.IsNullOrEmpty(text)) return (0, TextRenderer.MeasureText("Ag", font, room, Flags).Height);
+                Size sz = TextRenderer.MeasureText(text, font, room, Flags);
+                return (sz.Width, sz.Height);
+            }
         }
 
         Button Btn(CBox b)
