@@ -87,6 +87,7 @@ namespace TeltaRio
             try { DeviceId = File.Exists(IdPath) ? (ReadOk(IdPath, "host.id") ?? "").Trim() : ""; } catch { }
             Trust = new TrustStore(Path.Combine(Program.HostDir, "trust.json"), Log) { DeviceId = DeviceId, FileOk = Program.HostFileOk, ReadChecked = Program.HostRead, Secure = Program.HostSecure };
             Trust.Load(DeviceId.Length == 9);
+            Resume.Dir = Program.HostDir;
             //Peer-to-peer link (RtcEngine, WebView2).
             RtcEngine.Log = Log;
             try { RtcEngine.Install(); } catch (Exception e) { Log("prime spojeni nedostupne: " + e.Message); }
