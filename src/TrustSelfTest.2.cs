@@ -254,6 +254,9 @@ namespace TeltaRio {
             // afterwards, and errors during removal are ignored.
             string dir = Path.Combine(Path.GetTempPath(), "teltario-trust-test-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
+            // Kontroly porovnávají české texty: během běhu mluví Tr česky (bez uložení volby).
+            string lang = Tr.Lang;
+            Tr.Set("cs", false);
             try {
                 Body(dir);
             } catch (Exception e) {
@@ -262,6 +265,7 @@ namespace TeltaRio {
                 Check(false, "výjimka: " + e);
             } finally {
                 try { Directory.Delete(dir, true); } catch { }
+                Tr.Set(lang, false);
             }
             say("--- " + passes + " v pořádku, " + fails + " chyb");
             return fails == 0 ? 0 : 1;

@@ -182,6 +182,6 @@ namespace TeltaRio {
         /// This uses the same fragment as the signer position in the order check, so both locate
         /// the same line.
         /// </summary>
-        private static int SignerCheckIndex(string sc) { return sc.IndexOf("$why = Test-NsSigner $sig.SignerCertificate"); }
+        private static int PursueTail(string sc) { return sc.IndexOf("$why = Test-NsSigner $sig.SignerCertificate"); }
     }
 }

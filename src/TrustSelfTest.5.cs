@@ -27,9 +27,11 @@ namespace TeltaRio
             List<string> logs = new List<string>();
             int writes = 0;
             Func<string, byte[]> rd = File.ReadAllBytes;
+            void HostWrite(string p, byte[] b) { writes++; File.WriteAllBytes(p, b); }
+            byte[] HostVerify(string p, Func<string, byte[]> read) => read(p);
             Func<HostPause> ctx = () =>
-                new HostPause(pd, boot, s => { logs.Add(s); }, HostWrite,
-                    s => HostVerify(s, rd));
+                new HostPause(pd, s => HostVerify(s, rd), HostWrite,
+                    () => boot, s => { logs.Add(s); });
             HostPause send = ctx();
             Check(send.Active() == false && File.Exists(send.FilePath) == false,
                 "S-1: bez pause.json není pozastaveno");
@@ -92,7 +94,7 @@ namespace TeltaRio
         static void EighthAuditTests(string dir, string dev)
         {
             DataGuard.Ace A(string sid, uint m) { return new DataGuard.Ace(sid, DataGuard.AceKind.Allow, m); }
-            var safeDacl = new List<DataGuard.Ace> { A("", 0x1F01FF), A("", 0x1F01FF) };
+            var safeDacl = new List<DataGuard.Ace> { A("S-1-5-18", 0x1F01FF), A("S-1-5-32-544", 0x1F01FF) };
             Check(HostAccessOk("S-1-5-32-544", safeDacl) && HostAccessOk("S-1-5-18", safeDacl),
                 "V1 (osmý): vlastník SYSTEM / Administrators a DACL jen SYSTEM:F, Administrators:F = v pořádku");
             Check(HostAccessOk("S-1-5-21-1111111111-2222222222-3333333333-1001", safeDacl) == false,
@@ -105,7 +107,7 @@ namespace TeltaRio
             Check(HostAccessOk("S-1-5-32-544", null) == false, "V1 (osmý): chybějící DACL (všichni smí vše) = nečitelné");
             Check(HostAccessOk("S-1-5-32-544", new List<DataGuard.Ace>()),
                 "V1 (osmý): prázdný DACL s vlastníkem Administrators = v pořádku");
-            Check(HostAccessOk("S-1-5-32-544", new List<DataGuard.Ace>(safeDacl) { A("", 0x1200A9) }),
+            Check(HostAccessOk("S-1-5-32-544", new List<DataGuard.Ace>(safeDacl) { A("S-1-5-32-545", 0x1200A9) }),
                 "V1 (osmý): Users jen čtení = v pořádku");
             foreach (var bit in new[] {
                 new { m = (uint)0x2, n = "zápis dat" },

@@ -21,6 +21,48 @@ namespace TeltaRio
             N = BigInteger.Parse("0ffffffff00000000ffffffffffffffffbce6faada7179e84f3b9cac2fc632551", NumberStyles.HexNumber),
             Gx = BigInteger.Parse("06b17d1f2e12c4247f8bce6e563a440f277037d812deb33a0f4a13945d898c296", NumberStyles.HexNumber),
             Gy = BigInteger.Parse("04fe342e2fe1a7f9b8ee7eb4a7c0f9e162bce33576b315ececbb6406837bf51f5", NumberStyles.HexNumber);
+        // Kód účtu č. 42 pro testy. MyAk je AK z tohoto kódu spočtený mimo tento kód, nezávislou
+        // implementací v Pythonu: hashlib.pbkdf2_hmac("sha256", …) a cryptography
+        // ec.derive_private_key(d, SECP256R1()), bod jako X9.62 nekomprimovaný.
+        private const string MyCode = "0123-4567-89ab-cdef-ghjk";
+        private const string MyAk = "p256:BOkN0cjgEMNNxK0rRr/50Iz4SaXRRg1dbWVHOGAvCZ1VIP+xn0NYAH0HbKlqISMmouWKEac+v5wdQOcoDtVXBQ8=";
+
+        // Kód účtu tak, jak se opisuje: velká písmena, O -> 0, I/L -> 1, bez pomlček.
+        private static string NormalizeCode(string code)
+        {
+            return code.ToUpperInvariant().Replace('O', '0').Replace('I', '1').Replace('L', '1').Replace("-", "");
+        }
+
+        // AK účtu z jeho kódu: c = PBKDF2-HMAC-SHA256(kód, "teltario-ak-v1|" + účet, 100 000, 40 B),
+        // d = c mod (n - 1) + 1 (FIPS 186-4 B.4.1), AK = d·G. Vrací AK a d (32 B big-endian).
+        private static (string, byte[]) DeriveAk(string code, string acct)
+        {
+            byte[] c = TrustCrypto.Pbkdf2Sha256(Encoding.UTF8.GetBytes(NormalizeCode(code)), Encoding.UTF8.GetBytes("teltario-ak-v1|" + acct), 100000, 40);
+            BigInteger d = new BigInteger(c.Reverse().Concat(new byte[] { 0 }).ToArray()) % (N - 1) + 1;
+            (BigInteger X, BigInteger Y)? q = null, g = (Gx, Gy);
+            for (BigInteger k = d; k > 0; k >>= 1, g = Add(g, g))
+                if (!k.IsEven) q = Add(q, g);
+            return ("p256:" + Convert.ToBase64String(new byte[] { 4 }.Concat(Be32(q.Value.X)).Concat(Be32(q.Value.Y)).ToArray()), Be32(d));
+        }
+        // Součet bodů v afinních souřadnicích (a = -3); null = bod v nekonečnu.
+        private static (BigInteger X, BigInteger Y)? Add((BigInteger X, BigInteger Y)? a, (BigInteger X, BigInteger Y)? b)
+        {
+            if (a == null) return b;
+            if (b == null) return a;
+            BigInteger x1 = a.Value.X, y1 = a.Value.Y, x2 = b.Value.X, y2 = b.Value.Y, l;
+            if (x1 == x2 && Md(y1 + y2) == 0) return null;
+            l = x1 == x2 ? Md((3 * x1 * x1 - 3) * BigInteger.ModPow(2 * y1, P - 2, P))
+                         : Md((y2 - y1) * BigInteger.ModPow(Md(x2 - x1), P - 2, P));
+            BigInteger x3 = Md(l * l - x1 - x2);
+            return (x3, Md(l * (x1 - x3) - y1));
+        }
+        private static BigInteger Md(BigInteger v) { v %= P; return v.Sign < 0 ? v + P : v; }
+        private static byte[] Be32(BigInteger v)
+        {
+            byte[] le = v.ToByteArray(), b = new byte[32];
+            for (int i = 0; i < 32 && i < le.Length; i++) b[31 - i] = le[i];
+            return b;
+        }
 
         private static void Body(string dir)
         {
@@ -54,7 +96,7 @@ namespace TeltaRio
             Check(!TrustCrypto.Verify("p256:" + Convert.ToBase64String(badPoint), "ahoj", sig), "bod mimo křivku odmítnut");
             // This is the standard PBKDF2-HMAC-SHA256 test vector for "password"/"salt", 4096
             // iterations and a 32-byte output.
-            Check(BitConverter.ToString(TrustCrypto.Pbkdf2Sha256(Encoding.ASCII.GetBytes("password"), Encoding.ASCII.GetBytes("salt"), 4096, 32)).Replace("-", "").ToLowerInvariant() == "c5e99f135ad1f1ab1a7a8b1647f2e6c444cbc2788dc83cdd2b05aa5405d79f43", "PBKDF2-HMAC-SHA256 (vektor password/salt/4096)");
+            Check(BitConverter.ToString(TrustCrypto.Pbkdf2Sha256(Encoding.ASCII.GetBytes("password"), Encoding.ASCII.GetBytes("salt"), 4096, 32)).Replace("-", "").ToLowerInvariant() == "c5e478d59288c841aa530db6845c4c8d962893a001ce4e11a4963873aa98134a", "PBKDF2-HMAC-SHA256 (vektor password/salt/4096)");
             // The expected fingerprint comes from a matching Python implementation, so both sides
             // display the same text for the same key.
             Check(TrustCrypto.Fingerprint("p256:BGsX0fLhLEJH+Lzm5WOkQPJ3A32BLeszoPShOUXYmMKWT+NC4v4af5uO5+tKfA+eFivOM1drMV7Oy7ZAaDe/UfU=") == "D65Y MRYW", "otisk bodu G = D65Y MRYW (base32 Crockford, shoda s Pythonem)");
@@ -299,21 +341,71 @@ namespace TeltaRio
         }
 
         /// <summary>
-        /// This is a test entry whose ACEs come from a.locked; the default owner is the LocalSystem
-        /// SID.
+        /// This is a test entry whose ACEs come from a.locked.
         /// </summary>
-        private static DataGuard.Entry E(string n, string id, ref EntryLock a, uint links = 1, string owner = "S-1-5-18",
-                                         bool isDir = false)
+        private static DataGuard.Entry MakeEntry(string n, string id, uint links, string owner, bool isDir, ref LockedAcl a)
         {
             return new DataGuard.Entry { Name = n, Owner = owner, Aces = a.locked, Id = id, Links = links, IsDir = isDir };
         }
-        internal static bool IsSafeOwner(string owner, List<DataGuard.Ace> aces)
+        internal static bool HostAccessOk(string owner, List<DataGuard.Ace> aces)
         {
             return DataGuard.Decide(owner, aces) == DataGuard.Verdict.Ok;
         }
-        internal static DataGuard.Entry SubEntry(string n, string o, List<DataGuard.Ace> a, bool rp = false)
+        internal static DataGuard.Entry Ent(string n, string o, List<DataGuard.Ace> a, bool rp = false)
         {
             return new DataGuard.Entry { Name = n, Owner = o, Aces = a, Reparse = rp };
+        }
+
+        private struct LockedAcl { internal List<DataGuard.Ace> locked; }
+
+        private static Action<string> say;
+        private static int fails, passes;
+        private static void Check(bool ok, string name)
+        {
+            if (ok) passes++; else fails++;
+            say((ok ? "OK    " : "CHYBA ") + name);
+        }
+
+        // Položka seznamu přístupů tak, jak ji posílá server.
+        private static Dictionary<string, object> Item(long acct, string role, Dictionary<string, object> grant, ArrayList chain, string org)
+        {
+            var e = new Dictionary<string, object> { { "account", acct }, { "role", role } };
+            if (grant != null) e["grant"] = grant;
+            if (chain != null) e["chain"] = chain;
+            if (org != null) e["org_id"] = org;
+            return e;
+        }
+        private static bool Has(List<Dictionary<string, object>> acl, long acct)
+        {
+            return acl.Any(e => TrustStore.ItemAcct(e) == acct.ToString(CultureInfo.InvariantCulture));
+        }
+
+        // Certifikáty a podpisy se stejnými poli, jaká posílá panel.
+        private static Dictionary<string, object> TkCert(string acct, Key subject, Key signer, string name)
+        {
+            return new Dictionary<string, object> { { "t", "tk" }, { "acct", acct }, { "tkpub", subject.Pub }, { "name", name },
+                { "ts", "1763500000" }, { "signer", signer.Pub }, { "sig", signer.Sign(Canon.Tk(acct, subject.Pub, name, "1763500000", signer.Pub)) } };
+        }
+        private static Dictionary<string, object> OrgMem(string org, string acct, Key ak, string role, Key signer)
+        {
+            return new Dictionary<string, object> { { "t", "orgmem" }, { "org", org }, { "acct", acct }, { "akpub", ak.Pub }, { "role", role },
+                { "ts", "1763500000" }, { "signer", signer.Pub }, { "sig", signer.Sign(Canon.OrgMem(org, acct, ak.Pub, role, "1763500000", signer.Pub)) } };
+        }
+        private static Dictionary<string, object> GrantObj(string device, string kind, string target, Key root, string role, Key signer, string ts)
+        {
+            return new Dictionary<string, object> { { "device", device }, { "kind", kind }, { "target", target }, { "rootpub", root.Pub },
+                { "role", role }, { "ts", ts }, { "signer", signer.Pub }, { "sig", signer.Sign(Canon.Grant(device, kind, target, root.Pub, role, ts, signer.Pub)) } };
+        }
+        private static Dictionary<string, object> Auth2(string sid, string acct, Key tk, object[] chain)
+        {
+            return new Dictionary<string, object> { { "t", "auth2" }, { "acct", acct }, { "tk", tk.Pub },
+                { "chain", new ArrayList(chain) }, { "sig", tk.Sign(Canon.Sess(sid, "DEVPUB", "PANELPUB", acct)) } };
+        }
+        private static Dictionary<string, object> Auth2Ak(string sid, string acct, Key tk, Key ak, object[] chain)
+        {
+            var a = Auth2(sid, acct, tk, chain);
+            a["ak"] = ak.Pub;
+            return a;
         }
 
         private sealed class Key
