@@ -253,6 +253,60 @@ static partial class TrustSelfTest {
             && ins.IndexOf("Invoke-Expression", StringComparison.Ordinal) < 0,
             "A16: cesta k programu ze systému, žádné netsh / Invoke-Expression / proměnné prostředí");
     }
+    // ---------- Souhlas u počítače: dokud je dotaz na obrazovce, platí ConsentGate.Any; platí jen Ano
+    // před vypršením odpočtu z živého držení; dialog se vejde na obrazovku a tlačítka zůstanou vidět ----------
+    static void ConsentTests() {
+        TimeSpan t = TimeSpan.FromHours(1);
+        ConsentGate.ResetForTest(() => t);
+        try {
+            var h1 = ConsentGate.Enter(ConsentGate.Kind.Claim);
+            var h2 = ConsentGate.Enter(ConsentGate.Kind.Pair);
+            h1.Dispose();
+            h1.Dispose();
+            Check(ConsentGate.Any && h2.Live && !h1.Live, "souhlas: Any platí, dokud je otevřený aspoň jeden dotaz (dvojí zavření se nepočítá dvakrát)");
+            t += ConsentGate.Window;
+            Check(!h2.Live && ConsentGate.Any, "souhlas: po uplynutí okna držení neplatí – pozdní Ano nic nepotvrdí");
+            ConsentGate.ResetForTest(() => t);
+            var h3 = ConsentGate.Enter(ConsentGate.Kind.Claim);
+            h2.Dispose();
+            Check(ConsentGate.Any && h3.Live, "souhlas: držení z doby před ResetForTest nový dotaz nezavře");
+            h3.Dispose();
+            Check(!ConsentGate.Any, "souhlas: po zavření všech dotazů Any neplatí");
+        } finally {
+            ConsentGate.ResetForTest(null);
+        }
+        Check(ConsentGate.RemoteMayConfirm(ConsentGate.Kind.Pair) && !ConsentGate.RemoteMayConfirm(ConsentGate.Kind.Claim),
+            "souhlas: přiřazení k účtu smí potvrdit jen člověk u počítače");
+        Check(ConsentLogic.Accepted(ConsentLogic.Answer.Yes, false, true) && !ConsentLogic.Accepted(ConsentLogic.Answer.No, false, true)
+            && !ConsentLogic.Accepted(ConsentLogic.Answer.Yes, true, true) && !ConsentLogic.Accepted(ConsentLogic.Answer.Yes, false, false),
+            "souhlas: platí jen Ano před vypršením odpočtu a z živého držení");
+        Check(ConsentLogic.YesText == "Ano" && ConsentLogic.NoText == "Ne" && ConsentLogic.CountdownWidest == "Zbývá 60 s – potom se to bere jako Ne.",
+            "souhlas: tlačítka Ano / Ne, odpočet od 60 s");
+        var v = ConsentGate.PairView("Jan Novák", "jan@example.cz", "D65Y MRYW");
+        Check(v.Rows.Count == 3 && v.Rows[0].V == "Jan Novák" && v.Rows[1].V == "jan@example.cz" && v.Rows[2].V == "D65Y MRYW" && v.Rows[2].S == ConsentRow.Code
+            && v.HumanOnly == "Tlačítko musí stisknout člověk u tohoto počítače.",
+            "souhlas: okno spárování ukáže technika, jeho e-mail a kontrolní kód účtu");
+        ConsentGeom g = ConsentLayout.For(v, 96, 0, 0, 1366, 728, ConsentForm.Measure);
+        Check(g.Fits && !g.Scroll && g.Yes.W == g.No.W && g.Yes.X + g.Yes.W < g.No.X && g.No.X + g.No.W <= g.W && g.OuterH <= 728,
+            "souhlas: okno se vejde na obrazovku 1366×728, Ano a Ne stejně široké, Ne vpravo");
+        g = ConsentLayout.For(v, 96, 0, 0, 800, 260, ConsentForm.Measure);
+        Check(g.Scroll && g.OuterH <= 260 && g.Yes.Y + g.Yes.H <= g.H && g.No.Y + g.No.H <= g.H && g.BodyH < g.ContentH,
+            "souhlas: na malé obrazovce se tělo posouvá a tlačítka zůstanou v okně");
+    }
+
+    // ---------- AI asistent: řádek banneru podle toho, kdo a čím ovládá; jméno klienta bez řídicích znaků ----------
+    static void AiTests() {
+        Check(AiNotice.Line("Claude", false, "Jan") == "Počítač ovládá přes AI asistenta (Claude): Jan"
+            && AiNotice.Line(null, false, "Jan") == "Počítač ovládá: Jan"
+            && AiNotice.Line("Claude", true, "Jan").StartsWith("Myš a klávesnice jsou vypnuté – počítač ovládá přes AI asistenta (Claude)")
+            && AiNotice.Line(null, true, "Jan") == "Myš a klávesnice jsou vypnuté – ovládá: Jan",
+            "AI: banner řekne, kdo ovládá, zda přes AI asistenta a zda jsou myš a klávesnice vypnuté");
+        Check(AiNotice.Second.StartsWith("Obraz této obrazovky vidí AI asistent technika."), "AI: druhý řádek – obrazovku vidí AI asistent");
+        Check(AiNotice.CleanName("Cla\u202Eude\r\n  X") == "Claude X" && AiNotice.CleanName(new string('a', 60)) == new string('a', 40),
+            "AI: jméno klienta bez řídicích a bidi znaků, mezery sloučené, nejvýš 40 znaků");
+        Check(AiNotice.CleanName(null) == "AI asistent" && AiNotice.CleanName(" \u200B\t") == "AI asistent",
+            "AI: prázdné jméno = AI asistent");
+    }
     static int Count(string s, string what) {
         int n = 0, i = 0;
         // This counts non-overlapping ordinal matches; after a hit the search resumes past it.

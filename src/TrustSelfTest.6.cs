@@ -356,6 +356,12 @@ namespace TeltaRio
             return new DataGuard.Entry { Name = n, Owner = o, Aces = a, Reparse = rp };
         }
 
+        // Přiřazení potvrzené u počítače: připne AK majitele přes TrustStore.PinOwner.
+        private static bool Own(TrustStore st, string acct, string akpub, ArrayList chain)
+        {
+            var (prevAcct, prevAk) = st.OwnerSnapshot();
+            return st.PinOwner(new OwnerClaim { Acct = acct, Ak = akpub, Chain = chain, PrevAcct = prevAcct, PrevAk = prevAk }, out string _);
+        }
         private struct LockedAcl { internal List<DataGuard.Ace> locked; }
 
         private static Action<string> say;

@@ -6,6 +6,91 @@ using System.Windows.Forms;
 
 namespace TeltaRio {
     internal static partial class TrustSelfTest {
+        // Audit relací hostitele: nejvýš dvě relace (obsluhující a nová, která čeká na přijetí
+        // serverem); zamknutí po konci relace se předá jen otevřené relaci téhož technika,
+        // nejvýš na 30 s, a opakované připojování ho neoddálí.
+        private static void AuditTests(string dir, string dev) {
+            var slots = new SessionSlots<string>();
+            string a = "A", b = "B", c = "C";
+            Check(slots.Offer(a) == null && slots.Active == a && slots.Pending == a
+                  && slots.Promote(a, out string none) && none == null && slots.Pending == null,
+                "relace: první relace obsluhuje hned, přijetím nic nevytlačí");
+            Check(slots.Offer(b) == null && slots.Offer(c) == b && slots.Active == a && slots.Pending == c,
+                "relace: nová čeká vedle obsluhující, další vytlačí jen čekající (nejvýš dvě)");
+            Check(!slots.Promote(b, out _) && slots.Promote(c, out string old) && old == a && slots.Active == c && slots.Pending == null,
+                "relace: přijmout jde jen čekající, přijetí nahradí obsluhující");
+            slots.Offer(a);
+            slots.End(c);
+            Check(slots.Active == a && slots.Pending == a, "relace: konec obsluhující – čekající zůstane jako jediná relace");
+            long ms = 1000;
+            var ld = new LockDefer(() => ms);
+            Check(ld.TryDefer(out bool arm, out int wait) && arm && wait == LockDefer.WindowMs && !ld.Expired,
+                "zamknutí: první odložení natáhne lhůtu 30 s");
+            ms += 20000;
+            Check(ld.TryDefer(out arm, out wait) && !arm && wait == 10000, "zamknutí: další odložení lhůtu neprodlouží");
+            ms += 10000;
+            Check(ld.Expired && !ld.TryDefer(out arm, out wait), "zamknutí: po 30 s se zamyká hned");
+            ld.Done();
+            Check(!ld.Expired && ld.TryDefer(out arm, out wait) && arm, "zamknutí: po Done začne další odložení znovu");
+            Check(SessionEnd.DeferLock(true, 7, 7, true) && !SessionEnd.DeferLock(true, 7, 8, true) && !SessionEnd.DeferLock(true, 7, 7, false)
+                  && !SessionEnd.DeferLock(false, 7, 7, true) && !SessionEnd.DeferLock(true, 0, 0, true),
+                "zamknutí se předá jen otevřené relaci téhož známého účtu");
+            Check(SessionEnd.InheritLock(false, true, 7, 7) && !SessionEnd.InheritLock(false, true, 7, 8)
+                  && !SessionEnd.InheritLock(false, true, 0, 0) && SessionEnd.InheritLock(true, false, 7, 8),
+                "nová relace zdědí zamknutí jen po relaci téhož technika");
+            var ends = new List<string>();
+            var note = new EndNote("S9", "odpojeno", ends.Add);
+            note.Resolve(null);
+            note.Resolve("limit");
+            note.Resolve("jiny");
+            Check(ends.Count == 1 && ends[0].Contains("limit"), "konec relace: důvod od serveru se do logu dopíše jednou");
+        }
+
+        // Čtvrtý audit: klíč návratu ovládajícího platí jen pro účet, kterému byl vydán, jen
+        // poslední vydaný a 10 min, na disku je jen zašifrovaný. Během blokace po relaci heslem
+        // se přiřazení k účtu odmítne bez okna i bez dotazu na server.
+        private static void FourthAuditTests(string dir, string dev) {
+            string oldDir = Resume.Dir;
+            Func<DateTime> oldNow = Resume.Now;
+            var now = new DateTime(2026, 11, 23, 8, 0, 0, DateTimeKind.Utc);
+            string rpath = Path.Combine(dir, Resume.FileName);
+            Resume.Dir = dir;
+            Resume.Now = () => now;
+            try {
+                Resume.Issue(7);
+                string k8 = Resume.Issue(8);
+                Check(Resume.Alive() == k8 && Resume.Valid(8) == k8 && Resume.Valid(7) == null,
+                    "R: platí jen poslední klíč návratu a jen pro účet, kterému byl vydán");
+                Check(!System.Text.Encoding.UTF8.GetString(File.ReadAllBytes(rpath)).Contains(k8), "R: resume.bin je zašifrovaný (DPAPI)");
+                now += Resume.Life;
+                Check(Resume.Alive() == null && !File.Exists(rpath), "R: po 10 min klíč neplatí a soubor se smaže");
+                Resume.Issue(8);
+                File.WriteAllText(rpath, "v1|8|0|x");
+                Check(Resume.Valid(8) == null && !File.Exists(rpath), "R: nečitelný resume.bin = bez klíče a smaže se");
+                Resume.Issue(8);
+                Resume.Clear();
+                Check(Resume.Valid(8) == null, "R: Clear (použitý nebo odvolaný klíč) klíč zruší");
+            } finally {
+                Resume.Clear();
+                Resume.Dir = oldDir;
+                Resume.Now = oldNow;
+            }
+            TimeSpan mono = TimeSpan.FromHours(4);
+            OwnerClaim.ResetForTest(() => mono, null);
+            try {
+                var st = new TrustStore(Path.Combine(dir, "c4.json"), null, null) { DeviceId = dev };
+                st.Load(false);
+                int asked = 0, looked = 0;
+                var r = OwnerClaim.Ask(st, MyAcct, MyAk, null,
+                    () => { looked++; return System.Threading.Tasks.Task.FromResult<(string, string, bool?, string)>((null, null, true, null)); },
+                    false, true, (t, ti) => { asked++; return System.Threading.Tasks.Task.FromResult(true); }).GetAwaiter().GetResult();
+                Check(r.Item1 == null && r.Item2 == OwnerClaim.CooldownErr && asked == 0 && looked == 0 && st.ClaimDenies == 0 && !OwnerClaim.Paused,
+                    "heslo: během blokace po relaci heslem přiřazení odmítnuto bez okna i bez dotazu na server, bez pauzy");
+            } finally {
+                OwnerClaim.ResetForTest(null, null);
+            }
+        }
+
         // Pátý audit (V1, S1). V1: žádné okno o připínání nebo změně majitele
         // s e-mailem z přenesené roury – ukazuje se jen číslo účtu, jeho kontrolní
         // kód a e-mail ověřený serverem. Po odmítnutém přiřazení nebo chybě okna
