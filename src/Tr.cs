@@ -431,6 +431,7 @@ namespace TeltaRio {
             A(d,"app.logs.err","Logy se nepodařilo uložit na plochu: {0}","The logs could not be saved to the desktop: {0}");
             A(d,"app.quit.portable","Ukončit NS Remote? Zavřou se i otevřená připojení ({0}).","Quit NS Remote? Open sessions will also be closed ({0}).");
             A(d,"app.fwd.gone","Cílové připojení už není otevřené.","The target session is no longer open.");
+            A(d,"oidc.done","Přihlášení je hotové, vraťte se do NS Remote.","Signing in is done, you can return to NS Remote.");
 
             A(d,"upd.portable","Bez instalace se NS Remote neaktualizuje – nainstalujte ho.","NS Remote does not update without installation – please install it.");
             A(d,"upd.latest","Máte nejnovější verzi {0}.","You have the latest version, {0}.");
