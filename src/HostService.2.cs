@@ -307,10 +307,8 @@ namespace TeltaRio
                 if (ra != null)
                     ProcGate.Start(new ProcessStartInfo(Path.Combine(Environment.SystemDirectory, "cmd.exe"), ra)
                         { UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = Environment.SystemDirectory });
-                using (Process p = Process.Start(new ProcessStartInfo(staged, "--install-service --quiet")
-                    { UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = stg }))
-                    if (p != null && p.WaitForExit((int)SvcUpdate.InstallStartWait.TotalMilliseconds))
-                        Log("aktualizace sluzby: instalace skoncila kodem " + p.ExitCode);
+                ProcGate.Start(new ProcessStartInfo(staged, "--install-service --quiet")
+                    { UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = stg });
             }
         }
     }
