@@ -16,9 +16,6 @@ namespace TeltaRio
     /// </summary>
     internal static partial class Updater
     {
-        // Microsoft Identity Verification Root Certificate Authority 2020 (SHA-256), jako v Elevate.InstallScript.
-        const string RootSha256 = "5367F20C7ADE0E2BCA790915056D086B720C33C1FA2A2661ACF787E3292E1270";
-
         internal static Version Current => typeof(Updater).Assembly.GetName().Version;
 
         /// <summary>Novejsi verze nalezena na webu (pro stranku), jinak null.</summary>
@@ -98,10 +95,11 @@ namespace TeltaRio
                     chain.ChainPolicy.VerificationFlags = X509VerificationFlags.AllowUnknownCertificateAuthority
                         | X509VerificationFlags.IgnoreNotTimeValid;
                     chain.ChainPolicy.ExtraStore.AddRange(cms.Certificates);
+                    chain.ChainPolicy.ExtraStore.Add(new X509Certificate2(Convert.FromBase64String(Elevate.RootB64)));
                     if (!chain.Build(leaf)) return false;
                     X509Certificate2 top = chain.ChainElements[chain.ChainElements.Count - 1].Certificate;
                     using (SHA256 sha = SHA256.Create())
-                        return BitConverter.ToString(sha.ComputeHash(top.RawData)).Replace("-", "") == RootSha256;
+                        return BitConverter.ToString(sha.ComputeHash(top.RawData)).Replace("-", "") == Elevate.RootHash;
                 }
             }
             catch { return false; }
