@@ -154,6 +154,9 @@ namespace TeltaRio
             return t;
         }
 
+        /// <summary>Kod klavesy pro scan kod (Input ho tim prevadi zpet).</summary>
+        internal static string CodeOf(uint scan, bool ext) => Code(new KBDLLHOOKSTRUCT { scanCode = scan, flags = ext ? LLKHF_EXTENDED : 0 });
+
         private static string Code(KBDLLHOOKSTRUCT k)
         {
             // Pause a PrintScreen se nepředávají
