@@ -9,7 +9,7 @@ namespace TeltaRio
     /// </summary>
     internal static class ConsentGate
     {
-        internal enum Kind { Pair, Claim }
+        internal enum Kind { Pair, Claim, Session }
 
         // Držení žije o chvíli déle než odpočet dialogu; pozdější Ano už nic nepotvrdí.
         internal static readonly TimeSpan Window = TimeSpan.FromSeconds(ConsentLogic.Seconds + 5);
@@ -74,6 +74,24 @@ namespace TeltaRio
             v.Rows.Add((Tr.T("consent.ui.tech"), name ?? "", ConsentRow.Plain));
             v.Rows.Add((Tr.T("consent.ui.email"), email ?? "", ConsentRow.Plain));
             v.Rows.Add((Tr.T("consent.ui.techfp"), fp, ConsentRow.Code));
+            return v;
+        }
+
+        /// <summary>Souhlas s každou relací (HostAgent.ConsentEach); kód technika jen u ověřeného klíče.</summary>
+        internal static ConsentView SessionView(string name, string email, string fp, bool viewOnly, string ai)
+        {
+            var v = new ConsentView
+            {
+                Title = Tr.T("consent.sess.title"),
+                Heading = Tr.T("consent.sess.heading"),
+                Alert = ai != null ? AiNotice.Second : null,
+                Lead = Tr.F(viewOnly ? "consent.sess.lead.view" : "consent.sess.lead", name, email),
+                Scam = Tr.T("consent.claim.scam"),
+                HumanOnly = Tr.T("consent.humanonly"),
+            };
+            v.Rows.Add((Tr.T("consent.ui.tech"), name ?? "", ConsentRow.Plain));
+            v.Rows.Add((Tr.T("consent.ui.email"), email ?? "", ConsentRow.Plain));
+            if (fp != null) v.Rows.Add((Tr.T("consent.ui.techfp"), fp, ConsentRow.Code));
             return v;
         }
     }

@@ -245,7 +245,7 @@ namespace TeltaRio
         }
 
         // 48 nahodnych bajtu mod (n-1), +1: skalar v [1, n-1] bez znatelneho zkresleni.
-        static BigInteger Scalar() => BigInteger.Remainder(Num(Rnd(48), 0, 48), N - 1) + 1;
+        internal static BigInteger Scalar() => BigInteger.Remainder(Num(Rnd(48), 0, 48), N - 1) + 1;
 
         // Delka jako LEB128 a pak data (prepend_len z draftu CPace).
         static byte[] Lv(byte[] d)

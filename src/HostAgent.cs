@@ -845,7 +845,7 @@ namespace TeltaRio
             return new Dictionary<string, object> { ["id"] = DeviceId, ["ts"] = ts, ["sig"] = HostCrypto.Sign(identity, "teltario-claim-v1|" + DeviceId + "|" + accId + "|" + ts) };
         }
 
-        //HostUI (HostForm.cs) replaces these when user has program; none present means refused.
-        internal static Func<HostSession, CancellationToken, Task<(bool, bool)>> ConsentEach = null;
+        //HostUI asks the person at the PC; without its window the answer is (false, false), a refusal.
+        internal static Func<HostSession, CancellationToken, Task<(bool, bool)>> ConsentEach = HostUI.AskSession;
     }
 }

@@ -148,6 +148,9 @@ namespace TeltaRio
         internal static Task<(bool, bool)> AskPair(string name, string email, string fp)
         { if (fp == null) return Task.FromResult((false, false)); return AskHumanEx(ConsentGate.PairView(name, email, fp), ConsentGate.Kind.Pair); }
         internal static Task<bool> AskClaim(ConsentView v) => AskHuman(v);
+        /// <summary>HostAgent.ConsentEach: each session is confirmed at the PC, (yes, expired) as in AskHumanEx.</summary>
+        internal static Task<(bool, bool)> AskSession(HostSession s, CancellationToken cancel)
+            => AskHumanEx(ConsentGate.SessionView(s.Name, s.Email, s.TechFp, s.ViewOnly, s.Ai), ConsentGate.Kind.Session, cancel);
         static Task<bool> AskHuman(ConsentView v) => AskHumanEx(v, ConsentGate.Kind.Claim).ContinueWith(r => r.Result.Item1);
 
         /// <summary>

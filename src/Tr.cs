@@ -178,6 +178,10 @@ namespace TeltaRio {
         // --- panel / host -------------------------------------------------------------
         private static void AddHost(Dictionary<string,string[]> d) {
             A(d,"consent.note","Čeká se na potvrzení člověkem u počítače","Waiting for confirmation by the person at the computer");
+            A(d,"consent.sess.title","NS Remote – povolit připojení?","NS Remote – allow the connection?");
+            A(d,"consent.sess.heading","Povolit připojení k tomuto počítači?","Allow a connection to this computer?");
+            A(d,"consent.sess.lead","{0} <{1}> se chce připojit k tomuto počítači: uvidí obrazovku a bude ho moct ovládat myší a klávesnicí.","{0} <{1}> wants to connect to this computer: they will see the screen and be able to control it with the mouse and keyboard.");
+            A(d,"consent.sess.lead.view","{0} <{1}> se chce připojit k tomuto počítači jen ke sledování: uvidí obrazovku, ovládat ho nebude.","{0} <{1}> wants to connect to this computer to watch only: they will see the screen but will not control it.");
 
             A(d,"consent.humanonly","Tlačítko musí stisknout člověk u tohoto počítače.","The button must be pressed by the person at this computer.");
             A(d,"consent.pair.lead","{0} <{1}>, který se právě připojil heslem, chce mít k tomuto počítači trvalý přístup – bude se moct připojit kdykoli i bez hesla.","{0} <{1}>, who just connected with a password, wants permanent access to this computer – they will be able to connect at any time, even without a password.");
