@@ -135,10 +135,12 @@ namespace TeltaRio
                     if (again.TryDequeue(out byte[] back)) { await Relay(back, WebSocketMessageType.Binary, tok); continue; }
                     if (!q.TryTake(out SecureSendQueue.Frame f)) { await wake.WaitAsync(250, tok); continue; }
                     Interlocked.Add(ref queued, -f.Cost);
+                    if (f.Raw) { await Relay(f.Data, WebSocketMessageType.Text, tok); continue; }
+                    // Flow control counts sealed frames only: the panel acknowledges the bytes of
+                    // the frames it received ("ack" b) and the pts of the video frame it showed.
                     Flow.OnSent(f.Data.Length, Now);
                     var l = link;
-                    if (!f.Raw && l != null && l.TrySend(f.Ctr, f.Data)) { Flow.OnWire(f.Data.Length); continue; }
-                    await Relay(f.Data, f.Raw ? WebSocketMessageType.Text : WebSocketMessageType.Binary, tok);
+                    if (l == null || !l.TrySend(f.Ctr, f.Data)) await Relay(f.Data, WebSocketMessageType.Binary, tok);
                     Flow.OnWire(f.Data.Length);
                 }
             }
@@ -250,8 +252,11 @@ namespace TeltaRio
             q.SetKey(FrameCrypto.Sealer(k));
             KeySlot.Publish(ref opener, FrameCrypto.Opener(k), () => IsClosed);
             Array.Clear(k, 0, k.Length);
-            // The device signs both keys, so the panel knows no one stands in between.
-            Send(new Dictionary<string, object> { ["t"] = "e2e!", ["sig"] = HostCrypto.Sign(identity, Canon.Sess(Sid, devE2E, panelE2E, acct)) }, true);
+            // The device signs both keys, so the panel knows no one stands in between; the panel
+            // decides what a missing signature means.
+            string sig = null;
+            try { sig = HostCrypto.Sign(identity, Canon.Sess(Sid, devE2E, panelE2E, acct)); } catch (Exception e) { Log("relace " + Sid + ": podpis klicu nejde (" + e.Message + ")"); }
+            Send(new Dictionary<string, object> { ["t"] = "e2e!", ["sig"] = sig }, true);
 
             var ask = HostAgent.ConsentEach;
             if (ask == null) { Close("souhlas nelze ziskat (bez okna NS Remote)"); return; }
@@ -286,23 +291,24 @@ namespace TeltaRio
         {
             var op = opener;
             if (op == null || f.Length < 8 || IsClosed) return;
-            List<byte[]> ready;
-            try
+            // Relay and direct channel deliver on their own threads; the lock keeps one order.
+            lock (rxGate)
             {
-                lock (rxGate)
+                List<byte[]> ready;
+                try
                 {
                     ulong ctr = P2PWire.Rd64(f, 0);
                     if (reorder.Offer(ctr) == P2PReorder.Dup) return;
-                    byte[] pt = op.Open(SecureSendQueue.Nonce(DirPanel, ctr), f, 8, f.Length - 8);
-                    ready = reorder.Put(ctr, pt);
+                    ready = reorder.Put(ctr, op.Open(SecureSendQueue.Nonce(DirPanel, ctr), f, 8, f.Length - 8));
                 }
-            }
-            catch (Exception e) { Close("poskozeny ramec: " + e.Message); return; }
-            if (Isk != null) PakeBound = true;
-            foreach (var m in ready)
-            {
-                try { Dispatch(m); }
-                catch (Exception e) { Log("relace " + Sid + ": zprava " + e.Message); }
+                catch (Exception e) { Close("poskozeny ramec: " + e.Message); return; }
+                // Only the holder of the password's ISK can seal a frame that opens.
+                if (Isk != null) PakeBound = true;
+                foreach (var m in ready)
+                {
+                    try { Dispatch(m); }
+                    catch (Exception e) { Log("relace " + Sid + ": zprava " + e.Message); }
+                }
             }
         }
 
@@ -413,6 +419,8 @@ namespace TeltaRio
                 link?.Tick(reorder.Next);
                 if (++ticks % 10 != 0 || Volatile.Read(ref serving) != 1) return;
                 if (Limit > 0 && (DateTime.UtcNow - Started).TotalSeconds >= Limit) { Close("casovy limit"); return; }
+                // What MediaCapture measured over the last second, for the viewer's status line.
+                Send(new Dictionary<string, object> { ["t"] = "stats", ["fps"] = CapFps, ["enc"] = EncMs, ["kbps"] = EncKbps, ["rtt"] = (int)Flow.Rtt, ["path"] = link?.Path ?? "relay" });
                 if (media != null && media.Failed && jpeg == null)
                 {
                     jpeg = new Thread(JpegLoop) { IsBackground = true, Name = "jpeg" };
