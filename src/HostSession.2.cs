@@ -441,6 +441,7 @@ namespace TeltaRio
                 Rectangle r = Screen.PrimaryScreen.Bounds;
                 MediaCapture.Area = r;
                 TextRt("{\"t\":\"cfg\",\"w\":" + r.Width + ",\"h\":" + r.Height + ",\"codec\":\"jpeg\"}");
+                string last = null;
                 using (var bmp = new Bitmap(r.Width, r.Height, PixelFormat.Format24bppRgb))
                 using (var g = Graphics.FromImage(bmp))
                     while (!IsClosed)
@@ -448,13 +449,18 @@ namespace TeltaRio
                         // About 8 frames a second, and only while the flow allows video.
                         Thread.Sleep(120);
                         if (!Flow.CanSendVideo(Now, Queued)) continue;
-                        g.CopyFromScreen(r.Location, Point.Empty, r.Size);
-                        using (var ms = new MemoryStream())
+                        try
                         {
-                            ms.WriteByte(1);
-                            bmp.Save(ms, codec, ps);
-                            BinaryRt(ms.ToArray());
+                            g.CopyFromScreen(r.Location, Point.Empty, r.Size);
+                            using (var ms = new MemoryStream())
+                            {
+                                ms.WriteByte(1);
+                                bmp.Save(ms, codec, ps);
+                                BinaryRt(ms.ToArray());
+                            }
                         }
+                        // A locked or secure desktop cannot be copied; the loop waits for it to return.
+                        catch (Exception e) { if (e.Message != last) Log("jpeg: " + e.Message); last = e.Message; Thread.Sleep(500); }
                     }
             }
             catch (Exception e) { Log("jpeg: " + e.Message); }
