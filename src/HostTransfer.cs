@@ -77,7 +77,7 @@ namespace TeltaRio
                     // Combine plus GetFullPath resolves any remaining ".." or rooted part. The
                     // result must lie strictly below baseDir; the added backslash stops a sibling
                     // such as "Docs2" from matching "Docs".
-                    if (!destPath.StartsWith(Path.GetFullPath(baseDir).TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase))
+                    if (!destPath.StartsWith(Path.GetFullPath(baseDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                         throw new UserMessage(Tr.T("xfer.badname"));
                     Directory.CreateDirectory(Path.GetDirectoryName(destPath));
                     try
