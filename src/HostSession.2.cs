@@ -68,11 +68,13 @@ namespace TeltaRio
         readonly InputLane lane = new InputLane();
         readonly HostTransfer xfer;
         ClientWebSocket ws;
-        IFrameOpener opener;
+        FrameAead rxKey;
+        volatile FrameOpener opener;
         BigInteger e2e;
         string devE2E;
         long queued, sentBytes, recvBytes;
         int closed, pairAsked, e2eSeen, serving, blocked, hidWall;
+        double resumeAt = double.NaN;
         volatile string serverWhy;
         MediaCapture media;
         AudioCapture audio;
@@ -204,9 +206,9 @@ namespace TeltaRio
                         _ = Task.Run(async () => { try { await Authorize(o); } catch (Exception e) { Close("overeni: " + e.Message); } });
                     break;
                 case "accepted":
-                    // The server accepted this session; a session that is already the only one
-                    // serves at once.
-                    if (Authorized && !agent.Promote(this) && ReferenceEquals(agent.Session, this)) SignalAccepted();
+                    // The server accepted this session: Promote ends the one it replaces and calls
+                    // SignalAccepted.
+                    if (Authorized) agent.Promote(this);
                     break;
             }
         }
@@ -249,8 +251,9 @@ namespace TeltaRio
 
             byte[] k = Key(Cpace.Mul(peer, e2e), Isk, Sid);
             e2e = BigInteger.Zero;
-            q.SetKey(FrameCrypto.Sealer(k));
-            KeySlot.Publish(ref opener, FrameCrypto.Opener(k), () => IsClosed);
+            q.SetKey(new FrameAead(k));
+            KeySlot.Publish(ref rxKey, new FrameAead(k), () => IsClosed);
+            opener = new FrameOpener(rxKey, DirPanel);
             Array.Clear(k, 0, k.Length);
             // The device signs both keys, so the panel knows no one stands in between; the panel
             // decides what a missing signature means.
@@ -297,9 +300,10 @@ namespace TeltaRio
                 List<byte[]> ready;
                 try
                 {
-                    ulong ctr = P2PWire.Rd64(f, 0);
-                    if (reorder.Offer(ctr) == P2PReorder.Dup) return;
-                    ready = reorder.Put(ctr, op.Open(SecureSendQueue.Nonce(DirPanel, ctr), f, 8, f.Length - 8));
+                    // A frame both paths delivered is dropped here, before the opener's replay check.
+                    if (reorder.Offer(P2PWire.Rd64(f, 0)) == P2PReorder.Dup) return;
+                    byte[] pt = op.Open(f, out ulong ctr);
+                    ready = reorder.Put(ctr, pt);
                 }
                 catch (Exception e) { Close("poskozeny ramec: " + e.Message); return; }
                 // Only the holder of the password's ISK can seal a frame that opens.
@@ -401,7 +405,6 @@ namespace TeltaRio
             // Without the banner the person at the PC would not see the session, so it ends.
             if (!HostUI.SessionStarted(this)) { Close("pruh nejde zobrazit"); return; }
             Send(new Dictionary<string, object> { ["t"] = "accepted", ["view"] = ViewOnly, ["limit"] = Limit });
-            if (Mode == "password") Send(new Dictionary<string, object> { ["t"] = "resume", ["k"] = Resume.Issue(AccId) });
             media = new MediaCapture(this);
             media.Start();
             audio = new AudioCapture(this);
@@ -419,6 +422,12 @@ namespace TeltaRio
                 link?.Tick(reorder.Next);
                 if (++ticks % 10 != 0 || Volatile.Read(ref serving) != 1) return;
                 if (Limit > 0 && (DateTime.UtcNow - Started).TotalSeconds >= Limit) { Close("casovy limit"); return; }
+                // A password session keeps a fresh one-shot return key at the panel (Resume.Life).
+                if (Mode == "password" && !(Now - resumeAt < Resume.Life.TotalMilliseconds / 2))
+                {
+                    resumeAt = Now;
+                    Send(new Dictionary<string, object> { ["t"] = "resume", ["k"] = Resume.Issue(AccId) });
+                }
                 // What MediaCapture measured over the last second, for the viewer's status line.
                 Send(new Dictionary<string, object> { ["t"] = "stats", ["fps"] = CapFps, ["enc"] = EncMs, ["kbps"] = EncKbps, ["rtt"] = (int)Flow.Rtt, ["path"] = link?.Path ?? "relay" });
                 if (media != null && media.Failed && jpeg == null)
@@ -479,7 +488,7 @@ namespace TeltaRio
                 d.Sdp(offer, false);
                 var eng = P2PEngines.Factory(new P2PConfig { Stun = P2PPolicy.Stun, Cands = P2PPolicy.Cands });
                 var l = new P2PLink(f => { again.Enqueue(f); if (wake.CurrentCount == 0) wake.Release(); }, OnPath);
-                l.Attach((IP2PChannel)eng);
+                l.Attach(eng);
                 eng.LocalCandidate += (c, mid) =>
                 {
                     if (!P2PCand.Allow(c, P2PPolicy.Cands)) return;
@@ -543,7 +552,7 @@ namespace TeltaRio
             try { link?.Down("close"); } catch { }
             try { engine?.Dispose(); } catch { }
             q.Close();
-            try { opener?.Dispose(); } catch { }
+            try { rxKey?.Dispose(); } catch { }
             if (served)
             {
                 try { Input.ReleaseAll(); } catch { }
@@ -556,7 +565,9 @@ namespace TeltaRio
             // the lock waits for the same technician's pending session or happens now.
             if (why != "nahrazeno" && (LockOnEnd || (LockIfUnpromoted && !Promoted)) && !agent.DeferLock(this)) Lock();
             if (serverWhy == null) agent.EndRelay(Sid);
-            EndLog = new EndNote(Sid, why, serverWhy);
+            // A return key is for outages; an end chosen at the PC or by the technician drops it.
+            if (!double.IsNaN(resumeAt) && (why == "pocitac" || why == "nahlaseno" || why == "technik ukoncil")) Resume.Clear();
+            EndLog = new EndNote(Sid, why, Log);
             Log("relace " + Sid + " skoncila (" + why + "): " + (int)(DateTime.UtcNow - Started).TotalSeconds + " s, odeslano "
                 + Interlocked.Read(ref sentBytes) / 1024 + " kB, prijato " + Interlocked.Read(ref recvBytes) / 1024 + " kB"
                 + (link != null ? ", prime spojeni ven " + link.P2POut + ", dovnitr " + link.P2PIn + ", znovu " + link.Resent : ""));
