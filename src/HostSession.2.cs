@@ -22,10 +22,14 @@ namespace TeltaRio
     /// Jedna relace hostitele pres relay brokeru (sid a key ze zpravy "session").
     /// Drat: textove zpravy jsou JSON bez sifry - se serverem ("join", "authorized" / "accepted")
     /// a uvodni vymena klicu s panelem ("e2e"). Binarni zpravy jsou zapecetene ramce
-    /// (8 B citac + Seal, SecureSendQueue): host pecetí smerem 1, panel smerem 2, klic relace je
+    /// (8 B citac + Seal, SecureSendQueue): host peceti smerem 1, panel smerem 2, klic relace je
     /// HKDF z ECDH obou klicu "e2e" (u hesla s ISK z CPace jako sul). Otevreny ramec zacina "{"
     /// (JSON zprava) nebo typem binarnich dat: 1 JPEG, 2 H.264, 9 zvuk, 0x0d stahovany soubor,
-    /// 0x0c nahravany soubor (od panelu).
+    /// 0x0c nahravany soubor (od panelu: typ, 0, id 4 B, data).
+    /// Zpravy panelu: bye, ack, chat, mon, keyframe, quality, cursor, p2p, cand; s ovladanim navic
+    /// mm, mb, mw, key, sas, block, clip, wallpaper, lock, restart, shutdown, up, upend, upcancel,
+    /// dl, dlstop, tree. Host posila: info, err, accepted, resume, stats, path, p2p!, cand, clip,
+    /// chat a zpravy MediaCapture, AudioCapture a HostTransfer.
     /// </summary>
     internal sealed class HostSession
     {
@@ -341,7 +345,7 @@ namespace TeltaRio
                 case "ack": Flow.OnAck(L(o, "b"), L(o, "pts", -1), Now); return;
                 case "chat": { string x = S(o, "text"); if (!string.IsNullOrWhiteSpace(x)) HostUI.Chat(this, x.Length > 2000 ? x.Substring(0, 2000) : x); return; }
                 case "mon": media?.SelectMonitor((int)L(o, "i")); return;
-                case "key!": media?.Full(); return;
+                case "keyframe": media?.Full(); return;
                 case "quality": MediaCapture.Quality = (int)L(o, "q"); return;
                 case "cursor": MediaCapture.ShowCursor = B(o, "on"); return;
                 case "p2p": P2POffer(S(o, "sdp")); return;
@@ -561,8 +565,9 @@ namespace TeltaRio
                 HostUI.ChatClose(this);
                 if (Volatile.Read(ref hidWall) == 1) Wallpaper.Hide(false);
             }
-            // A session replaced by a newer one hands its lock on (HostAgent.Promote); otherwise
-            // the lock waits for the same technician's pending session or happens now.
+            // A replaced session does not lock under its successor (Promote hands the lock on to the
+            // same technician); otherwise the lock waits for that technician's pending session or
+            // happens now.
             if (why != "nahrazeno" && (LockOnEnd || (LockIfUnpromoted && !Promoted)) && !agent.DeferLock(this)) Lock();
             if (serverWhy == null) agent.EndRelay(Sid);
             // A return key is for outages; an end chosen at the PC or by the technician drops it.
