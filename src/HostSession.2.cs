@@ -267,13 +267,16 @@ namespace TeltaRio
 
             var ask = HostAgent.ConsentEach;
             if (ask == null) { Close("souhlas nelze ziskat (bez okna NS Remote)"); return; }
-            Send(new Dictionary<string, object> { ["t"] = "info", ["msg"] = Tr.T("consent.note") });
-            bool yes, expired;
-            try { (yes, expired) = await ask(this, cts.Token); }
-            catch (Exception e) { Log("souhlas: " + e.Message); yes = expired = false; }
+            bool yes = false, expired = true;
+            // Nobody can answer at a locked or signed-out PC, and nobody answering lets a paired
+            // technician in (access confirmed at pairing); a password session needs a Yes.
+            if (Mode != "paired" || UserFiles.Unlocked())
+            {
+                Send(new Dictionary<string, object> { ["t"] = "info", ["msg"] = Tr.T("consent.note") });
+                try { (yes, expired) = await ask(this, cts.Token); }
+                catch (Exception e) { Log("souhlas: " + e.Message); yes = expired = false; }
+            }
             if (IsClosed) return;
-            // Nobody answering lets a paired technician in (access confirmed at pairing); a
-            // password session needs a Yes.
             if (!yes && !(expired && Mode == "paired")) { Close(expired ? "souhlas: bez odpovedi" : "souhlas: odmitnuto u pocitace"); return; }
             Authorized = true;
             Log("relace " + Sid + " povolena, ceka na prijeti serverem");
