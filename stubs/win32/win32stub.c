@@ -7,6 +7,7 @@
  * Mono takes errno as the Win32 last error of a call with SetLastError. gdi32 (DeleteObject)
  * and msvcrt (memcmp) stay with Mono's own map; DeleteObject is reached only after
  * GetIconInfo succeeds, which it never does here. */
+#include <dlfcn.h>
 #include <errno.h>
 #include <stddef.h>
 #include <stdint.h>
@@ -63,12 +64,28 @@ HANDLE GlobalLock(HANDLE h) { fail(ERROR_INVALID_HANDLE); return NULL; }
 BOOL GlobalUnlock(HANDLE h) { return fail(ERROR_INVALID_HANDLE); }
 size_t GlobalSize(HANDLE h) { return fail(ERROR_INVALID_HANDLE); }
 
-/* Mono's file handles are the descriptors: stdin 0, stdout 1, stderr 2. */
+/* The standard handles are Mono's own: Mono registers each in its handle table the first time
+ * System.IO.MonoIO is asked for it, so this asks the runtime the same way (the library runs
+ * inside the mono process, whose embedding functions dlsym finds). */
+static HANDLE mono_std(const char *getter)
+{
+    void *(*corlib)(void) = dlsym(RTLD_DEFAULT, "mono_get_corlib");
+    void *(*cls)(void *, const char *, const char *) = dlsym(RTLD_DEFAULT, "mono_class_from_name");
+    void *(*meth)(void *, const char *, int) = dlsym(RTLD_DEFAULT, "mono_class_get_method_from_name");
+    void *(*invoke)(void *, void *, void **, void **) = dlsym(RTLD_DEFAULT, "mono_runtime_invoke");
+    void *(*unbox)(void *) = dlsym(RTLD_DEFAULT, "mono_object_unbox");
+    if (!corlib || !cls || !meth || !invoke || !unbox) return INVALID_HANDLE_VALUE;
+    void *k = cls(corlib(), "System.IO", "MonoIO");
+    void *m = k ? meth(k, getter, 0) : NULL;
+    void *o = m ? invoke(m, NULL, NULL, NULL) : NULL;
+    return o ? *(HANDLE *)unbox(o) : INVALID_HANDLE_VALUE;
+}
+
 HANDLE GetStdHandle(int32_t which)
 {
-    if (which == -10) return (HANDLE)(intptr_t)0;
-    if (which == -11) return (HANDLE)(intptr_t)1;
-    if (which == -12) return (HANDLE)(intptr_t)2;
+    if (which == -10) return mono_std("get_ConsoleInput");
+    if (which == -11) return mono_std("get_ConsoleOutput");
+    if (which == -12) return mono_std("get_ConsoleError");
     return INVALID_HANDLE_VALUE;
 }
 
