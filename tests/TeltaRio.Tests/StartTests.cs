@@ -6,6 +6,10 @@ using System.Text;
 using TeltaRio;
 using Xunit;
 
+// The program keeps process-wide state (the language, the host agent, the claim pause): test
+// classes take turns.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 // The program's command-line jobs, started as a user starts them: stubs/run.sh (Mono with the
 // Windows API stand-in) in a fresh home folder.
 public class StartTests
@@ -32,7 +36,7 @@ public class StartTests
     {
         string cmd = Path.Combine(Root, "stubs", "run.sh") + " " + string.Join(" ", args);
         bool root = Environment.UserName == "root";
-        var si = new ProcessStartInfo(root ? "runuser" : "env", (root ? "-u nobody -- env " : "")
+        var si = new ProcessStartInfo(root ? "setpriv" : "env", (root ? "--reuid=nobody --regid=nogroup --clear-groups env " : "")
             + "HOME=" + home + " TMPDIR=" + home + " XDG_DATA_HOME= XDG_CONFIG_HOME= sh " + cmd)
         { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true };
         using (var p = Process.Start(si))
@@ -47,6 +51,103 @@ public class StartTests
             return new Run { Code = p.ExitCode, Out = ms.ToArray(), Err = err.Result };
         }
     }
+
+    // The installed panel (copied where the setup puts it), page messages typed on its standard
+    // input through the WebView2 stand-in, its posts read from standard output.
+    sealed class Panel : IDisposable
+    {
+        readonly Process p;
+        readonly System.Collections.Concurrent.BlockingCollection<string> lines = new System.Collections.Concurrent.BlockingCollection<string>();
+
+        internal Panel(string home)
+        {
+            string inst = Path.Combine(home, ".local", "share", "TeltaRio");
+            Directory.CreateDirectory(inst);
+            foreach (string f in new[] { "TeltaRio.exe", "Microsoft.Web.WebView2.WinForms.dll" })
+                File.Copy(Path.Combine(Root, "bin", "Debug", f), Path.Combine(inst, f));
+            Directory.CreateDirectory(Path.Combine(home, "Desktop"));
+            Process.Start("chmod", "-R 777 " + home).WaitForExit();
+            string cmd = "MONO_CONFIG=$(" + Path.Combine(Root, "stubs", "mono-config.sh") + ") exec mono " + Path.Combine(inst, "TeltaRio.exe");
+            bool root = Environment.UserName == "root";
+            var si = new ProcessStartInfo(root ? "setpriv" : "env", (root ? "--reuid=nobody --regid=nogroup --clear-groups env " : "")
+                + "HOME=" + home + " TMPDIR=" + home + " XDG_DATA_HOME= XDG_CONFIG_HOME= sh -c '" + cmd + "'")
+            { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardInput = true };
+            p = Process.Start(si);
+            new System.Threading.Thread(() => { string l; while ((l = p.StandardOutput.ReadLine()) != null) lines.Add(l); lines.CompleteAdding(); }) { IsBackground = true }.Start();
+        }
+
+        internal void Send(string json) { p.StandardInput.WriteLine(json); p.StandardInput.Flush(); }
+
+        internal string Expect(string start, int seconds = 20)
+        {
+            var until = DateTime.UtcNow.AddSeconds(seconds);
+            while (lines.TryTake(out string l, Math.Max(0, (int)(until - DateTime.UtcNow).TotalMilliseconds)))
+                if (l.StartsWith(start, StringComparison.Ordinal)) return l;
+            throw new Xunit.Sdk.XunitException("no " + start);
+        }
+
+        public void Dispose() { try { p.Kill(); } catch { } p.Dispose(); }
+    }
+
+    [Fact]
+    public void InstalledPanelAnswersItsPage()
+    {
+        string home = NewHome();
+        using (var panel = new Panel(home))
+        {
+            panel.Expect("{\"t\":\"hostinfo\",\"hook\":true,\"portable\":false");
+            panel.Send("{\"t\":\"savepcs\",\"data\":\"[1]\"}");
+            panel.Send("{\"t\":\"loadpcs\"}");
+            Assert.Equal("{\"t\":\"pcs\",\"data\":\"[1]\"}", panel.Expect("{\"t\":\"pcs\""));
+            panel.Send("{\"t\":\"saveacct\",\"data\":\"ucet\"}");
+            panel.Send("{\"t\":\"loadacct\"}");
+            Assert.Equal("{\"t\":\"acct\",\"data\":\"ucet\"}", panel.Expect("{\"t\":\"acct\""));
+            panel.Send("{\"t\":\"notices?\"}");
+            Assert.Contains("WebView2", panel.Expect("{\"t\":\"notices\""));
+            // the host in the panel's process: off, then a new password
+            panel.Send("{\"t\":\"hoststate?\"}");
+            string pw = Field(panel.Expect("{\"t\":\"hoststate\",\"on\":true"), "pw");
+            panel.Send("{\"t\":\"hostcfg\",\"on\":false}");
+            panel.Expect("{\"t\":\"hoststate\",\"on\":false");
+            panel.Send("{\"t\":\"hostnewpw\"}");
+            Assert.NotEqual(pw, Field(panel.Expect("{\"t\":\"hoststate\""), "pw"));
+            panel.Send("{\"t\":\"supportlogs\"}");
+            string zip = Field(panel.Expect("{\"t\":\"supportlogsdone\",\"ok\":true"), "name");
+            Assert.True(File.Exists(Path.Combine(home, "Desktop", zip)));
+            // viewer windows: a direct one and one through the broker, listed to the page
+            panel.Send("{\"t\":\"open\",\"id\":\"pc1\",\"name\":\"Kancelar\"}");
+            panel.Expect("{\"t\":\"sessions\",\"ids\":[\"pc1\"]");
+            panel.Send("{\"t\":\"openb\",\"id\":\"123456789\",\"name\":\"Doma\",\"mode\":\"paired\"}");
+            panel.Expect("{\"t\":\"sessions\",\"ids\":[\"pc1\",\"b:123456789\"]");
+            panel.Expect("{\"t\":\"broker\",\"id\":\"123456789\",\"mode\":\"paired\"");
+
+            // the AI assistant's connector (in the page's language): a token from the page, then
+            // hello and an open request
+            panel.Send("{\"t\":\"setlang\",\"lang\":\"cs\"}");
+            panel.Send("{\"t\":\"aitoken\"}");
+            var ai = new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<System.Collections.Generic.Dictionary<string, object>>(panel.Expect("{\"t\":\"aibridge\",\"on\":true"));
+            string Ask(params string[] say)
+            {
+                using (var c = new System.Net.Sockets.TcpClient("127.0.0.1", (int)ai["port"]))
+                {
+                    var r = new StreamReader(c.GetStream());
+                    var w = new StreamWriter(c.GetStream()) { AutoFlush = true };
+                    string last = null;
+                    foreach (string l in say) { w.WriteLine(l); last = r.ReadLine(); }
+                    return last;
+                }
+            }
+            string hello = "{\"t\":\"hello\",\"v\":1,\"token\":\"" + ai["token"] + "\"}";
+            Assert.Contains("Neplatný token", Ask("{\"t\":\"hello\",\"v\":1,\"token\":\"x\"}"));
+            Assert.Contains("MCP", Ask("{\"t\":\"hello\",\"v\":0,\"token\":\"" + ai["token"] + "\"}"));
+            Assert.Contains("Neznámá operace", Ask(hello, "{\"op\":\"close\"}"));
+            Assert.Equal("{\"ok\":true}", Ask(hello, "{\"op\":\"open\",\"id\":\"987654321\",\"name\":\"AI\",\"handle\":\"h1\",\"client\":\"Claude\"}"));
+            panel.Expect("{\"t\":\"sessions\",\"ids\":[\"pc1\",\"b:123456789\",\"b:987654321\"]");
+        }
+    }
+
+    static string Field(string json, string key) =>
+        new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<System.Collections.Generic.Dictionary<string, object>>(json)[key] as string;
 
     internal static string NewHome()
     {
