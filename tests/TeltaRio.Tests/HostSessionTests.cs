@@ -26,8 +26,16 @@ public class HostSessionTests
         string oldDesk = Environment.GetEnvironmentVariable("XDG_DESKTOP_DIR"), oldDir = Program.HostDir;
         var oldAsk = HostAgent.ConsentEach;
         Form ui = null;
+        var loop = new ApplicationContext();
         var ready = new ManualResetEventSlim();
-        var th = new Thread(() => { ui = new Form(); _ = ui.Handle; ready.Set(); Application.Run(); }) { IsBackground = true };
+        // Mono's X11 driver can miss the wake-up of one of several UI threads; a ticking timer makes
+        // this one look at its queue again.
+        var th = new Thread(() =>
+        {
+            ui = new Form(); _ = ui.Handle;
+            var tick = new System.Windows.Forms.Timer { Interval = 50, Enabled = true };
+            ready.Set(); Application.Run(loop); tick.Dispose();
+        }) { IsBackground = true };
         th.SetApartmentState(ApartmentState.STA);
         th.Start();
         ready.Wait();
@@ -69,13 +77,18 @@ public class HostSessionTests
             Assert.Equal("hello", File.ReadAllText(Path.Combine(desk, "a.txt")));
             Assert.False(File.Exists(Path.Combine(desk, "a.txt.nsrpart")));
 
+            // the chat window and the clipboard are the UI thread's work, done when it gets to it
             string chat = null, clip = null;
-            ui.Invoke((Action)(() =>
+            for (int i = 0; i < 50 && (chat == null || clip != "schránka ✓"); i++)
             {
-                Form f = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.Text == Tr.F("chat.title", "Eva"));
-                chat = f?.Controls.OfType<TextBox>().First().Text;
-                clip = Clipboard.GetText();
-            }));
+                if (i > 0) Thread.Sleep(100);
+                ui.Invoke((Action)(() =>
+                {
+                    Form f = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.Text == Tr.F("chat.title", "Eva"));
+                    chat = f?.Controls.OfType<TextBox>().First().Text;
+                    clip = Clipboard.GetText();
+                }));
+            }
             Assert.Equal("Eva: Dobrý den" + Environment.NewLine, chat);
             Assert.Equal("schránka ✓", clip);
 
@@ -92,7 +105,8 @@ public class HostSessionTests
         {
             Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", oldDesk);
             Program.UiHost = null; Program.HostDir = oldDir; HostAgent.ConsentEach = oldAsk; HostAgent.I.Trust = null;
-            ui.BeginInvoke((Action)Application.ExitThread);
+            ui.BeginInvoke((Action)loop.ExitThread);
+            th.Join(5000);
             try { Directory.Delete(dir, true); } catch { }
         }
     }
