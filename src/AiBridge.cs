@@ -6,7 +6,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Web.Script.Serialization;
 
 namespace TeltaRio
 {
@@ -113,41 +112,33 @@ namespace TeltaRio
         {
             var r = new StreamReader(s, new UTF8Encoding(false));
             var w = new StreamWriter(s, new UTF8Encoding(false)) { NewLine = "\n", AutoFlush = true };
-            string hello = await ReadLine(r);
-            string err = Hello(hello);
+            string err = Hello(await r.ReadLineAsync(), out string got);
             await w.WriteLineAsync(Reply(err));
             if (err != null) return;
             string line;
-            while ((line = await ReadLine(r)) != null)
+            // a new token or "aioff" ends a connection that came in with the old one
+            while ((line = await r.ReadLineAsync()) != null && TokenOk(got))
                 await w.WriteLineAsync(Reply(Handle(line)));
-        }
-
-        static async Task<string> ReadLine(StreamReader r)
-        {
-            string l = await r.ReadLineAsync();
-            if (l != null && l.Length > MaxLine) return "";
-            return l;
         }
 
         static string Reply(string err) =>
             err == null ? "{\"ok\":true}" : "{\"ok\":false,\"err\":" + WebForm.Js(err) + "}";
 
-        static System.Collections.Generic.Dictionary<string, object> Parse(string line)
-        {
-            try { return new JavaScriptSerializer { MaxJsonLength = MaxLine }.Deserialize<System.Collections.Generic.Dictionary<string, object>>(line); }
-            catch { return null; }
-        }
-
         // null = spojeni prijato
-        static string Hello(string line)
+        static string Hello(string line, out string got)
         {
-            var o = line == null ? null : Parse(line);
+            got = null;
+            var o = line == null ? null : WebForm.Parse(line, MaxLine);
             if (o == null || !(o.TryGetValue("t", out var t) && t as string == "hello")) return Tr.T("ai.bridge.badhello");
             if (!(o.TryGetValue("v", out var v) && v is int n) || n < Version) return Tr.T("ai.bridge.oldclient");
+            got = o.TryGetValue("token", out var tv) ? tv as string : null;
+            return TokenOk(got) ? null : Tr.T("ai.bridge.badtoken");
+        }
+
+        static bool TokenOk(string got)
+        {
             string have; lock (gate) have = token;
-            string got = o.TryGetValue("token", out var tv) ? tv as string : null;
-            if (have == null || got == null || !Same(have, got)) return Tr.T("ai.bridge.badtoken");
-            return null;
+            return have != null && got != null && Same(have, got);
         }
 
         static bool Same(string a, string b)
@@ -162,7 +153,7 @@ namespace TeltaRio
 
         static string Handle(string line)
         {
-            var o = Parse(line);
+            var o = WebForm.Parse(line, MaxLine);
             if (o == null) return Tr.T("ai.bridge.badmsg");
             string S(string k) => o.TryGetValue(k, out var v) ? v as string : null;
             if (S("op") != "open") return Tr.T("ai.bridge.badop");

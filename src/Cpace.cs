@@ -70,7 +70,7 @@ namespace TeltaRio
 
         internal static Challenge NewChallenge(string pw, string resumeKey, string deviceId)
         {
-            var c = new Challenge { At = DateTime.UtcNow, Pw = pw, Rt = resumeKey, DeviceId = deviceId ?? "", Sid = Rnd(16) };
+            var c = new Challenge { At = DateTime.UtcNow, Pw = pw, Rt = resumeKey, DeviceId = deviceId ?? "", Sid = HostCrypto.Random(16) };
             c.YpSecret = Scalar(); c.YrSecret = Scalar();
             c.Yp = Encode(Mul(Generator("p", pw, c.DeviceId, c.Sid), c.YpSecret));
             c.Yr = Encode(Mul(Generator("r", resumeKey, c.DeviceId, c.Sid), c.YrSecret));
@@ -237,15 +237,8 @@ namespace TeltaRio
             return r;
         }
 
-        static byte[] Rnd(int n)
-        {
-            byte[] b = new byte[n];
-            using (var rng = RandomNumberGenerator.Create()) rng.GetBytes(b);
-            return b;
-        }
-
         // 48 nahodnych bajtu mod (n-1), +1: skalar v [1, n-1] bez znatelneho zkresleni.
-        internal static BigInteger Scalar() => BigInteger.Remainder(Num(Rnd(48), 0, 48), N - 1) + 1;
+        internal static BigInteger Scalar() => BigInteger.Remainder(Num(HostCrypto.Random(48), 0, 48), N - 1) + 1;
 
         // Delka jako LEB128 a pak data (prepend_len z draftu CPace).
         static byte[] Lv(byte[] d)

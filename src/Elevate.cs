@@ -12,7 +12,7 @@ namespace TeltaRio
     /// </summary>
     internal static class Elevate
     {
-        const string Svc = "TeltaRioHost";
+        const string Svc = HostService.SvcName;
         const string FwRule = "TeltaRio-P2P-UDP-In";
         // Kořen Microsoft Identity Verification Root CA 2020 (Artifact Signing) a jeho SHA-256.
         internal const string RootHash = "5367F20C7ADE0E2BCA790915056D086B720C33C1FA2A2661ACF787E3292E1270";
@@ -92,7 +92,7 @@ namespace TeltaRio
             "    Import-NsNet",
             "    if (@(NetSecurity\\Get-NetFirewallRule -Name '" + FwRule + "' -PolicyStore PersistentStore -ErrorAction SilentlyContinue).Count -gt 0) { return $true }",
             "    [void](NetSecurity\\New-NetFirewallRule -Name '" + FwRule + "'"
-                + " -DisplayName 'NS Remote – přímé spojení'"
+                + " -DisplayName '" + P2PFirewall.RuleName + "'"
                 + " -Description 'NS Remote: přímé spojení s technikem v místní síti (ICE/DTLS, jen ověřená protistrana).'"
                 + " -Direction Inbound -Action Allow -Protocol UDP -Program $prog -Profile 'Domain, Private' -Enabled True)",
             "    return $true",
@@ -382,7 +382,7 @@ namespace TeltaRio
         /// <summary>Skript služby: založí chybějící pravidlo firewallu, nic jiného nemění.</summary>
         internal static string FirewallEnsureScript()
         {
-            return Head(1) + FwImport + FwSet + FwRemove + Lines(
+            return Head(1) + FwImport + FwSet + Lines(
                 "if (Set-NsFirewall $prog) { exit 0 }",
                 "exit 1");
         }

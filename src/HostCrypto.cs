@@ -27,9 +27,8 @@ namespace TeltaRio
                     Provider = prov,
                     ExportPolicy = CngExportPolicies.None,
                     KeyUsage = CngKeyUsages.Signing,
-                    KeyCreationOptions = CngKeyCreationOptions.None,
                 });
-            return new ECDsaCng(k) { HashAlgorithm = CngAlgorithm.Sha256 };
+            return new ECDsaCng(k);
         }
 
         internal static string PublicKeyString(ECDsaCng k)

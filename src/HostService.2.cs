@@ -127,18 +127,8 @@ namespace TeltaRio
             static extern bool SetTokenInformation(IntPtr tok, int cls, ref uint value, int len);
             [DllImport("advapi32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
             static extern bool CreateProcessAsUserW(IntPtr tok, string app, StringBuilder cmd, IntPtr pa, IntPtr ta, bool inherit,
-                int flags, IntPtr env, string dir, ref StartupInfo si, out ProcInfo pi);
+                int flags, IntPtr env, string dir, ref ProcGate.StartupInfo si, out ProcGate.ProcInfo pi);
 
-            [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-            struct StartupInfo
-            {
-                public int cb;
-                public string lpReserved, lpDesktop, lpTitle;
-                public int dwX, dwY, dwXSize, dwYSize, dwXCountChars, dwYCountChars, dwFillAttribute, dwFlags;
-                public short wShowWindow, cbReserved2;
-                public IntPtr lpReserved2, hStdInput, hStdOutput, hStdError;
-            }
-            struct ProcInfo { public IntPtr hProcess, hThread; public int dwProcessId, dwThreadId; }
 
             const int TokenForHelper = 0x1 | 0x2 | 0x8 | 0x80 | 0x100;   // assign primary, duplicate, query, adjust default, adjust session
             const int MaximumAllowed = 0x02000000, SecurityImpersonation = 2, TokenPrimary = 1, TokenSessionId = 12;
@@ -238,9 +228,9 @@ namespace TeltaRio
                         || !DuplicateTokenEx(tok, MaximumAllowed, IntPtr.Zero, SecurityImpersonation, TokenPrimary, out dup)
                         || !SetTokenInformation(dup, TokenSessionId, ref session, 4))
                         throw new Win32Exception(Marshal.GetLastWin32Error());
-                    var si = new StartupInfo { cb = Marshal.SizeOf(typeof(StartupInfo)), lpDesktop = "winsta0\\default" };
+                    var si = new ProcGate.StartupInfo { cb = Marshal.SizeOf(typeof(ProcGate.StartupInfo)), lpDesktop = "winsta0\\default" };
                     if (!CreateProcessAsUserW(dup, ProgExe, new StringBuilder("\"" + ProgExe + "\" --host-helper"), IntPtr.Zero, IntPtr.Zero,
-                            false, CreateNoWindow, IntPtr.Zero, ProgDir, ref si, out ProcInfo pi))
+                            false, CreateNoWindow, IntPtr.Zero, ProgDir, ref si, out ProcGate.ProcInfo pi))
                         throw new Win32Exception(Marshal.GetLastWin32Error());
                     CloseHandle(pi.hThread);
                     try { return Process.GetProcessById(pi.dwProcessId); }

@@ -57,22 +57,14 @@ namespace TeltaRio
         {
             // Pred kontrolou datove slozky se do ni nepise: radek jde do protokolu udalosti.
             if (!DataReady) { try { EventLog.WriteEntry(SvcName, s); } catch { } return; }
-            lock (logGate)
-                try
-                {
-                    string p = Path.Combine(DataDir, "service.log");
-                    var fi = new FileInfo(p);
-                    // Jedna zaloha service.log.1, jak ji cte balik logu pro podporu.
-                    if (fi.Exists && fi.Length > LogMax) { File.Delete(p + ".1"); File.Move(p, p + ".1"); }
-                    bool created = !File.Exists(p);
-                    byte[] b = Encoding.UTF8.GetBytes(DateTime.Now.ToString("s") + " " + s + "\r\n");
-                    using (var f = new FileStream(p, FileMode.Append, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete))
-                        f.Write(b, 0, b.Length);
-                    if (created) DataDirWin.SecureFile(p);
-                }
-                catch { }
+            // Jedna zaloha service.log.1, jak ji cte balik logu pro podporu.
+            try
+            {
+                string p = Path.Combine(DataDir, "service.log");
+                if (LogFile.Append(p, DateTime.Now.ToString("s") + " " + s + "\r\n", LogMax, 2)) DataDirWin.SecureFile(p);
+            }
+            catch { }
         }
-        static readonly object logGate = new object();
 
         internal static bool IsAdmin()
         {

@@ -101,7 +101,8 @@ namespace TeltaRio
         /// <summary>Bajty cekajici na odeslani: ve fronte a v bufferu primeho kanalu.</summary>
         internal long Queued => Interlocked.Read(ref queued) + (link?.Buffered ?? 0);
         internal bool BulkOk(long limit) => Flow.CanSendBulk(Now, Queued, limit);
-        internal bool ClipAllowed() => Volatile.Read(ref serving) == 1 && !IsClosed && !ViewOnly;
+        internal bool ClipAllowed() => Serving && !IsClosed && !ViewOnly;
+        internal bool Serving => Volatile.Read(ref serving) == 1;
         /// <summary>Jedna zadost o sparovani na relaci.</summary>
         internal bool TryBeginPair() => Interlocked.Exchange(ref pairAsked, 1) == 0;
 
@@ -266,7 +267,6 @@ namespace TeltaRio
             Send(new Dictionary<string, object> { ["t"] = "e2e!", ["sig"] = sig }, true);
 
             var ask = HostAgent.ConsentEach;
-            if (ask == null) { Close("souhlas nelze ziskat (bez okna NS Remote)"); return; }
             bool yes = false, expired = true;
             // Nobody can answer at a locked or signed-out PC, and nobody answering lets a paired
             // technician in (access confirmed at pairing); a password session needs a Yes.
@@ -580,7 +580,8 @@ namespace TeltaRio
                 + Interlocked.Read(ref sentBytes) / 1024 + " kB, prijato " + Interlocked.Read(ref recvBytes) / 1024 + " kB"
                 + (link != null ? ", prime spojeni ven " + link.P2POut + ", dovnitr " + link.P2PIn + ", znovu " + link.Resent : ""));
             agent.SessionEnded(this);
-            if (served) HostUI.SessionEnded(this);
+            // a session that replaced this one already shows its own banner
+            if (served && agent.Session?.Serving != true) HostUI.SessionEnded(this);
             var w = ws;
             if (w != null) Task.Run(async () =>
             {

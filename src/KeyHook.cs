@@ -14,7 +14,7 @@ namespace TeltaRio
         private const uint LLKHF_EXTENDED = 0x01;
         private const uint LLKHF_INJECTED = 0x10;
 
-        private delegate IntPtr HookProc(int nCode, IntPtr wParam, IntPtr lParam);
+        internal delegate IntPtr HookProc(int nCode, IntPtr wParam, IntPtr lParam);
 
         [StructLayout(LayoutKind.Sequential)]
         private struct KBDLLHOOKSTRUCT
@@ -27,15 +27,15 @@ namespace TeltaRio
         }
 
         [DllImport("user32.dll", SetLastError = true)]
-        private static extern IntPtr SetWindowsHookEx(int id, HookProc fn, IntPtr mod, uint thread);
+        internal static extern IntPtr SetWindowsHookEx(int id, HookProc fn, IntPtr mod, uint thread);
         [DllImport("user32.dll", SetLastError = true)]
-        private static extern bool UnhookWindowsHookEx(IntPtr h);
+        internal static extern bool UnhookWindowsHookEx(IntPtr h);
         [DllImport("user32.dll")]
-        private static extern IntPtr CallNextHookEx(IntPtr h, int nCode, IntPtr wParam, IntPtr lParam);
+        internal static extern IntPtr CallNextHookEx(IntPtr h, int nCode, IntPtr wParam, IntPtr lParam);
         [DllImport("user32.dll")]
         private static extern IntPtr GetForegroundWindow();
         [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
-        private static extern IntPtr GetModuleHandle(string name);
+        internal static extern IntPtr GetModuleHandle(string name);
 
         private static readonly string[] Base = BuildBase();
         private readonly HookProc proc;

@@ -17,18 +17,8 @@ namespace TeltaRio
         const int WM_LBUTTONDOWN = 0x0201, WM_RBUTTONDOWN = 0x0204, WM_MBUTTONDOWN = 0x0207, WM_XBUTTONDOWN = 0x020B;
         const int LLKHF_INJECTED = 0x10, LLMHF_INJECTED = 0x01;
 
-        delegate IntPtr HookProc(int nCode, IntPtr wParam, IntPtr lParam);
-        [DllImport("user32.dll", SetLastError = true)]
-        static extern IntPtr SetWindowsHookEx(int id, HookProc fn, IntPtr mod, uint thread);
-        [DllImport("user32.dll")]
-        static extern bool UnhookWindowsHookEx(IntPtr h);
-        [DllImport("user32.dll")]
-        static extern IntPtr CallNextHookEx(IntPtr h, int nCode, IntPtr wParam, IntPtr lParam);
-        [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
-        static extern IntPtr GetModuleHandle(string name);
-
         // delegáty v polích, aby je GC nesebral, dokud hooky žijí
-        static readonly HookProc keyProc = KeyProc, mouseProc = MouseProc;
+        static readonly KeyHook.HookProc keyProc = KeyProc, mouseProc = MouseProc;
         static IntPtr keyHook, mouseHook;
         static volatile bool remoteOk;
         static int pairSource;
@@ -46,14 +36,14 @@ namespace TeltaRio
             remoteOk = on && remoteGuarded;
             if (!on)
             {
-                if (keyHook != IntPtr.Zero) { UnhookWindowsHookEx(keyHook); keyHook = IntPtr.Zero; }
-                if (mouseHook != IntPtr.Zero) { UnhookWindowsHookEx(mouseHook); mouseHook = IntPtr.Zero; }
+                if (keyHook != IntPtr.Zero) { KeyHook.UnhookWindowsHookEx(keyHook); keyHook = IntPtr.Zero; }
+                if (mouseHook != IntPtr.Zero) { KeyHook.UnhookWindowsHookEx(mouseHook); mouseHook = IntPtr.Zero; }
                 return;
             }
-            IntPtr mod = GetModuleHandle(null);
-            if (keyHook == IntPtr.Zero) keyHook = SetWindowsHookEx(WH_KEYBOARD_LL, keyProc, mod, 0);
+            IntPtr mod = KeyHook.GetModuleHandle(null);
+            if (keyHook == IntPtr.Zero) keyHook = KeyHook.SetWindowsHookEx(WH_KEYBOARD_LL, keyProc, mod, 0);
             if (keyHook == IntPtr.Zero) throw new Win32Exception(Marshal.GetLastWin32Error());
-            if (mouseHook == IntPtr.Zero) mouseHook = SetWindowsHookEx(WH_MOUSE_LL, mouseProc, mod, 0);
+            if (mouseHook == IntPtr.Zero) mouseHook = KeyHook.SetWindowsHookEx(WH_MOUSE_LL, mouseProc, mod, 0);
             if (mouseHook == IntPtr.Zero) throw new Win32Exception(Marshal.GetLastWin32Error());
         }
 
@@ -65,7 +55,7 @@ namespace TeltaRio
                 int msg = wParam.ToInt32();
                 if (Seen((Marshal.ReadInt32(lParam, 8) & LLKHF_INJECTED) != 0, msg == WM_KEYDOWN || msg == WM_SYSKEYDOWN)) return (IntPtr)1;
             }
-            return CallNextHookEx(keyHook, nCode, wParam, lParam);
+            return KeyHook.CallNextHookEx(keyHook, nCode, wParam, lParam);
         }
 
         // MSLLHOOKSTRUCT: pt (8 B), mouseData, flags (posun 12)
@@ -77,7 +67,7 @@ namespace TeltaRio
                 bool press = msg == WM_LBUTTONDOWN || msg == WM_RBUTTONDOWN || msg == WM_MBUTTONDOWN || msg == WM_XBUTTONDOWN;
                 if (Seen((Marshal.ReadInt32(lParam, 12) & LLMHF_INJECTED) != 0, press)) return (IntPtr)1;
             }
-            return CallNextHookEx(mouseHook, nCode, wParam, lParam);
+            return KeyHook.CallNextHookEx(mouseHook, nCode, wParam, lParam);
         }
 
         /// <summary>Vrací true, když se událost má zahodit.</summary>

@@ -27,9 +27,7 @@ namespace TeltaRio
         {
             tcp = new TcpListener(IPAddress.Loopback, 0);
             tcp.Start();
-            var b = new byte[16];
-            using (var rng = RandomNumberGenerator.Create()) rng.GetBytes(b);
-            state = BitConverter.ToString(b).Replace("-", "").ToLowerInvariant();
+            state = BitConverter.ToString(HostCrypto.Random(16)).Replace("-", "").ToLowerInvariant();
             ReturnUrl = "http://127.0.0.1:" + ((IPEndPoint)tcp.LocalEndpoint).Port + "/" + state;
         }
 
@@ -88,7 +86,9 @@ namespace TeltaRio
         {
             var buf = new byte[8192];
             int n = 0;
+            // ReadAsync looks at the token only when it starts, so the deadline closes the stream.
             using (var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10)))
+            using (cts.Token.Register(s.Close))
                 while (n < buf.Length)
                 {
                     int r = await s.ReadAsync(buf, n, buf.Length - n, cts.Token);

@@ -16,7 +16,7 @@ namespace TeltaRio
         private const uint CreateNoWindow = 0x08000000;
 
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-        private struct StartupInfo
+        internal struct StartupInfo
         {
             public int cb;
             public string lpReserved, lpDesktop, lpTitle;
@@ -26,7 +26,7 @@ namespace TeltaRio
         }
 
         [StructLayout(LayoutKind.Sequential)]
-        private struct ProcInfo { public IntPtr hProcess, hThread; public int dwProcessId, dwThreadId; }
+        internal struct ProcInfo { public IntPtr hProcess, hThread; public int dwProcessId, dwThreadId; }
 
         [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
         private static extern bool CreateProcessW(string app, StringBuilder cmd, IntPtr pa, IntPtr ta, bool inherit,

@@ -26,11 +26,7 @@ namespace TeltaRio
             PcId = key;
             broker = b;
             Text = string.IsNullOrEmpty(name) ? key : name;
-            Size = new Size(1280, 800);
-            MinimumSize = new Size(480, 360);
             BackColor = Color.Black;
-            RestorePlace("session:" + key, "session");
-            FitWorkArea();
         }
 
         // heslo jde strance az po nacteni, do adresy se nedava
@@ -133,14 +129,15 @@ namespace TeltaRio
             if (at < 0) return;
             tabs.TabPages.RemoveAt(at);
             page.Dispose();
-            // dalsi tab: nejdriv vlevo od zavreneho, jen ten, ktery jde aktivovat
+            if (closing) return;
+            // dalsi tab: nejdriv vlevo od zavreneho, jen ten, ktery jde aktivovat (okno v tabu,
+            // ktery neni vybrany, je skryte, proto se viditelnost nebere v uvahu)
             var usable = new bool[tabs.TabPages.Count];
             for (int i = 0; i < usable.Length; i++)
             {
                 var f = tabs.TabPages[i].Tag as SessionForm;
-                usable[i] = f != null && TabPick.CanActivate(f.IsDisposed, f.ClosingNow, f.Visible, f.Enabled, f.CanSelect, f.WindowState == FormWindowState.Minimized);
+                usable[i] = f != null && TabPick.CanActivate(f.IsDisposed, f.ClosingNow, true, f.Enabled, true, false);
             }
-            if (closing) return;
             int next = TabPick.AfterRemove(at, usable);
             if (next >= 0) Select((SessionForm)tabs.TabPages[next].Tag);
             if (tabs.TabPages.Count == 0) Close();

@@ -24,8 +24,7 @@ namespace TeltaRio
         static string Self => typeof(Updater).Assembly.Location;
 
         // Aktualizuje se jen nainstalovany panel, ne kopie spustena odjinud (bez instalace).
-        static bool RunsInstalled => SetupGate.SamePath(Path.GetFullPath(Self), Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TeltaRio", "TeltaRio.exe"));
+        static bool RunsInstalled => SetupGate.SamePath(Path.GetFullPath(Self), Program.InstalledExe);
 
         /// <summary>Null = vymeneno a nova verze spustena; jinak duvod (text pro uzivatele).</summary>
         internal static string Apply(byte[] exe, string sig, bool hidden)

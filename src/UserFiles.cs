@@ -133,24 +133,7 @@ namespace TeltaRio
     {
         const int TimeoutMs = 5000;
 
-        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-        struct SI
-        {
-            public int cb; public string r; public string desktop; public string title;
-            public int x, y, w, h, cx, cy, fill, flags;
-            public short show, r2; public IntPtr r3, i, o, e;
-        }
-        [StructLayout(LayoutKind.Sequential)]
-        struct PI { public IntPtr hp, ht; public int pid, tid; }
-        [DllImport("advapi32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
-        static extern bool CreateProcessAsUser(IntPtr tok, string app, string cmd, IntPtr pa, IntPtr ta,
-            bool inherit, uint flags, IntPtr env, string dir, ref SI si, out PI pi);
-        [DllImport("userenv.dll", SetLastError = true)]
-        static extern bool CreateEnvironmentBlock(out IntPtr env, IntPtr token, bool inherit);
-        [DllImport("userenv.dll")]
-        static extern bool DestroyEnvironmentBlock(IntPtr env);
-        [DllImport("kernel32.dll")]
-        static extern uint WaitForSingleObject(IntPtr h, uint ms);
+        // spuštění v relaci uživatele má společné s Wallpaper
         [DllImport("kernel32.dll")]
         static extern bool GetExitCodeProcess(IntPtr h, out int code);
         [DllImport("kernel32.dll")]
@@ -168,16 +151,16 @@ namespace TeltaRio
             IntPtr env = IntPtr.Zero;
             try
             {
-                CreateEnvironmentBlock(out env, tok, false);
+                Wallpaper.CreateEnvironmentBlock(out env, tok, false);
                 string exe = Application.ExecutablePath;
                 using (var pipe = new AnonymousPipeServerStream(PipeDirection.In, HandleInheritability.Inheritable))
                 {
                     // STARTF_USESTDHANDLES: dítě dostane jen zapisovací konec roury jako stdout
-                    var si = new SI { cb = Marshal.SizeOf(typeof(SI)), desktop = @"winsta0\default", flags = 0x100,
+                    var si = new Wallpaper.SI { cb = Marshal.SizeOf(typeof(Wallpaper.SI)), desktop = @"winsta0\default", flags = 0x100,
                         o = pipe.ClientSafePipeHandle.DangerousGetHandle() };
                     // 0x08000000 CREATE_NO_WINDOW, 0x0400 CREATE_UNICODE_ENVIRONMENT
-                    if (!CreateProcessAsUser(tok, exe, "\"" + exe + "\" --clip-read", IntPtr.Zero, IntPtr.Zero, true,
-                            0x08000000 | 0x0400, env, Path.GetDirectoryName(exe), ref si, out PI pi))
+                    if (!Wallpaper.CreateProcessAsUser(tok, exe, "\"" + exe + "\" --clip-read", IntPtr.Zero, IntPtr.Zero, true,
+                            0x08000000 | 0x0400, env, Path.GetDirectoryName(exe), ref si, out Wallpaper.PI pi))
                         throw new Win32Exception(Marshal.GetLastWin32Error());
                     // vlastní kopie zapisovacího konce pryč, jinak čtení nikdy neskončí
                     pipe.DisposeLocalCopyOfClientHandle();
@@ -197,7 +180,7 @@ namespace TeltaRio
                         });
                         if (!copy.Wait(TimeoutMs)) { TerminateProcess(pi.hp, 1); err = "ctecka schranky neodpovedela do " + TimeoutMs / 1000 + " s"; return null; }
                         if (!copy.Result) { TerminateProcess(pi.hp, 1); err = "ctecka schranky: ramec je prilis dlouhy"; return null; }
-                        WaitForSingleObject(pi.hp, 2000);
+                        Wallpaper.WaitForSingleObject(pi.hp, 2000);
                         GetExitCodeProcess(pi.hp, out int code);
                         if (code == 2) { err = "ctecka schranky nema kam psat (kod 2)"; return null; }
                         if (code == 3) { err = "ctecka schranky nezapsala vysledek (kod 3)"; return null; }
@@ -208,7 +191,7 @@ namespace TeltaRio
             }
             finally
             {
-                if (env != IntPtr.Zero) DestroyEnvironmentBlock(env);
+                if (env != IntPtr.Zero) Wallpaper.DestroyEnvironmentBlock(env);
                 UserFiles.CloseHandle(tok);
             }
         }

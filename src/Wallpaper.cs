@@ -91,23 +91,23 @@ namespace TeltaRio
         [DllImport("kernel32.dll")]
         static extern bool CloseHandle(IntPtr h);
         [DllImport("kernel32.dll")]
-        static extern uint WaitForSingleObject(IntPtr h, uint ms);
+        internal static extern uint WaitForSingleObject(IntPtr h, uint ms);
         [DllImport("userenv.dll", SetLastError = true)]
-        static extern bool CreateEnvironmentBlock(out IntPtr env, IntPtr token, bool inherit);
+        internal static extern bool CreateEnvironmentBlock(out IntPtr env, IntPtr token, bool inherit);
         [DllImport("userenv.dll")]
-        static extern bool DestroyEnvironmentBlock(IntPtr env);
+        internal static extern bool DestroyEnvironmentBlock(IntPtr env);
 
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-        struct SI
+        internal struct SI
         {
             public int cb; public string r; public string desktop; public string title;
             public int x, y, w, h, cx, cy, fill, flags;
             public short show, r2; public IntPtr r3, i, o, e;
         }
         [StructLayout(LayoutKind.Sequential)]
-        struct PI { public IntPtr hp, ht; public int pid, tid; }
+        internal struct PI { public IntPtr hp, ht; public int pid, tid; }
         [DllImport("advapi32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
-        static extern bool CreateProcessAsUser(IntPtr tok, string app, string cmd, IntPtr pa, IntPtr ta,
+        internal static extern bool CreateProcessAsUser(IntPtr tok, string app, string cmd, IntPtr pa, IntPtr ta,
             bool inherit, uint flags, IntPtr env, string dir, ref SI si, out PI pi);
 
         // Runs this same executable in the user's session and waits for it briefly.

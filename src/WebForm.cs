@@ -325,7 +325,7 @@ namespace TeltaRio
         /// 4 &lt;&lt; 20 is 4 MiB. Invalid JSON or JSON over the limit yields null instead of
         /// throwing.
         /// </summary>
-        protected static Dictionary<string, object> Parse(string json, int max = 4 << 20)
+        protected internal static Dictionary<string, object> Parse(string json, int max = 4 << 20)
         { try { var j = new JavaScriptSerializer { MaxJsonLength = max }; return j.Deserialize<Dictionary<string, object>>(json); } catch { return null; } }
         protected static string Field(string json, string field)
         {

@@ -10,7 +10,6 @@ namespace TeltaRio
     {
         static readonly Dictionary<string, string> Links = new Dictionary<string, string>(StringComparer.Ordinal)
         {
-            { "web", "https://pelrolia.cz" },
             { "licence", "https://pelrolia.cz/licence" },
             { "op", "https://pelrolia.cz/obchodni-podminky" },
             { "gdpr", "https://pelrolia.cz/gdpr" },
