@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Security.Cryptography;
 using System.Text;
 
@@ -131,45 +130,6 @@ namespace TeltaRio
                 ecb?.Dispose(); ecb = null;
                 aes?.Dispose(); aes = null;
                 mac?.Dispose(); mac = null;
-            }
-        }
-    }
-
-    /// <summary>
-    /// Prijem zapecetenych ramcu: 8 B citace (big-endian), pak Seal s nonce = smer protistrany ‖
-    /// citac. Kazdy citac se otevre nejvys jednou a ramec za oknem se odmitne; opakovany,
-    /// pozmeneny nebo podvrzeny ramec vyhodi a citac se jim nespotrebuje. Duplicity po prechodu
-    /// mezi P2P a relay ma drive odfiltrovat P2PReorder.Offer, sem tedy nepatri.
-    /// </summary>
-    internal sealed class FrameOpener
-    {
-        internal const ulong Window = 65536; // jako P2PReorder
-
-        readonly FrameAead aead;
-        readonly uint dir;
-        readonly object g = new object();
-        ulong next;
-        readonly HashSet<ulong> ahead = new HashSet<ulong>();
-
-        internal FrameOpener(FrameAead aead, uint peerDir)
-        {
-            this.aead = aead;
-            dir = peerDir;
-        }
-
-        internal byte[] Open(byte[] frame, out ulong ctr)
-        {
-            if (frame == null || frame.Length < 8 + FrameAead.TagLen) throw new Exception("ramec je prilis kratky");
-            ctr = P2PWire.Rd64(frame, 0);
-            lock (g)
-            {
-                if (ctr < next || ahead.Contains(ctr)) throw new Exception("opakovany ramec " + ctr);
-                if (ctr - next >= Window) throw new Exception("ramec mimo okno");
-                byte[] pt = aead.Open(SecureSendQueue.Nonce(dir, ctr), frame, 8, frame.Length - 8);
-                if (pt == null) throw new Exception("ramec neprosel overenim");
-                if (ctr == next) { next++; while (ahead.Remove(next)) next++; }
-                else ahead.Add(ctr);
-                return pt;
             }
         }
     }

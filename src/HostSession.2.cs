@@ -73,7 +73,6 @@ namespace TeltaRio
         readonly HostTransfer xfer;
         ClientWebSocket ws;
         FrameAead rxKey;
-        volatile FrameOpener opener;
         BigInteger e2e;
         string devE2E;
         long queued, sentBytes, recvBytes;
@@ -258,7 +257,6 @@ namespace TeltaRio
             e2e = BigInteger.Zero;
             q.SetKey(new FrameAead(k));
             KeySlot.Publish(ref rxKey, new FrameAead(k), () => IsClosed);
-            opener = new FrameOpener(rxKey, DirPanel);
             Array.Clear(k, 0, k.Length);
             // The device signs both keys, so the panel knows no one stands in between; the panel
             // decides what a missing signature means.
@@ -299,17 +297,19 @@ namespace TeltaRio
         /// <summary>Zapecetny ramec z relay nebo z primeho kanalu; poradi drzi P2PReorder.</summary>
         internal void Frame(byte[] f)
         {
-            var op = opener;
-            if (op == null || f.Length < 8 || IsClosed) return;
+            var key = Volatile.Read(ref rxKey);
+            if (key == null || f.Length < 8 || IsClosed) return;
             // Relay and direct channel deliver on their own threads; the lock keeps one order.
             lock (rxGate)
             {
                 List<byte[]> ready;
                 try
                 {
-                    // A frame both paths delivered is dropped here, before the opener's replay check.
-                    if (reorder.Offer(P2PWire.Rd64(f, 0)) == P2PReorder.Dup) return;
-                    byte[] pt = op.Open(f, out ulong ctr);
+                    // A replay, or a frame both paths delivered, is refused or dropped before it is opened.
+                    ulong ctr = P2PWire.Rd64(f, 0);
+                    if (reorder.Offer(ctr) == P2PReorder.Dup) return;
+                    byte[] pt = key.Open(SecureSendQueue.Nonce(DirPanel, ctr), f, 8, f.Length - 8);
+                    if (pt == null) throw new Exception("ramec neprosel overenim");
                     ready = reorder.Put(ctr, pt);
                 }
                 catch (Exception e) { Close("poskozeny ramec: " + e.Message); return; }

@@ -56,7 +56,7 @@ public class HostSessionTests
             var e = Cpace.Scalar();
             s.Plain(new Dictionary<string, object> { ["t"] = "e2e", ["k"] = "p256:" + Convert.ToBase64String(Cpace.Encode(Cpace.Mul(Cpace.G, e))) });
             byte[] key = HostSession.Key(Cpace.Mul(dev, e), isk, "S1");
-            var open = new FrameOpener(new FrameAead(key), 1);
+            var open = new FrameAead(key);
             var panel = new SecureSendQueue(2);
             panel.SetKey(new FrameAead(key));
             Next(s, open, "authorized");
@@ -120,13 +120,13 @@ public class HostSessionTests
     }
 
     /// <summary>The host's next message of type t, raw or opened (direction 1); others are skipped.</summary>
-    static Dictionary<string, object> Next(HostSession s, FrameOpener open, string t)
+    static Dictionary<string, object> Next(HostSession s, FrameAead open, string t)
     {
         var until = DateTime.UtcNow.AddSeconds(10);
         while (DateTime.UtcNow < until)
         {
             if (!s.q.TryTake(out SecureSendQueue.Frame f)) { Thread.Sleep(10); continue; }
-            byte[] m = f.Raw ? f.Data : open.Open(f.Data, out ulong _);
+            byte[] m = f.Raw ? f.Data : open.Open(SecureSendQueue.Nonce(1, P2PWire.Rd64(f.Data, 0)), f.Data, 8, f.Data.Length - 8);
             if (m.Length == 0 || m[0] != '{') continue;
             var o = Json.Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(m));
             if ((string)o["t"] == t) return o;

@@ -87,7 +87,7 @@ public class P2PTests
     }
 
     [Fact]
-    public void SealedFramesOpenOnceInTheirDirectionAndAlteredOnesAreRefused()
+    public void SealedFramesOpenOnlyInTheirDirectionAndAlteredOnesAreRefused()
     {
         byte[] key = Enumerable.Range(0, 32).Select(i => (byte)i).ToArray();
         var q = new SecureSendQueue(1);
@@ -104,23 +104,19 @@ public class P2PTests
         Assert.Equal(8 + 2 + FrameAead.TagLen, frames[0].Length);
         Assert.NotEqual(new byte[] { 0, 42 }, frames[0].Skip(8).Take(2).ToArray());
 
-        var open = new FrameOpener(new FrameAead(key), 1);
-        Assert.Equal(new byte[] { 0, 42 }, open.Open(frames[0], out ulong c)); Assert.Equal(0UL, c);
-        Assert.ThrowsAny<Exception>(() => open.Open(frames[0], out c));
+        // Opened as HostSession.Frame opens them: nonce = direction ‖ the counter the frame leads with
+        // (a replayed counter never gets here: P2PReorder.Offer refuses it first).
+        byte[] Open(FrameAead k, uint dir, byte[] f) => k.Open(SecureSendQueue.Nonce(dir, P2PWire.Rd64(f, 0)), f, 8, f.Length - 8);
+        var open = new FrameAead(key);
+        Assert.Equal(new byte[] { 0, 42 }, Open(open, 1, frames[0]));
+        Assert.Equal(new byte[] { 3, 42 }, Open(open, 1, frames[3]));
         var bad = (byte[])frames[1].Clone(); bad[9] ^= 1;
-        Assert.ThrowsAny<Exception>(() => open.Open(bad, out c));
+        Assert.Null(Open(open, 1, bad));
         var moved = (byte[])frames[1].Clone(); moved[7] = 2;
-        Assert.ThrowsAny<Exception>(() => open.Open(moved, out c));
-        // A refused frame does not use up its counter; early frames open, then not again.
-        Assert.Equal(new byte[] { 3, 42 }, open.Open(frames[3], out c));
-        Assert.ThrowsAny<Exception>(() => open.Open(frames[3], out c));
-        Assert.Equal(new byte[] { 1, 42 }, open.Open(frames[1], out c));
-        Assert.Equal(new byte[] { 2, 42 }, open.Open(frames[2], out c));
-        Assert.ThrowsAny<Exception>(() => open.Open(frames[3], out c));
-
+        Assert.Null(Open(open, 1, moved));
         // The other direction's nonce or another key opens nothing.
-        Assert.ThrowsAny<Exception>(() => new FrameOpener(new FrameAead(key), 2).Open(frames[0], out c));
-        Assert.ThrowsAny<Exception>(() => new FrameOpener(new FrameAead(new byte[32]), 1).Open(frames[0], out c));
+        Assert.Null(Open(open, 2, frames[0]));
+        Assert.Null(Open(new FrameAead(new byte[32]), 1, frames[0]));
         q.Close();
     }
 }
