@@ -118,7 +118,7 @@ namespace TeltaRio
             "  return $x.ExitCode",
             "}",
             "function Set-NsRecovery($on) {",
-            "  if ($on) { $a = 'failure " + Svc + " reset= 86400 actions= restart/5000/restart/5000/restart/30000' }",
+            "  if ($on) { $a = '" + HostService.Recovery + "' }",
             "  else { $a = 'failure " + Svc + " reset= 0 actions= \"\"' }",
             "  return (Invoke-NsSc $a) -eq 0",
             "}",

@@ -12,7 +12,7 @@ namespace TeltaRio
 {
     internal static partial class HostService
     {
-        const string Recovery = "failure " + SvcName + " reset= 86400 actions= restart/5000/restart/5000/restart/30000";
+        internal const string Recovery = "failure " + SvcName + " reset= 86400 actions= restart/5000/restart/5000/restart/30000";
 
         /// <summary>
         /// --install-service: jen z chranene staging slozky v Program Files (tam exe dal instalacni skript

@@ -174,6 +174,7 @@ namespace TeltaRio
                 Send(new Dictionary<string, object> { ["t"] = "join", ["sid"] = Sid, ["key"] = key, ["role"] = "host" }, true);
                 Hello();
                 tick = new System.Threading.Timer(_ => Tick(), null, 100, 100);
+                if (IsClosed) tick.Dispose();
                 while (!tok.IsCancellationRequested)
                 {
                     var (mt, data) = await HostAgent.Receive(ws, tok, (16 << 20) + 64);
@@ -416,6 +417,8 @@ namespace TeltaRio
             media.Start();
             audio = new AudioCapture(this);
             audio.Start();
+            // Close may have run meanwhile without seeing the capture.
+            if (IsClosed) { media.Stop(); audio.Stop(); return; }
             if (!ViewOnly) HostUI.ClipboardWatch(this, true);
             Log("relace " + Sid + " bezi: " + Name + " <" + Email + ">" + (ViewOnly ? ", jen sledovani" : "") + (Limit > 0 ? ", limit " + Limit + " s" : ""));
         }

@@ -17,9 +17,9 @@ namespace TeltaRio
         private static readonly System.Collections.Generic.Dictionary<string, Assembly> loaded =
             new System.Collections.Generic.Dictionary<string, Assembly>(StringComparer.OrdinalIgnoreCase);
         private const uint LoadWithAlteredSearchPath = 8;
-        private const uint SearchDllLoadDir = 0x100;
+        internal const uint SearchDllLoadDir = 0x100;
         private const uint SearchUserDirs = 0x400;
-        private const uint SearchSystem32 = 0x800;
+        internal const uint SearchSystem32 = 0x800;
 
         [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
         private static extern Microsoft.Win32.SafeHandles.SafeFileHandle CreateFileW(
@@ -194,13 +194,13 @@ namespace TeltaRio
             }
         }
 
-        private static FileStream Pin(string path)
+        internal static FileStream Pin(string path)
         {
             // Others may read the file but not write it while this stream is open.
             return new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
         }
 
-        private static byte[] ReadAll(FileStream f)
+        internal static byte[] ReadAll(FileStream f)
         {
             var ms = new MemoryStream();
             // The position is reset so the whole file is read even after earlier reads.
@@ -215,7 +215,7 @@ namespace TeltaRio
         private static extern IntPtr AddDllDirectory(string path);
 
         [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
-        private static extern IntPtr LoadLibraryExW(string path, IntPtr file, uint flags);
+        internal static extern IntPtr LoadLibraryExW(string path, IntPtr file, uint flags);
 
         /// <summary>Skutečná cesta k souboru nebo složce podle otevřeného handle,
         /// bez předpony \\?\; null, když nejde zjistit.</summary>

@@ -14,29 +14,21 @@ namespace TeltaRio
     /// </summary>
     internal static class NativeSeal
     {
-        private const uint SearchDllLoadDir = 0x100;
-        private const uint SearchSystem32 = 0x800;
-
-        [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
-        private static extern IntPtr LoadLibraryExW(string path, IntPtr file, uint flags);
-
         internal static void WriteAndLoad(string path, byte[] bytes)
         {
             // CreateNew: cokoli, co na cestě už leží, se nepřepisuje.
             using (var w = new FileStream(path, FileMode.CreateNew, FileSystemRights.Write, FileShare.None,
                 4096, FileOptions.None, Sealed()))
                 w.Write(bytes, 0, bytes.Length);
-            using (var f = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read))
+            using (var f = LibLoad.Pin(path))
             {
                 string bad = SdProblem(f);
                 if (bad != null)
                     throw new FileLoadException(Tr.F("lib.check", new object[] { path, bad }));
-                var ms = new MemoryStream();
-                f.CopyTo(ms);
-                if (!LibPaths.SameBytes(ms.ToArray(), bytes))
+                if (!LibPaths.SameBytes(LibLoad.ReadAll(f), bytes))
                     throw new FileLoadException(Tr.F("lib.differs2", new object[] { path }));
                 // Závislosti jen ze složky knihovny a ze system32.
-                if (LoadLibraryExW(path, IntPtr.Zero, SearchDllLoadDir | SearchSystem32) == IntPtr.Zero)
+                if (LibLoad.LoadLibraryExW(path, IntPtr.Zero, LibLoad.SearchDllLoadDir | LibLoad.SearchSystem32) == IntPtr.Zero)
                     throw new FileLoadException(Tr.F("lib.loadfail", new object[] { path, Marshal.GetLastWin32Error() }));
             }
         }

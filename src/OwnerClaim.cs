@@ -78,10 +78,7 @@ namespace TeltaRio
                 {
                     seeded = true;
                     var (n, last) = st.ClaimDenySnapshot();
-                    TimeSpan full = PauseFor(n);
-                    // Hodiny pred ulozenym casem daji celou pauzu, ne delsi.
-                    double ago = (wall() - Epoch).TotalSeconds - last;
-                    TimeSpan left = ago <= 0 ? full : ago >= full.TotalSeconds ? TimeSpan.Zero : full - TimeSpan.FromSeconds(ago);
+                    TimeSpan left = PasswordCooldown.Left(last, wall(), PauseFor(n));
                     if (left > TimeSpan.Zero && mono() + left > pauseUntil) pauseUntil = mono() + left;
                 }
                 TimeSpan r = pauseUntil - mono();

@@ -40,12 +40,14 @@ namespace TeltaRio
             store?.SetPwLast((long)(wall() - Epoch).TotalSeconds);
         }
 
-        internal static TimeSpan Left(long lastUnix, DateTime now)
+        internal static TimeSpan Left(long lastUnix, DateTime now) => Left(lastUnix, now, OwnerClaim.Cooldown);
+
+        /// Zbytek pauzy delky full od ulozeneho casu; hodiny pred nim daji celou pauzu, ne delsi.
+        internal static TimeSpan Left(long lastUnix, DateTime now, TimeSpan full)
         {
             // V sekundach, aby nesmyslny ulozeny cas nepretekl DateTime.
             double ago = (now - Epoch).TotalSeconds - lastUnix;
-            return ago <= 0 ? OwnerClaim.Cooldown : ago >= OwnerClaim.Cooldown.TotalSeconds ? TimeSpan.Zero
-                : OwnerClaim.Cooldown - TimeSpan.FromSeconds(ago);
+            return ago <= 0 ? full : ago >= full.TotalSeconds ? TimeSpan.Zero : full - TimeSpan.FromSeconds(ago);
         }
     }
 }
