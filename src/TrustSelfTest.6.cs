@@ -39,24 +39,8 @@ namespace TeltaRio
         {
             byte[] c = TrustCrypto.Pbkdf2Sha256(Encoding.UTF8.GetBytes(NormalizeCode(code)), Encoding.UTF8.GetBytes("teltario-ak-v1|" + acct), 100000, 40);
             BigInteger d = new BigInteger(c.Reverse().Concat(new byte[] { 0 }).ToArray()) % (N - 1) + 1;
-            (BigInteger X, BigInteger Y)? q = null, g = (Gx, Gy);
-            for (BigInteger k = d; k > 0; k >>= 1, g = Add(g, g))
-                if (!k.IsEven) q = Add(q, g);
-            return ("p256:" + Convert.ToBase64String(new byte[] { 4 }.Concat(Be32(q.Value.X)).Concat(Be32(q.Value.Y)).ToArray()), Be32(d));
+            return ("p256:" + Convert.ToBase64String(Cpace.Encode(Cpace.Mul(Cpace.G, d))), Be32(d));
         }
-        // Součet bodů v afinních souřadnicích (a = -3); null = bod v nekonečnu.
-        private static (BigInteger X, BigInteger Y)? Add((BigInteger X, BigInteger Y)? a, (BigInteger X, BigInteger Y)? b)
-        {
-            if (a == null) return b;
-            if (b == null) return a;
-            BigInteger x1 = a.Value.X, y1 = a.Value.Y, x2 = b.Value.X, y2 = b.Value.Y, l;
-            if (x1 == x2 && Md(y1 + y2) == 0) return null;
-            l = x1 == x2 ? Md((3 * x1 * x1 - 3) * BigInteger.ModPow(2 * y1, P - 2, P))
-                         : Md((y2 - y1) * BigInteger.ModPow(Md(x2 - x1), P - 2, P));
-            BigInteger x3 = Md(l * l - x1 - x2);
-            return (x3, Md(l * (x1 - x3) - y1));
-        }
-        private static BigInteger Md(BigInteger v) { v %= P; return v.Sign < 0 ? v + P : v; }
         private static byte[] Be32(BigInteger v)
         {
             byte[] le = v.ToByteArray(), b = new byte[32];
