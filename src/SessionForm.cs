@@ -127,20 +127,16 @@ namespace TeltaRio
         {
             int at = tabs.TabPages.IndexOf(page);
             if (at < 0) return;
-            tabs.TabPages.RemoveAt(at);
-            page.Dispose();
-            if (closing) return;
             // dalsi tab: nejdriv vlevo od zavreneho, jen ten, ktery jde aktivovat (okno v tabu,
-            // ktery neni vybrany, je skryte, proto se viditelnost nebere v uvahu)
-            var usable = new bool[tabs.TabPages.Count];
-            for (int i = 0; i < usable.Length; i++)
-            {
-                var f = tabs.TabPages[i].Tag as SessionForm;
-                usable[i] = f != null && TabPick.CanActivate(f.IsDisposed, f.ClosingNow, true, f.Enabled, true, false);
-            }
-            int next = TabPick.AfterRemove(at, usable);
-            if (next >= 0) Select((SessionForm)tabs.TabPages[next].Tag);
-            if (tabs.TabPages.Count == 0) Close();
+            // ktery neni vybrany, je skryte, proto se viditelnost nebere v uvahu); vybere se jeste
+            // pred odebranim, Mono jinak nechava vybrany index za koncem
+            var rest = tabs.TabPages.Cast<TabPage>().Where(p => p != page).ToList();
+            var usable = rest.ConvertAll(p => p.Tag is SessionForm f && TabPick.CanActivate(f.IsDisposed, f.ClosingNow, true, f.Enabled, true, false));
+            int next = closing ? -1 : TabPick.AfterRemove(at, usable);
+            if (next >= 0) Select((SessionForm)rest[next].Tag); else tabs.SelectedIndex = -1;
+            tabs.TabPages.RemoveAt(tabs.TabPages.IndexOf(page));
+            page.Dispose();
+            if (!closing && tabs.TabPages.Count == 0) Close();
         }
 
         protected override void OnFormClosing(FormClosingEventArgs e)

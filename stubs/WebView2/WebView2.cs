@@ -1,7 +1,8 @@
 // Stand-in for the WebView2 control (Microsoft.Web.WebView2.WinForms), used only where Windows
 // and the WebView2 runtime are absent. It renders nothing: a plain text area shows the address
-// the control was sent to. Each line of standard input becomes a message from the page that the
-// active window shows (else the first control's page), raised on the UI thread.
+// the control was sent to. Each line of standard input becomes a message from a page, raised on
+// the UI thread: a bare line from the panel's page, a line that starts with a window's title from
+// the page in that window.
 using System;
 using System.Collections.Generic;
 using System.Threading;
@@ -57,14 +58,16 @@ namespace Microsoft.Web.WebView2.WinForms
             }
         }
 
-        static void Deliver(string json)
+        // "{...}" goes to the first page opened (the panel's); "Title {...}" to the page in the
+        // window of that title (a viewer's title is the computer's name).
+        static void Deliver(string line)
         {
-            Form active = Form.ActiveForm;
+            int at = line.IndexOf('{');
+            string title = at > 0 ? line.Substring(0, at).Trim() : "";
             WebView2 to;
-            lock (views)
-                to = views.Find(v => active != null && v.IsHandleCreated && v.Visible && v.TopLevelControl == active)
-                     ?? views.Find(v => v.IsHandleCreated);
-            to?.CoreWebView2.Receive(json);
+            lock (views) to = views.Find(v => v.IsHandleCreated && (title == "" || v.FindForm()?.Text == title));
+            if (to != null) to.CoreWebView2.Receive(at > 0 ? line.Substring(at) : line);
+            else Console.Error.WriteLine("WebView2 stand-in: no window titled " + title);
         }
     }
 }
