@@ -14,11 +14,15 @@ namespace TeltaRio
     /// </summary>
     internal static class NativeSeal
     {
+        // Mono mimo Windows nema DACL souboru (WindowsIdentity.User ani GetAccessControl tam
+        // nejdou): knihovna se tam zapise bez DACL a kontroluji se jen jeji bajty.
+        static readonly bool NoDacl = Environment.OSVersion.Platform != PlatformID.Win32NT;
+
         internal static void WriteAndLoad(string path, byte[] bytes)
         {
             // CreateNew: cokoli, co na cestě už leží, se nepřepisuje.
             using (var w = new FileStream(path, FileMode.CreateNew, FileSystemRights.Write, FileShare.None,
-                4096, FileOptions.None, Sealed()))
+                4096, FileOptions.None, NoDacl ? null : Sealed()))
                 w.Write(bytes, 0, bytes.Length);
             using (var f = LibLoad.Pin(path))
             {
@@ -52,6 +56,7 @@ namespace TeltaRio
         /// </summary>
         internal static string SdProblem(FileStream f)
         {
+            if (NoDacl) return null;
             var sd = new RawSecurityDescriptor(f.GetAccessControl().GetSecurityDescriptorBinaryForm(), 0);
             if (sd.DiscretionaryAcl == null) return "bez DACL";
             bool ownerRights = false;

@@ -1,6 +1,6 @@
 #!/bin/sh
 # Stand-in (not part of the program): writes Mono's own config plus stubs/win32/dllmap.config
-# (with the full path of the built libwin32stub.so) to a temporary file and prints its path, for
+# (with the full paths of the built stand-in libraries) to a temporary file and prints its path, for
 # MONO_CONFIG, which replaces Mono's config. Used by stubs/run.sh and by the test command.
 set -e
 stubs=$(cd "$(dirname "$0")" && pwd)
@@ -12,7 +12,7 @@ cfg=${TMPDIR:-/tmp}/teltario-mono-$(id -u)-$(printf %s "$bin" | cksum | cut -d' 
 tmp=$(mktemp "$cfg.XXXXXX")
 {
   sed '/<\/configuration>/d' "$sys"
-  sed "s|target=\"libwin32stub.so\"|target=\"$bin/libwin32stub.so\"|" "$stubs/win32/dllmap.config"
+  sed "s|target=\"lib|target=\"$bin/lib|" "$stubs/win32/dllmap.config"
   echo '</configuration>'
 } > "$tmp"
 mv -f "$tmp" "$cfg"
