@@ -266,9 +266,10 @@ namespace TeltaRio
             Send(new Dictionary<string, object> { ["t"] = "e2e!", ["sig"] = sig }, true);
 
             var ask = HostAgent.ConsentEach;
-            bool yes = false, expired = true;
-            // Nobody can answer at a locked or signed-out PC, and nobody answering lets a paired
-            // technician in (access confirmed at pairing); a password session needs a Yes.
+            bool yes = Mode == "paired", expired = true;
+            // Nobody can answer at a locked or signed-out PC, so no dialog is shown there and a
+            // paired technician comes in (access confirmed at pairing); otherwise only a Yes lets
+            // a session in, and an unanswered dialog counts as No.
             if (Mode != "paired" || UserFiles.Unlocked())
             {
                 Send(new Dictionary<string, object> { ["t"] = "info", ["msg"] = Tr.T("consent.note") });
@@ -276,7 +277,7 @@ namespace TeltaRio
                 catch (Exception e) { Log("souhlas: " + e.Message); yes = expired = false; }
             }
             if (IsClosed) return;
-            if (!yes && !(expired && Mode == "paired")) { Close(expired ? "souhlas: bez odpovedi" : "souhlas: odmitnuto u pocitace"); return; }
+            if (!yes) { Close(expired ? "souhlas: bez odpovedi" : "souhlas: odmitnuto u pocitace"); return; }
             Authorized = true;
             Log("relace " + Sid + " povolena, ceka na prijeti serverem");
             Send(new Dictionary<string, object> { ["t"] = "authorized", ["sid"] = Sid }, true);

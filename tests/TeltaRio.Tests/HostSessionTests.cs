@@ -45,7 +45,23 @@ public class HostSessionTests
             Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", desk);
             Program.HostDir = dir;
             Program.UiHost = ui;
-            HostAgent.I.Trust = new TrustStore(Path.Combine(dir, "trust.json"), HostAgent.Log);
+            // Account 7 is let in without a technician's key while the legacy snapshot is open.
+            DateTime at = TrustStore.LegacyUntil.AddDays(-1);
+            HostAgent.I.Trust = new TrustStore(Path.Combine(dir, "trust.json"), HostAgent.Log, () => at) { LegacyTakenAt = new DateTimeOffset(at).ToUnixTimeSeconds() };
+            HostAgent.I.Trust.LegacyList.Add(new TrustStore.Legacy { Acct = "7", Src = "snapshot" });
+
+            // A paired session whose consent dialog ran out unanswered is refused.
+            HostAgent.ConsentEach = (x, t) => Task.FromResult((false, true));
+            var ps = new HostSession(HostAgent.I, null, "P1", "k", "paired", "Jan", "jan@example.cz", 0) { AccId = 7 };
+            ps.Hello();
+            ps.Plain(new Dictionary<string, object> { ["t"] = "e2e", ["k"] = "p256:" + Convert.ToBase64String(Cpace.Encode(Cpace.Mul(Cpace.G, Cpace.Scalar()))) });
+            for (int i = 0; i < 100 && !ps.IsClosed; i++) Thread.Sleep(50);
+            Assert.True(ps.IsClosed);
+            Assert.False(ps.Authorized);
+            string log = File.ReadAllText(Path.Combine(dir, "host.log"));
+            Assert.Contains("relace P1: pristup overen (legacy)", log);
+            Assert.Contains("relace P1 skoncila (souhlas: bez odpovedi)", log);
+
             HostAgent.ConsentEach = (x, t) => Task.FromResult((true, false));
             string pw = HostAgent.I.Password;
 
