@@ -364,7 +364,9 @@ namespace TeltaRio
                 case "mw": { int dy = (int)L(o, "dy"), dx = (int)L(o, "dx"); lane.Post(() => Input.Wheel(dy, dx)); break; }
                 case "key": { string c = S(o, "c"); bool d = B(o, "d"); lane.Post(() => Input.Key(c, d)); break; }
                 case "sas": lane.Post(() => { if (!ServiceAction.Request(ServiceAction.CmdSas)) Err(Tr.T("host.err.sas")); }, true); break;
-                case "block": { bool on = B(o, "on"); lane.Post(() => Block(on), true); break; }
+                // BlockInput lasts only while its thread lives and only that thread can undo it, so
+                // the block and Close's unblock both run on the UI thread.
+                case "block": { bool on = B(o, "on"); HostUI.OnUi(() => Block(on)); break; }
                 case "clip": if (ClipAllowed()) HostUI.SetClipboard(S(o, "text") ?? ""); break;
                 case "wallpaper": { bool h = B(o, "hide"); Interlocked.Exchange(ref hidWall, h ? 1 : 0); Wallpaper.Hide(h); break; }
                 case "lock": LockOnEnd = B(o, "on"); Log("relace " + Sid + ": po odpojeni zamknout " + (LockOnEnd ? "ano" : "ne")); break;
@@ -567,7 +569,7 @@ namespace TeltaRio
             if (served)
             {
                 try { Input.ReleaseAll(); } catch { }
-                if (Volatile.Read(ref blocked) == 1) { Input.Block(false); HostUI.BlockNotice(false); }
+                HostUI.OnUi(() => { if (Volatile.Read(ref blocked) == 1) { Input.Block(false); HostUI.BlockNotice(false); } });
                 HostUI.ClipboardWatch(this, false);
                 HostUI.ChatClose(this);
                 if (Volatile.Read(ref hidWall) == 1) Wallpaper.Hide(false);

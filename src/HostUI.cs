@@ -22,7 +22,7 @@ namespace TeltaRio
         /// Returns true only when the action was queued on the UI thread, not when it ran. Callers
         /// use false to settle results or log that the UI host is not ready.
         /// </summary>
-        static bool OnUi(Action a)
+        internal static bool OnUi(Action a)
         {
             Control c = Ui;
             if (c == null || !c.IsHandleCreated) return false;
