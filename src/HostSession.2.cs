@@ -574,10 +574,11 @@ namespace TeltaRio
                 HostUI.ChatClose(this);
                 if (Volatile.Read(ref hidWall) == 1) Wallpaper.Hide(false);
             }
-            // A replaced session does not lock under its successor (Promote hands the lock on to the
-            // same technician); otherwise the lock waits for that technician's pending session or
-            // happens now.
-            if (why != "nahrazeno" && (LockOnEnd || (LockIfUnpromoted && !Promoted)) && !agent.DeferLock(this)) Lock();
+            // A served session replaced by Promote does not lock under its successor (Promote hands
+            // the lock on to the same technician); a pending session carrying a deferred lock locks
+            // however it ends, also when displaced. The lock waits for that technician's pending
+            // session or happens now.
+            if (((LockOnEnd && why != "nahrazeno") || (LockIfUnpromoted && !Promoted)) && !agent.DeferLock(this)) Lock();
             if (serverWhy == null) agent.EndRelay(Sid);
             // A return key is for outages; an end chosen at the PC or by the technician drops it.
             if (!double.IsNaN(resumeAt) && (why == "pocitac" || why == "nahlaseno" || why == "technik ukoncil")) Resume.Clear();
