@@ -69,7 +69,6 @@ namespace TeltaRio
                 BlockNote = Tr.T("consent.pair.fphint"),
                 Scam = Tr.T("consent.pair.scam"),
                 Hint = Tr.T("consent.pair.revoke"),
-                HumanOnly = Tr.T("consent.humanonly"),
             };
             v.Rows.Add((Tr.T("consent.ui.tech"), name ?? "", ConsentRow.Plain));
             v.Rows.Add((Tr.T("consent.ui.email"), email ?? "", ConsentRow.Plain));

@@ -283,8 +283,7 @@ static partial class TrustSelfTest {
         Check(ConsentLogic.YesText == "Ano" && ConsentLogic.NoText == "Ne" && ConsentLogic.CountdownWidest == "Zbývá 60 s – potom se to bere jako Ne.",
             "souhlas: tlačítka Ano / Ne, odpočet od 60 s");
         var v = ConsentGate.PairView("Jan Novák", "jan@example.cz", "D65Y MRYW");
-        Check(v.Rows.Count == 3 && v.Rows[0].V == "Jan Novák" && v.Rows[1].V == "jan@example.cz" && v.Rows[2].V == "D65Y MRYW" && v.Rows[2].S == ConsentRow.Code
-            && v.HumanOnly == "Tlačítko musí stisknout člověk u tohoto počítače.",
+        Check(v.Rows.Count == 3 && v.Rows[0].V == "Jan Novák" && v.Rows[1].V == "jan@example.cz" && v.Rows[2].V == "D65Y MRYW" && v.Rows[2].S == ConsentRow.Code,
             "souhlas: okno spárování ukáže technika, jeho e-mail a kontrolní kód účtu");
         ConsentGeom g = ConsentLayout.For(v, 96, 0, 0, 1366, 728, ConsentForm.Measure);
         Check(g.Fits && !g.Scroll && g.Yes.W == g.No.W && g.Yes.X + g.Yes.W < g.No.X && g.No.X + g.No.W <= g.W && g.OuterH <= 728,
