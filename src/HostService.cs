@@ -312,6 +312,7 @@ namespace TeltaRio
         /// <summary>
         /// Panel se sluzbou: spojeni s pomocnikem se drzi a obnovuje na pozadi. Nic se neposle, dokud
         /// neni overeno, ze rouru drzi pomocnik (SYSTEM, Program Files\TeltaRio\TeltaRio.exe).
+        /// Prvni overene spojeni posle hostresume (spusteny panel rusi pauzu z Ukoncit NS Remote).
         /// Vypadek spojeni hlasi jako hoststate se svcdown.
         /// </summary>
         internal sealed class PipeClient
@@ -344,7 +345,7 @@ namespace TeltaRio
 
             void Loop()
             {
-                bool up = true;
+                bool up = true, resumed = false;
                 while (true)
                 {
                     try
@@ -358,6 +359,7 @@ namespace TeltaRio
                                 var r = new StreamReader(p, new UTF8Encoding(false));
                                 writer = w;
                                 up = true;
+                                if (!resumed) resumed = SendNow("{\"t\":\"hostresume\"}");
                                 SendNow("{\"t\":\"hoststate?\"}");
                                 string line;
                                 while ((line = r.ReadLine()) != null) Deliver(line);
