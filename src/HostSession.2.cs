@@ -266,9 +266,10 @@ namespace TeltaRio
             Send(new Dictionary<string, object> { ["t"] = "e2e!", ["sig"] = sig }, true);
 
             var ask = HostAgent.ConsentEach;
-            bool yes = false, expired = true;
-            // Nobody can answer at a locked or signed-out PC, and nobody answering lets a paired
-            // technician in (access confirmed at pairing); a password session needs a Yes.
+            bool yes = Mode == "paired", expired = true;
+            // Nobody can answer at a locked or signed-out PC, so no dialog is shown there and a
+            // paired technician comes in (access confirmed at pairing); otherwise only a Yes lets
+            // a session in, and an unanswered dialog counts as No.
             if (Mode != "paired" || UserFiles.Unlocked())
             {
                 Send(new Dictionary<string, object> { ["t"] = "info", ["msg"] = Tr.T("consent.note") });
@@ -276,7 +277,7 @@ namespace TeltaRio
                 catch (Exception e) { Log("souhlas: " + e.Message); yes = expired = false; }
             }
             if (IsClosed) return;
-            if (!yes && !(expired && Mode == "paired")) { Close(expired ? "souhlas: bez odpovedi" : "souhlas: odmitnuto u pocitace"); return; }
+            if (!yes) { Close(expired ? "souhlas: bez odpovedi" : "souhlas: odmitnuto u pocitace"); return; }
             Authorized = true;
             Log("relace " + Sid + " povolena, ceka na prijeti serverem");
             Send(new Dictionary<string, object> { ["t"] = "authorized", ["sid"] = Sid }, true);
@@ -363,7 +364,9 @@ namespace TeltaRio
                 case "mw": { int dy = (int)L(o, "dy"), dx = (int)L(o, "dx"); lane.Post(() => Input.Wheel(dy, dx)); break; }
                 case "key": { string c = S(o, "c"); bool d = B(o, "d"); lane.Post(() => Input.Key(c, d)); break; }
                 case "sas": lane.Post(() => { if (!ServiceAction.Request(ServiceAction.CmdSas)) Err(Tr.T("host.err.sas")); }, true); break;
-                case "block": { bool on = B(o, "on"); lane.Post(() => Block(on), true); break; }
+                // BlockInput lasts only while its thread lives and only that thread can undo it, so
+                // the block and Close's unblock both run on the UI thread.
+                case "block": { bool on = B(o, "on"); HostUI.OnUi(() => Block(on)); break; }
                 case "clip": if (ClipAllowed()) HostUI.SetClipboard(S(o, "text") ?? ""); break;
                 case "wallpaper": { bool h = B(o, "hide"); Interlocked.Exchange(ref hidWall, h ? 1 : 0); Wallpaper.Hide(h); break; }
                 case "lock": LockOnEnd = B(o, "on"); Log("relace " + Sid + ": po odpojeni zamknout " + (LockOnEnd ? "ano" : "ne")); break;
@@ -566,15 +569,16 @@ namespace TeltaRio
             if (served)
             {
                 try { Input.ReleaseAll(); } catch { }
-                if (Volatile.Read(ref blocked) == 1) { Input.Block(false); HostUI.BlockNotice(false); }
+                HostUI.OnUi(() => { if (Volatile.Read(ref blocked) == 1) { Input.Block(false); HostUI.BlockNotice(false); } });
                 HostUI.ClipboardWatch(this, false);
                 HostUI.ChatClose(this);
                 if (Volatile.Read(ref hidWall) == 1) Wallpaper.Hide(false);
             }
-            // A replaced session does not lock under its successor (Promote hands the lock on to the
-            // same technician); otherwise the lock waits for that technician's pending session or
-            // happens now.
-            if (why != "nahrazeno" && (LockOnEnd || (LockIfUnpromoted && !Promoted)) && !agent.DeferLock(this)) Lock();
+            // A served session replaced by Promote does not lock under its successor (Promote hands
+            // the lock on to the same technician); a pending session carrying a deferred lock locks
+            // however it ends, also when displaced. The lock waits for that technician's pending
+            // session or happens now.
+            if (((LockOnEnd && why != "nahrazeno") || (LockIfUnpromoted && !Promoted)) && !agent.DeferLock(this)) Lock();
             if (serverWhy == null) agent.EndRelay(Sid);
             // A return key is for outages; an end chosen at the PC or by the technician drops it.
             if (!double.IsNaN(resumeAt) && (why == "pocitac" || why == "nahlaseno" || why == "technik ukoncil")) Resume.Clear();
