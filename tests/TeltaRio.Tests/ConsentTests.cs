@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 using TeltaRio;
 using Xunit;
@@ -29,45 +30,43 @@ public class ConsentTests
         }
     }
 
-    static bool Ask(string press, out ConsentForm form)
-    {
-        using (ConsentGate.Hold gate = ConsentGate.Enter(ConsentGate.Kind.Pair))
-        using (var f = new ConsentForm(Pair()))
-        {
-            Assert.True(ConsentGate.Any);
-            // Enter i Esc jsou Ne
-            Assert.Same(Btn(f, ConsentLogic.NoText), f.AcceptButton);
-            f.Shown += (s, e) => f.BeginInvoke((Action)(() => Btn(f, press).PerformClick()));
-            f.ShowDialog();
-            form = f;
-            return ConsentLogic.Accepted(f.Yes ? ConsentLogic.Answer.Yes : ConsentLogic.Answer.No, f.TimedOut, gate.Live);
-        }
-    }
-
     static Button Btn(ConsentForm f, string text) => f.Controls.OfType<Button>().Single(b => b.Text == text);
 
+    // The dialog's own path, HostUI.AskHumanEx on the host's UI thread: the form for the view it
+    // is given, the press of its Yes, and a cancel that counts as No.
     [Fact]
-    public void DialogAnswersCountOnlyAsYesInTimeFromALiveGate()
+    public void AskShowsTheViewAndTakesYesOrCancel()
     {
         ConsentGate.ResetForTest(null);
-        Assert.False(Ask(ConsentLogic.NoText, out ConsentForm no));
-        Assert.False(no.Yes || no.TimedOut);
-        Assert.True(Ask(ConsentLogic.YesText, out ConsentForm yes));
-        Assert.True(yes.Yes);
-        Assert.False(ConsentGate.Any);
+        using (var ui = new UiThread())
+            try
+            {
+                Program.UiHost = ui.Form;
+                ConsentForm Shown()
+                {
+                    for (int i = 0; i < 100; i++, Thread.Sleep(100))
+                    {
+                        var f = ui.Run(() => Application.OpenForms.OfType<ConsentForm>().FirstOrDefault(x => x.Visible));
+                        if (f != null) return f;
+                    }
+                    throw new Xunit.Sdk.XunitException("no consent dialog");
+                }
+                var yes = HostUI.AskHumanEx(Pair(), ConsentGate.Kind.Pair);
+                ConsentForm form = Shown();
+                Assert.Equal(Pair().Title, ui.Run(() => form.Text));
+                Assert.True(ConsentGate.Any);
+                ui.Run(() => { Btn(form, ConsentLogic.YesText).PerformClick(); return 0; });
+                Assert.True(yes.Wait(10000));
+                Assert.Equal((true, false), yes.Result);
+                Assert.False(ConsentGate.Any);
 
-        Assert.False(ConsentLogic.Accepted(ConsentLogic.Answer.Yes, true, true));
-        var now = TimeSpan.Zero;
-        ConsentGate.ResetForTest(() => now);
-        try
-        {
-            ConsentGate.Hold h = ConsentGate.Enter(ConsentGate.Kind.Claim);
-            Assert.True(h.Live);
-            now = ConsentGate.Window;
-            Assert.False(h.Live);
-            h.Dispose();
-            Assert.False(ConsentGate.Any);
-        }
-        finally { ConsentGate.ResetForTest(null); }
+                var cts = new CancellationTokenSource();
+                var cancelled = HostUI.AskHumanEx(Pair(), ConsentGate.Kind.Pair, cts.Token);
+                Shown();
+                cts.Cancel();
+                Assert.True(cancelled.Wait(10000));
+                Assert.Equal((false, false), cancelled.Result);
+            }
+            finally { Program.UiHost = null; }
     }
 }

@@ -25,20 +25,8 @@ public class HostSessionTests
         Directory.CreateDirectory(dir);
         string oldDesk = Environment.GetEnvironmentVariable("XDG_DESKTOP_DIR"), oldDir = Program.HostDir;
         var oldAsk = HostAgent.ConsentEach;
-        Form ui = null;
-        var loop = new ApplicationContext();
-        var ready = new ManualResetEventSlim();
-        // Mono's X11 driver can miss the wake-up of one of several UI threads; a ticking timer makes
-        // this one look at its queue again.
-        var th = new Thread(() =>
-        {
-            ui = new Form(); _ = ui.Handle;
-            var tick = new System.Windows.Forms.Timer { Interval = 50, Enabled = true };
-            ready.Set(); Application.Run(loop); tick.Dispose();
-        }) { IsBackground = true };
-        th.SetApartmentState(ApartmentState.STA);
-        th.Start();
-        ready.Wait();
+        var th = new UiThread();
+        Form ui = th.Form;
         try
         {
             Tr.Set("cs", false);
@@ -121,8 +109,7 @@ public class HostSessionTests
         {
             Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", oldDesk);
             Program.UiHost = null; Program.HostDir = oldDir; HostAgent.ConsentEach = oldAsk; HostAgent.I.Trust = null;
-            ui.BeginInvoke((Action)loop.ExitThread);
-            th.Join(5000);
+            th.Dispose();
             try { Directory.Delete(dir, true); } catch { }
         }
     }

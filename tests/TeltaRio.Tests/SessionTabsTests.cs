@@ -7,26 +7,14 @@ using TeltaRio;
 using Xunit;
 
 // Viewer windows as the panel opens them (Program.OpenSession: tabs of one SessionHost), closed
-// by their page's "close", on a UI thread that logs what the program's handler would log.
+// by their page's "close".
 public class SessionTabsTests
 {
     [Fact]
     public void ClosedTabHandsOnLeftFirstAndTheLastClosesTheWindow()
     {
-        var errors = new List<Exception>();
-        Form ui = null;
-        var ready = new ManualResetEventSlim();
-        var th = new Thread(() =>
-        {
-            Application.ThreadException += (s, e) => { lock (errors) errors.Add(e.Exception); };
-            ui = new Form(); _ = ui.Handle;
-            var tick = new System.Windows.Forms.Timer { Interval = 50, Enabled = true };
-            ready.Set(); Application.Run(); tick.Dispose();
-        }) { IsBackground = true };
-        th.SetApartmentState(ApartmentState.STA);
-        th.Start();
-        ready.Wait();
-        T On<T>(Func<T> f) { T r = (T)ui.Invoke(f); Thread.Sleep(300); ui.Invoke((Action)(() => Application.DoEvents())); return r; }
+        var ui = new UiThread();
+        T On<T>(Func<T> f) { T r = ui.Run(f); Thread.Sleep(300); ui.Run(() => { Application.DoEvents(); return 0; }); return r; }
         var page = typeof(SessionForm).GetMethod("OnMessage", BindingFlags.NonPublic | BindingFlags.Instance);
         void Close(SessionForm s) => On(() => page.Invoke(s, new object[] { "{\"t\":\"close\"}" }));
         try
@@ -46,8 +34,8 @@ public class SessionTabsTests
             Close(b);
             Assert.Empty(Program.Sessions);
             Assert.True(host.IsDisposed);
-            lock (errors) Assert.Empty(errors);
+            lock (ui.Errors) Assert.Empty(ui.Errors);
         }
-        finally { ui.Invoke((Action)Application.ExitThread); }
+        finally { ui.Dispose(); }
     }
 }

@@ -31,48 +31,43 @@ public class StartTests
     }
 
     // A user who installs the program is no administrator; under Mono root counts as one (and
-    // takes the paths that need Windows), so a run as root starts the program as "nobody".
+    // takes the paths that need Windows), so a run as root starts the program as "nobody", with
+    // the home's own copy of the build and the stand-ins (NewHome).
+    static ProcessStartInfo As(string home, string cmd)
+    {
+        bool root = Environment.UserName == "root";
+        return new ProcessStartInfo(root ? "setpriv" : "env", (root ? "--reuid=nobody --regid=nogroup --clear-groups env " : "")
+            + "HOME=" + home + " TMPDIR=" + home + " XDG_DATA_HOME= XDG_CONFIG_HOME= sh " + Path.Combine(home, "app", "stubs", "run.sh") + " " + cmd)
+        { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true };
+    }
+
     internal static Run Start(string home, params string[] args)
     {
-        string cmd = Path.Combine(Root, "stubs", "run.sh") + " " + string.Join(" ", args);
-        bool root = Environment.UserName == "root";
-        var si = new ProcessStartInfo(root ? "setpriv" : "env", (root ? "--reuid=nobody --regid=nogroup --clear-groups env " : "")
-            + "HOME=" + home + " TMPDIR=" + home + " XDG_DATA_HOME= XDG_CONFIG_HOME= sh " + cmd)
-        { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true };
-        using (var p = Process.Start(si))
+        string cmd = string.Join(" ", args);
+        using (var p = Process.Start(As(home, cmd)))
         {
             p.StandardInput.Close();
             var err = p.StandardError.ReadToEndAsync();
             var ms = new MemoryStream();
             var copy = p.StandardOutput.BaseStream.CopyToAsync(ms);
             // an error dialog would wait for a click
-            if (!p.WaitForExit(60000)) { try { p.Kill(); } catch { } Assert.True(false, "timeout: " + cmd); }
+            if (!p.WaitForExit(60000)) { try { p.Kill(); } catch { } Assert.Fail("timeout: " + cmd); }
             copy.Wait();
             return new Run { Code = p.ExitCode, Out = ms.ToArray(), Err = err.Result };
         }
     }
 
-    // The installed panel (copied where the setup puts it), page messages typed on its standard
-    // input through the WebView2 stand-in, its posts read from standard output.
+    // A panel started through stubs/run.sh with an exe (the installed one, or a copy alone in a
+    // folder), page messages typed on its standard input through the WebView2 stand-in, its posts
+    // read from standard output.
     sealed class Panel : IDisposable
     {
         readonly Process p;
         readonly System.Collections.Concurrent.BlockingCollection<string> lines = new System.Collections.Concurrent.BlockingCollection<string>();
 
-        internal Panel(string home)
+        internal Panel(string home, string exe)
         {
-            string inst = Path.Combine(home, ".local", "share", "TeltaRio");
-            Directory.CreateDirectory(inst);
-            foreach (string f in new[] { "TeltaRio.exe", "Microsoft.Web.WebView2.WinForms.dll" })
-                File.Copy(Path.Combine(Root, "bin", "Debug", f), Path.Combine(inst, f));
-            Directory.CreateDirectory(Path.Combine(home, "Desktop"));
-            Process.Start("chmod", "-R 777 " + home).WaitForExit();
-            string cmd = "MONO_CONFIG=$(" + Path.Combine(Root, "stubs", "mono-config.sh") + ") exec mono " + Path.Combine(inst, "TeltaRio.exe");
-            bool root = Environment.UserName == "root";
-            var si = new ProcessStartInfo(root ? "setpriv" : "env", (root ? "--reuid=nobody --regid=nogroup --clear-groups env " : "")
-                + "HOME=" + home + " TMPDIR=" + home + " XDG_DATA_HOME= XDG_CONFIG_HOME= sh -c '" + cmd + "'")
-            { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardInput = true };
-            p = Process.Start(si);
+            p = Process.Start(As(home, exe));
             new System.Threading.Thread(() => { string l; while ((l = p.StandardOutput.ReadLine()) != null) lines.Add(l); lines.CompleteAdding(); }) { IsBackground = true }.Start();
         }
 
@@ -92,8 +87,13 @@ public class StartTests
     [Fact]
     public void InstalledPanelAnswersItsPage()
     {
-        string home = NewHome();
-        using (var panel = new Panel(home))
+        string home = NewHome(), inst = Path.Combine(home, ".local", "share", "TeltaRio");
+        // the installed exe (copied where the setup puts it; it writes out its own libraries)
+        Directory.CreateDirectory(inst);
+        File.Copy(Path.Combine(home, "app", "bin", "Debug", "TeltaRio.exe"), Path.Combine(inst, "TeltaRio.exe"));
+        Directory.CreateDirectory(Path.Combine(home, "Desktop"));
+        Open(home);
+        using (var panel = new Panel(home, Path.Combine(inst, "TeltaRio.exe")))
         {
             panel.Expect("{\"t\":\"hostinfo\",\"hook\":true,\"portable\":false");
             panel.Send("{\"t\":\"savepcs\",\"data\":\"[1]\"}");
@@ -149,13 +149,18 @@ public class StartTests
     static string Field(string json, string key) =>
         new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<System.Collections.Generic.Dictionary<string, object>>(json)[key] as string;
 
+    // A fresh home for the user the program runs as, with a copy of what the started program needs
+    // (the build and the stand-ins, laid out as in the checkout, which may be closed to others).
     internal static string NewHome()
     {
         string h = Path.Combine(Path.GetTempPath(), "teltario-home-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(h);
-        Process.Start("chmod", "777 " + h).WaitForExit();
+        Directory.CreateDirectory(Path.Combine(h, "app"));
+        Process.Start("cp", "-r " + Path.Combine(Root, "bin") + " " + Path.Combine(Root, "stubs") + " " + Path.Combine(h, "app")).WaitForExit();
+        Open(h);
         return h;
     }
+
+    static void Open(string home) => Process.Start("chmod", "-R 777 " + home).WaitForExit();
 
     [Fact]
     public void ChildJobsEndWithTheirCodes()
@@ -170,13 +175,33 @@ public class StartTests
 
         Assert.Equal(0, Start(home, "--wallpaper", "show").Code);
 
-        // --selftest-trust: every line printed and kept in %TEMP%; ECDSA is absent under Mono, so
-        // the run stops at its first signing key with one failed check
+        // --selftest-trust prints its checks (kept in %TEMP% too); ECDSA is absent under Mono, so
+        // it stops at its first signing key and ends with code 1
         Run self = Start(home, "--selftest-trust");
-        string[] lines = Encoding.UTF8.GetString(self.Out).Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
-        Assert.StartsWith("--- ", lines.Last());
-        Assert.Equal(lines.Count(l => l.StartsWith("CHYBA ")) == 0 ? 0 : 1, self.Code);
+        string text = Encoding.UTF8.GetString(self.Out);
+        string[] lines = text.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
+        Assert.Equal(1, self.Code);
+        Assert.StartsWith("OK    ", lines[0]);
+        Assert.Matches(@"\nCHYBA [^\n]*NotImplementedException[^\n]*\n\s*at System\.Security\.Cryptography\.ECDsa\.Create", text);
         Assert.Equal(lines.Last(), File.ReadAllLines(Path.Combine(home, "teltario-selftest-trust.txt")).Last());
+
+        // the exe alone in a fresh folder, as a download is started: the setup wizard, and under a
+        // run-only name the panel without installing
+        string dl = Path.Combine(home, "dl");
+        Directory.CreateDirectory(dl);
+        foreach (string name in new[] { "TeltaRio.exe", "TeltaRio-Fast.exe" })
+            File.Copy(Path.Combine(home, "app", "bin", "Debug", "TeltaRio.exe"), Path.Combine(dl, name));
+        Open(home);
+        using (new Panel(home, Path.Combine(dl, "TeltaRio.exe")))
+        {
+            string title = "NS Remote " + Updater.Current.ToString(3), windows = "";
+            for (int i = 0; i < 100 && !windows.Contains(title); i++, System.Threading.Thread.Sleep(200))
+                using (var x = Process.Start(new ProcessStartInfo("xwininfo", "-root -tree") { UseShellExecute = false, RedirectStandardOutput = true }))
+                    windows = x.StandardOutput.ReadToEnd();
+            Assert.Contains(title, windows);
+        }
+        using (var fast = new Panel(home, Path.Combine(dl, "TeltaRio-Fast.exe")))
+            fast.Expect("{\"t\":\"hostinfo\",\"hook\":true,\"portable\":true");
     }
 
     [Fact]
