@@ -132,8 +132,8 @@ namespace TeltaRio
                         int ol = Len(der, ref p);
                         string oid = BitConverter.ToString(der, p, ol);
                         p += ol + 1;
-                        int vl = Len(der, ref p);
-                        string val = Encoding.UTF8.GetString(der, p, vl);
+                        int t = der[p - 1], vl = Len(der, ref p);
+                        string val = t == 0x0C || t == 0x13 ? Encoding.UTF8.GetString(der, p, vl) : "?";
                         if (oid == "55-04-0A" && (++o > 1 || val != "PelroLia s.r.o.")) return false;
                         if (oid == "55-04-06" && (++c > 1 || val != "CZ")) return false;
                         p = next;
