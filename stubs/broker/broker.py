@@ -17,7 +17,7 @@ command: Python's standard library can't make one). Mono trusts it once the user
 program has run `cert-sync --user <cert>`; start the program with https_proxy=http://127.0.0.1:PORT.
 The first line printed names both.
 """
-import json, os, ssl, subprocess, sys
+import json, os, ssl, subprocess, sys, time
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 
 HOST = "remote.broker.example"  # HostAgent.Broker's host
@@ -75,9 +75,10 @@ if __name__ == "__main__":
     FOLDER = os.path.abspath(sys.argv[1])
     if not os.path.exists(CERT):
         os.makedirs(DIR, exist_ok=True)
+        # A subject of its own: for a second certificate of the same subject, cert-sync drops both.
         subprocess.run(["openssl", "req", "-x509", "-newkey", "rsa:2048", "-nodes", "-days", "3650",
-                        "-keyout", KEY, "-out", CERT, "-subj", "/CN=" + HOST,
-                        "-addext", "subjectAltName=DNS:" + HOST], check=True, capture_output=True)
+                        "-keyout", KEY, "-out", CERT, "-addext", "subjectAltName=DNS:" + HOST,
+                        "-subj", "/CN=%s/O=stand-in %d" % (HOST, time.time())], check=True, capture_output=True)
     TLS = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
     TLS.load_cert_chain(CERT, KEY)
     server = ThreadingHTTPServer(("127.0.0.1", int(sys.argv[2]) if len(sys.argv) == 3 else 8080), Handler)
