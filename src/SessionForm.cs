@@ -134,7 +134,7 @@ namespace TeltaRio
             var usable = rest.ConvertAll(p => p.Tag is SessionForm f && TabPick.CanActivate(f.IsDisposed, f.ClosingNow, true, f.Enabled, true, false));
             int next = closing ? -1 : TabPick.AfterRemove(at, usable);
             if (next >= 0) Select((SessionForm)rest[next].Tag); else tabs.SelectedIndex = -1;
-            tabs.TabPages.RemoveAt(tabs.TabPages.IndexOf(page));
+            tabs.TabPages.Remove(page);
             page.Dispose();
             if (!closing && tabs.TabPages.Count == 0) Close();
         }
