@@ -948,8 +948,8 @@ namespace TeltaRio
             {
                 if (Canon.Id(acct) == null) return new Verdict { Why = "neznamy ucet" };
                 // A session may fall back to legacy only when the account has no pin, owner or
-                // grant root.
-                bool legacy = LegacyFor(acct) && !HasAccountRoot(acct);
+                // grant root and the machine holds no org grant (as NeedsAuth2).
+                bool legacy = LegacyFor(acct) && !HasAccountRoot(acct) && !OrgGrants(null).Any();
                 if (auth2 == null)
                     return legacy ? new Verdict { Ok = true, Via = "legacy" }
                                   : new Verdict { Why = "chybi prihlaseni klicem technika (auth2)" };

@@ -77,4 +77,18 @@ public class TrustTests
         }
         finally { try { Directory.Delete(dir, true); } catch { } }
     }
+
+    [Fact]
+    public void LegacyNoLongerAdmitsOnceTheMachineHoldsAnOrgGrant()
+    {
+        DateTime at = TrustStore.LegacyUntil.AddDays(-1);
+        var s = new TrustStore(Path.Combine(Path.GetTempPath(), "lg-" + Guid.NewGuid().ToString("N") + ".json"), null, () => at)
+            { DeviceId = "123456789", LegacyTakenAt = new DateTimeOffset(at).ToUnixTimeSeconds() };
+        s.LegacyList.Add(new TrustStore.Legacy { Acct = "7", Src = "snapshot" });
+        Assert.True(s.VerifySession("x", "DEVPUB", "PANELPUB", "7", null).Ok);
+        s.Grants.Add(new TrustStore.Grant { Device = "123456789", Kind = "org", Target = "5", RootPub = Key(3), Role = "owner" });
+        // the panel is asked for the technician's key, and a session without it is refused
+        Assert.True(s.NeedsAuth2("7"));
+        Assert.False(s.VerifySession("x", "DEVPUB", "PANELPUB", "7", null).Ok);
+    }
 }
