@@ -482,7 +482,7 @@ namespace TeltaRio
         internal static void WriteProgFileChecked(string path, byte[] data)
         {
             FileStream check = null;
-            bool ok = false;
+            bool ok = false, made = false;
             try
             {
                 // CreateNew fails if the path already exists, so an object placed there beforehand
@@ -490,6 +490,7 @@ namespace TeltaRio
                 using (var s = new FileStream(path, FileMode.CreateNew, FileSystemRights.Write, FileShare.Read,
                     4096, FileOptions.None, ProgFileSd()))
                 {
+                    made = true;
                     s.Write(data, 0, data.Length);
                     s.Flush(true);
                     // The verifying handle is opened while the writer is still open, so it must
@@ -509,9 +510,10 @@ namespace TeltaRio
             finally
             {
                 check?.Dispose();
-                if (!ok)
+                if (!ok && made)
                 {
-                    // On any failure the partly written or unverified file is removed.
+                    // On any failure the partly written or unverified file is removed; one that
+                    // was already there is not this call's.
                     try { File.Delete(path); } catch { }
                 }
             }

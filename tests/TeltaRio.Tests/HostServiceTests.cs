@@ -75,4 +75,17 @@ public class HostServiceTests
             Assert.False(pc.SendNow("{\"t\":\"hostcfg\",\"on\":false}"));
         }
     }
+
+    [Fact]
+    public void AProgramFileThatIsAlreadyThereIsLeftAsItWas()
+    {
+        string p = Path.Combine(Path.GetTempPath(), "prog-" + Guid.NewGuid().ToString("N") + ".exe");
+        File.WriteAllText(p, "old");
+        try
+        {
+            Assert.ThrowsAny<Exception>(() => DataDirWin.WriteProgFileChecked(p, new byte[] { 1, 2 }));
+            Assert.Equal("old", File.ReadAllText(p));
+        }
+        finally { File.Delete(p); }
+    }
 }
