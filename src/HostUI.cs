@@ -349,14 +349,15 @@ namespace TeltaRio
                 // rules at once.
                 bannerSync = () => { sync(); upd(); }; bannerTimer = new Timer { Interval = 1000 }; bannerTimer.Tick += (_s, _e) => upd(); bannerTimer.Start();
                 f.Show();
-                banner = f;
+                banner = f; bannerSession = s;
             });
             Push();
             return ok;
         }
         internal static void SessionEnded(HostSession s)
         {
-            OnUi(CloseBanner);
+            // Only this session's own banner: a newer session may already show its own.
+            OnUi(() => { if (bannerSession == s) CloseBanner(); });
             // Session mark follows the agent's current session, which may already be another one,
             // rather than forcing false.
             Push(); HostService.SessionMark(HostAgent.I.Session != null);
@@ -369,6 +370,7 @@ namespace TeltaRio
         static Timer bannerTimer;
         static Action bannerSync;
         static Form banner, chat;
+        static HostSession bannerSession;
         static TextBox chatLog;
         static HostSession chatSession;
 

@@ -1,5 +1,7 @@
 using System;
 using System.Drawing;
+using System.Linq;
+using System.Windows.Forms;
 using TeltaRio;
 using Xunit;
 
@@ -56,5 +58,23 @@ public class BannerTests
             for (int j = i + 1; j < parts.Length; j++) Assert.False(parts[i].IntersectsWith(parts[j]), i + "/" + j);
         }
         Assert.True(g.Line2Top >= g.LabelTop + g.LabelH && g.Line2Top + g.Line2H <= g.HAi && g.LabelLeft + g.Line2W <= g.W);
+    }
+
+    [Fact]
+    public void AnOlderSessionsEndLeavesTheNewerSessionsBanner()
+    {
+        var th = new UiThread();
+        try
+        {
+            Program.UiHost = th.Form;
+            var a = new HostSession(HostAgent.I, null, "A", "k", "password", "Eva", null, 0);
+            var b = new HostSession(HostAgent.I, null, "B", "k", "password", "Jan", null, 0);
+            Assert.True(HostUI.SessionStarted(a) && HostUI.SessionStarted(b));
+            HostUI.SessionEnded(a);
+            Assert.True(th.Run(() => Application.OpenForms.OfType<HostUI.BannerForm>().Any()));
+            HostUI.SessionEnded(b);
+            Assert.False(th.Run(() => Application.OpenForms.OfType<HostUI.BannerForm>().Any()));
+        }
+        finally { Program.UiHost = null; th.Dispose(); }
     }
 }
