@@ -40,12 +40,12 @@ namespace TeltaRio
             // A digit string is capped at 40 characters with no sign; leading zeros are kept as
             // given.
             if (v is string s) return s.Length > 0 && s.Length <= 40 && s.All(ch => ch >= '0' && ch <= '9') ? s : null;
-            if (v is int i) return i.ToString(CultureInfo.InvariantCulture);
-            if (v is long l) return l.ToString(CultureInfo.InvariantCulture);
+            if (v is int i && i >= 0) return i.ToString(CultureInfo.InvariantCulture);
+            if (v is long l && l >= 0) return l.ToString(CultureInfo.InvariantCulture);
             // Fractional decimals and doubles are rejected; doubles must stay below 9e15 so the
             // cast to long is exact.
-            if (v is decimal dm && dm == decimal.Truncate(dm)) return dm.ToString("0", CultureInfo.InvariantCulture);
-            if (v is double d && d == Math.Floor(d) && Math.Abs(d) < 9e15) return ((long)d).ToString(CultureInfo.InvariantCulture);
+            if (v is decimal dm && dm >= 0 && dm == decimal.Truncate(dm)) return dm.ToString("0", CultureInfo.InvariantCulture);
+            if (v is double d && d >= 0 && d == Math.Floor(d) && Math.Abs(d) < 9e15) return ((long)d).ToString(CultureInfo.InvariantCulture);
             return null;
         }
         // První z klíčů s hodnotou; řetězec přímo, číslo přes Id.

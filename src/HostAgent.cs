@@ -414,6 +414,7 @@ namespace TeltaRio
 
         async Task RunControl(CancellationToken tok)
         {
+            ws?.Dispose();
             ws = new ClientWebSocket();
             ws.Options.KeepAliveInterval = TimeSpan.FromSeconds(20);
             await ws.ConnectAsync(new Uri(Wss + "/ws/device"), tok);

@@ -162,7 +162,7 @@ namespace TeltaRio
                     HostAgent.Log("soubor nahran: " + Path.GetFileName(final) + " (" + lenUp + " B)");
                     Send(new Dictionary<string, object> { { "t", "updone" }, { "id", id }, { "name", Path.GetFileName(final) }, { "sha", sha } });
                 }
-                catch (Exception e) { Err(id, e); }
+                catch (Exception e) { try { up.Fs.Dispose(); } catch { } Err(id, e); }
             });
         }
         internal void UpCancel(Dictionary<string, object> o)

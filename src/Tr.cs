@@ -481,11 +481,11 @@ namespace TeltaRio {
             A(d,"elev.fail","Službu NS Remote se nepodařilo nainstalovat: {0}","The NS Remote service could not be installed: {0}");
         }
 
+        internal static readonly List<string> Duplicates = new List<string>();
         /// <summary>
         /// The table is built once, when the class is first used. Switching languages only changes
         /// which column is read; the table is not rebuilt.
         /// </summary>
         private static readonly Dictionary<string,string[]> D = Build();
-        internal static readonly List<string> Duplicates = new List<string>();
     }
 }

@@ -72,7 +72,7 @@ namespace TeltaRio
             rd = File.ReadAllBytes;
             var pp = HostPause.Parse("{\"v\":1,\"bootid\":3,\"boot\":12}");
             var formatOk = pp.HasValue && pp.Value.Id == 3 && pp.Value.Time == 12
-                && (pp = HostPause.Parse("{\"v\":1,\"boot\":12}"))?.Id == null
+                && (pp = HostPause.Parse("{\"v\":1,\"boot\":12}")).HasValue && pp.Value.Id == null
                 && (pp = HostPause.Parse("{\"v\":2,\"boot\":12}")).HasValue == false
                 && (pp = HostPause.Parse("{\"v\":1}")).HasValue == false
                 && (pp = HostPause.Parse(new string('x', 300))).HasValue == false

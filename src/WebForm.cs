@@ -249,13 +249,13 @@ namespace TeltaRio
                 // told separately, and a failed send does not undo the local change.
                 if (m.StartsWith("{\"t\":\"setlang\"")) { var l = Tr.Norm(Field(m, "lang")); if (l != null) { Tr.Set(l, true); try { Program.HostPipe?.Send("{\"t\":\"hostlang\",\"lang\":\"" + l + "\"}"); } catch { } } return; }
                 if (m == "{\"t\":\"loadpcs\"}") { Post("{\"t\":\"pcs\",\"data\":" + Js(Store.Load("computers", "[]")) + "}"); return; }
-                if (m.StartsWith("{\"t\":\"savepcs\"")) { var d = Field(m, "data"); if (d != null) { try { Store.Save(d, "computers"); } catch { } } return; }
+                if (m.StartsWith("{\"t\":\"savepcs\"")) { var d = Field(m, "data"); if (d != null) { try { Store.Save(d, "computers"); } catch (Exception ex) { MessageBox.Show(this, Tr.F("host.err.file.save", ex.Message), "NS Remote", MessageBoxButtons.OK, MessageBoxIcon.Warning); } } return; }
                 // The account is read from storage only once; later requests return the cached
                 // Program.Account.
                 if (m == "{\"t\":\"loadacct\"}") { Post("{\"t\":\"acct\",\"data\":" + Js(Program.Account ?? (Program.Account = Store.Load("account", ""))) + "}"); return; }
                 // The cached value is updated before saving, so listeners see the new account even
                 // when writing it to storage fails.
-                if (m.StartsWith("{\"t\":\"saveacct\"")) { var d = Field(m, "data"); if (d != null) { Program.Account = d; try { Store.Save(d, "account"); } catch { } Program.AccountChanged(this, d); } return; }
+                if (m.StartsWith("{\"t\":\"saveacct\"")) { var d = Field(m, "data"); if (d != null) { Program.Account = d; try { Store.Save(d, "account"); } catch (Exception ex) { MessageBox.Show(this, Tr.F("host.err.file.save", ex.Message), "NS Remote", MessageBoxButtons.OK, MessageBoxIcon.Warning); } Program.AccountChanged(this, d); } return; }
                 OnMessage(m);
             };
             // Host info is sent again after every completed navigation, because a reloaded page
