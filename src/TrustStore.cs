@@ -947,9 +947,9 @@ namespace TeltaRio
             lock (gate)
             {
                 if (Canon.Id(acct) == null) return new Verdict { Why = "neznamy ucet" };
-                // A session may fall back to legacy only when the account has no pin, owner or
-                // grant root and the machine holds no org grant (as NeedsAuth2).
-                bool legacy = LegacyFor(acct) && !HasAccountRoot(acct) && !OrgGrants(null).Any();
+                // A session may fall back to legacy only where NeedsAuth2 asks for no technician's
+                // key: an open legacy entry, no pin, owner or grant root, and no org grant.
+                bool legacy = !NeedsAuth2(acct);
                 if (auth2 == null)
                     return legacy ? new Verdict { Ok = true, Via = "legacy" }
                                   : new Verdict { Why = "chybi prihlaseni klicem technika (auth2)" };
