@@ -1,9 +1,0 @@
-using System.Security.Cryptography;
-using System.Windows.Forms;
-
-namespace TeltaRio
-{
-    static partial class Program
-    {
-    }
-}
