@@ -16,7 +16,7 @@ namespace TeltaRio
         /// Cap limits the text in characters for UTF-16 and in bytes for ANSI. Up to Cap+1 are
         /// read, so a result longer than Cap shows the text was longer still.
         /// </summary>
-        private const long Cap = 1000000;
+        private const long Cap = ClipSync.Cap;
         [DllImport("user32.dll", SetLastError = true)]
         internal static extern bool AddClipboardFormatListener(IntPtr hwnd);
         [DllImport("user32.dll", SetLastError = true)]
@@ -117,7 +117,7 @@ namespace TeltaRio
                         long bytes = (long)GlobalSize(h).ToUInt64();
                         // The block size is in bytes, so a 10-byte block gives 5 characters and an
                         // odd last byte is dropped. A block under 2 bytes gives an empty string.
-                        string s = bytes >= 2 ? Marshal.PtrToStringUni(p, (int)Math.Min(bytes / 2, (long)Cap + 1)) : "";
+                        string s = bytes >= 2 ? Marshal.PtrToStringUni(p, (int)Math.Min(bytes / 2, Cap + 1)) : "";
                         int z = s.IndexOf('\0');
                         return z >= 0 ? s.Substring(0, z) : s;
                     }
@@ -125,7 +125,7 @@ namespace TeltaRio
                 }
                 // záloha na ANSI text; chybu z UTF-16 si schovám pro případ,
                 // že text ve schránce je, ale nejde přečíst
-                int codeA = Marshal.GetLastWin32Error();
+                int codeUni = Marshal.GetLastWin32Error();
                 IntPtr ha = GetClipboardData(CF_TEXT);
                 if (ha == IntPtr.Zero)
                 {
@@ -138,7 +138,7 @@ namespace TeltaRio
                     // A text format is listed but could not be fetched, so this is reported as a
                     // stage 2 failure.
                     stage = 2;
-                    code = codeA;
+                    code = codeUni;
                     return null;
                 }
                 IntPtr pa = GlobalLock(ha);
@@ -152,7 +152,7 @@ namespace TeltaRio
                 {
                     long size = (long)GlobalSize(ha).ToUInt64();
                     // The ANSI block size is counted in bytes, one per character read.
-                    string s = Marshal.PtrToStringAnsi(pa, (int)Math.Min(size, (long)Cap + 1));
+                    string s = Marshal.PtrToStringAnsi(pa, (int)Math.Min(size, Cap + 1));
                     int z = s.IndexOf('\0');
                     return z >= 0 ? s.Substring(0, z) : s;
                 }

@@ -73,9 +73,9 @@ namespace TeltaRio
             var last = Build(v, dpi, areaX, areaY, areaW, areaH, m, Variants.Length - 1, reserve);
             // The "head" box is the dark heading band; the scrolling body starts at its bottom
             // edge.
-            var bodyB = last.Boxes.Find(b => b.Id == "head");
+            var headB = last.Boxes.Find(b => b.Id == "head");
             var lineB = last.Boxes.Find(b => b.Id == "line");
-            int bodyTop = bodyB.Bottom;
+            int bodyTop = headB.Bottom;
             int footTop = lineB.Y;
             // How far the window's full height overshoots the client area once caption and border
             // are subtracted. Only a positive overshoot turns on scrolling.
@@ -165,21 +165,21 @@ namespace TeltaRio
             // In the slim variants the Big row and the Code row share one
             // line, side by side, when each fits its half; the pair's height
             // is the taller side's and the shorter side is centred on it.
-            int iRow = rows.FindIndex(r => r.S == ConsentRow.Big);
+            int iBig = rows.FindIndex(r => r.S == ConsentRow.Big);
             int iCode = rows.FindIndex(r => r.S == ConsentRow.Code);
-            bool stacked = false;
-            if (slim && iRow >= 0 && iCode >= 0)
+            bool sideBySide = false;
+            if (slim && iBig >= 0 && iCode >= 0)
             {
                 // Two half-columns separated by a 16-pixel gutter. The right column takes the
                 // remainder, so an odd pixel is not lost.
                 int halfW = (bwid - D(16)) / 2;
                 // The pair goes side by side only if both rows fit one line in a half column,
                 // measured unwrapped.
-                stacked = RowNeed(rows[iRow]) <= halfW && RowNeed(rows[iCode]) <= halfW;
-                if (stacked)
+                sideBySide = RowNeed(rows[iBig]) <= halfW && RowNeed(rows[iCode]) <= halfW;
+                if (sideBySide)
                 {
-                    int lrL = LabW(rows[iRow].L), lrC = LabW(rows[iCode].L);
-                    int hL = RowH(iRow, rows[iRow], bx, halfW, lrL, cy);
+                    int lrL = LabW(rows[iBig].L), lrC = LabW(rows[iCode].L);
+                    int hL = RowH(iBig, rows[iBig], bx, halfW, lrL, cy);
                     int hC = RowH(iCode, rows[iCode], bx + halfW + D(16), bwid - halfW - D(16), lrC, cy);
                     int hh = Math.Max(hL, hC);
                     foreach (var b in boxes)
@@ -187,7 +187,7 @@ namespace TeltaRio
                         // The trailing dot in the prefix keeps "row1." from also matching
                         // "row10.". The shorter of the pair moves down by half the height
                         // difference.
-                        if (b.Id.StartsWith("row" + (hL < hC ? iRow : iCode) + "."))
+                        if (b.Id.StartsWith("row" + (hL < hC ? iBig : iCode) + "."))
                             b.Y += Math.Abs(hL - hC) / 2;
                     }
                     cy += hh + rowGap;
@@ -199,10 +199,10 @@ namespace TeltaRio
             // A label too wide for a column puts every label above its value.
             bool longLab = false;
             foreach (var r in rows)
-                if ((!stacked || r.S == default(ConsentRow)) && LabW(r.L) > bwid * 35 / 100) longLab = true;
+                if ((!sideBySide || r.S == ConsentRow.Plain) && LabW(r.L) > bwid * 35 / 100) longLab = true;
             for (int ri = 0; ri < rows.Count; ri++)
             {
-                if (stacked && (ri == iRow || ri == iCode)) continue;
+                if (sideBySide && (ri == iBig || ri == iCode)) continue;
                 if (longLab)
                 {
                     var lb = Text("row" + ri + ".label", bx, cy, bwid, rows[ri].L + ":", lf, CBlockLabel);
@@ -214,12 +214,12 @@ namespace TeltaRio
                 }
             }
             if (!string.IsNullOrEmpty(v.BlockWarn))
-                cy = Text("block.warn", bx, cy + Dx(2), bwid, v.BlockWarn, F(10, true), CWarnText).Bottom + Math.Max(D(3), Dx(6));
+                cy = Text("block.warn", bx, cy + Dx(2), bwid, v.BlockWarn, F(10, true), CWarnText).Bottom + rowGap;
             if (!string.IsNullOrEmpty(v.BlockNote))
-                cy = Text("block.note", bx, cy + Dx(2), bwid, v.BlockNote, F(10, true), CText).Bottom + Math.Max(D(3), Dx(6));
+                cy = Text("block.note", bx, cy + Dx(2), bwid, v.BlockNote, F(10, true), CText).Bottom + rowGap;
             // rowGap equals the trailing step added after each row, so this removes the last row's
             // gap before adding the bottom padding.
-            block.H = cy - y + blockP - Math.Max(D(3), Dx(6));
+            block.H = cy - y + blockP - rowGap;
 
             y = block.Bottom + gap;
 
@@ -238,9 +238,9 @@ namespace TeltaRio
             var bFont = F(10, true);
             // Both buttons share one width, taken from the wider caption. The huge maxW measures
             // each caption on one line.
-            int twNo = Math.Max(m(ConsentLogic.YesText, bFont, int.MaxValue / 4).Width,
+            int captionW = Math.Max(m(ConsentLogic.YesText, bFont, int.MaxValue / 4).Width,
                                 m(ConsentLogic.NoText, bFont, int.MaxValue / 4).Width);
-            int bw = Math.Max(D(96), twNo + D(36));
+            int bw = Math.Max(D(96), captionW + D(36));
             // "Ag" gives a line height covering ascender and descender. It is padded by 14, and
             // the minimum is 32.
             int bh = Math.Max(D(32), m("Ag", bFont, int.MaxValue / 4).Height + D(14));
@@ -312,17 +312,17 @@ namespace TeltaRio
                 var b = new CBox { Id = id, X = x, Y = yy, W = w, H = th, Text = t, Font = f, Fore = color };
                 boxes.Add(b); return b;
             }
-            CBox Box(string id, int x, int yy, int w, int h, int back, int border, int bw2 = 0)
+            CBox Box(string id, int x, int yy, int w, int h, int back, int border, int borderW = 0)
             {
-                var b = new CBox { Id = id, X = x, Y = yy, W = w, H = h, Back = back, Border = border, BorderW = bw2 };
+                var b = new CBox { Id = id, X = x, Y = yy, W = w, H = h, Back = back, Border = border, BorderW = borderW };
                 boxes.Add(b); return b;
             }
-            int BannerBox(string id, int yy, string t, CFont f, int fore, int back, int border, int bw2, int accent = 0)
+            int BannerBox(string id, int yy, string t, CFont f, int fore, int back, int border, int borderW, int accent = 0)
             {
                 // A tinted banner box; with an accent, a solid strip on its
                 // left edge.
                 int padb = Math.Max(D(6), Dx(11));
-                var a = Box(id, P, yy, inner, 0, back, border, bw2);
+                var a = Box(id, P, yy, inner, 0, back, border, borderW);
                 // The accent strip is the border colour drawn as a solid fill with no border. The
                 // text is inset by its width.
                 var ac = accent > 0 ? Box(id + ".accent", P, yy, accent, 0, border, -1) : null;
@@ -337,7 +337,7 @@ namespace TeltaRio
             {
                 int w = 0;
                 foreach (var r in rows)
-                    if (!skipSide || r.S == default(ConsentRow)) w = Math.Max(w, LabW(r.L));
+                    if (!skipSide || r.S == ConsentRow.Plain) w = Math.Max(w, LabW(r.L));
                 // The label column is the widest label, capped at 45% of the block width.
                 return Math.Min(w, bwid * 45 / 100);
             }
@@ -410,23 +410,23 @@ namespace TeltaRio
                 bool fresh = true;
                 // Split on single spaces, so consecutive spaces yield empty words that still add a
                 // gap.
-                foreach (string wdv in para.Split(' '))
+                foreach (string word in para.Split(' '))
                 {
-                    double ww = Wd(wdv);
+                    double ww = Wd(word);
                     // A word wider than the limit starts on a fresh line and breaks between
                     // characters. Each character chunk takes at least one character, so this
                     // always terminates.
                     if (ww > maxW)
                     {
                         if (!fresh) { lines++; maxLine = Math.Max(maxLine, line); line = 0; fresh = true; }
-                        double h = 0;
-                        foreach (char c in wdv)
+                        double chunkW = 0;
+                        foreach (char c in word)
                         {
                             double cw = CharW(c, f);
-                            if (h + cw > maxW && h > 0) { lines++; maxLine = Math.Max(maxLine, h); h = 0; }
-                            h += cw;
+                            if (chunkW + cw > maxW && chunkW > 0) { lines++; maxLine = Math.Max(maxLine, chunkW); chunkW = 0; }
+                            chunkW += cw;
                         }
-                        line = h; fresh = false;
+                        line = chunkW; fresh = false;
                         continue;
                     }
                     double next = fresh ? ww : line + gap + ww;

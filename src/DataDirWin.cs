@@ -461,12 +461,12 @@ namespace TeltaRio
                 {
                     using (var h = Open(path, WriteDac | WriteOwner | ReadControl | ReadAttributes))
                     {
-                        var now = GetInfo(h);
+                        var cur = GetInfo(h);
                         // Reopened with write rights; the Id and link state must match what was
                         // checked, or the item was swapped in between.
-                        if (now.Id != info.Id || DataGuard.LinkProblem(now.IsDir, now.Links, now.Reparse) != null)
+                        if (cur.Id != info.Id || DataGuard.LinkProblem(cur.IsDir, cur.Links, cur.Reparse) != null)
                             return name + ": polozka se zmenila";
-                        ObjectSecurity sd = now.IsDir ? (ObjectSecurity)ProgSd() : ProgFileSd();
+                        ObjectSecurity sd = cur.IsDir ? (ObjectSecurity)ProgSd() : ProgFileSd();
                         SetSd(h, sd.GetSecurityDescriptorBinaryForm());
                     }
                     if (info.IsDir)

@@ -4,7 +4,7 @@ using System.Globalization;
 using System.Linq;
 
 namespace TeltaRio {
-  /// Data runtime guards (pure: `DataGuard.*`).
+  /// Data runtime guards.
   internal static class DataGuard {
     internal const string SystemSid = "S-1-5-18";
     internal const string AdminsSid = "S-1-5-32-544";

@@ -4,7 +4,7 @@ using System.Net.Http;
 using System.Threading.Tasks;
 
 namespace TeltaRio {
-  /// Device self+hw binding (pure: `DevRegister.*`).
+  /// Device self+hw binding.
   internal static class DevRegister {
     // v1: the signature covers only the public key.
     internal const string SigV1 = "teltario-register-v1|";
