@@ -159,8 +159,8 @@ namespace TeltaRio
         // Vlastník a DACL: stejná maska nebezpečných práv jako DataGuard.Decide.
         static readonly string AclFns = Lines(
             "function New-NsSd($isDir) {",
-            "  $nsSys = [Security.Principal.SecurityIdentifier]::new('S-1-5-18')",
-            "  $nsAdm = [Security.Principal.SecurityIdentifier]::new('S-1-5-32-544')",
+            "  $nsSys = [Security.Principal.SecurityIdentifier]::new('" + DataGuard.SystemSid + "')",
+            "  $nsAdm = [Security.Principal.SecurityIdentifier]::new('" + DataGuard.AdminsSid + "')",
             "  $nsUsr = [Security.Principal.SecurityIdentifier]::new('S-1-5-32-545')",
             "  $nsOwn = [Security.Principal.SecurityIdentifier]::new('S-1-3-4')",
             "  if ($isDir) { $s = [Security.AccessControl.DirectorySecurity]::new(); $inh = 'ContainerInherit, ObjectInherit' }",
@@ -370,7 +370,7 @@ namespace TeltaRio
                 "  [Threading.Thread]::Sleep(500)",
                 "}",
                 "& $sc delete " + Svc + " | Out-Null",
-                "if ($LASTEXITCODE -ne 0 -and $LASTEXITCODE -ne 1060 -and $LASTEXITCODE -ne 1072) { exit 1 }",
+                "if ($LASTEXITCODE -ne 0 -and $LASTEXITCODE -ne " + SvcState.ErrServiceMissing + " -and $LASTEXITCODE -ne " + SvcState.ErrMarkedForDelete + ") { exit 1 }",
                 "Remove-NsFirewall",
                 "try { [Microsoft.Win32.Registry]::LocalMachine.DeleteSubKeyTree('SYSTEM\\CurrentControlSet\\Services\\EventLog\\Application\\" + Svc + "', $false) } catch { }",
                 "for ($t = 0; $t -lt 10 -and [IO.Directory]::Exists($dir); $t++) {",

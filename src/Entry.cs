@@ -16,20 +16,20 @@ namespace TeltaRio
         [STAThread]
         private static int Main(string[] args)
         {
-            bool capableForce = false;
+            bool early = false;
             try
             {
                 // The flag value is LOAD_LIBRARY_SEARCH_USER_DIRS | LOAD_LIBRARY_SEARCH_SYSTEM32
                 // (0x400 | 0x800); the application directory is not in the default search set
                 // afterwards.
-                capableForce = SetDefaultDllDirectories(0x00000C00); // USER_DIRS | SYSTEM32
+                early = SetDefaultDllDirectories(0x00000C00); // USER_DIRS | SYSTEM32
             }
             catch (EntryPointNotFoundException)
             {
                 // API not available on this system: skip silently
             }
-            // capableForce stays false when the entry point is missing or the call fails.
-            return Program.Run(args, capableForce);
+            // early stays false when the entry point is missing or the call fails.
+            return Program.Run(args, early);
         }
     }
 }

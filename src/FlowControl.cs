@@ -116,12 +116,12 @@ namespace TeltaRio
             // A negative pts carries no frame to time.
             if (pts < 0) return null;
             double rtt = -1;
-            long pend = 0;
+            long frameBytes = 0;
             while (frames.Count > 0)
             {
                 // Frames before the acked one are discarded, assuming acks arrive in send order.
                 var f = frames.Dequeue();
-                if (f.pts == pts) { rtt = now - f.at; pend = f.bytes; break; }
+                if (f.pts == pts) { rtt = now - f.at; frameBytes = f.bytes; break; }
             }
             if (rtt < 0) return null;
             srtt = srtt < 0 ? rtt : srtt * 0.8 + rtt * 0.2;
@@ -130,7 +130,7 @@ namespace TeltaRio
 
             // The frame's own bytes take time on the wire at the peak rate; that time,
             // capped at 500 ms, is not counted as queueing.
-            double wireMs = peakBps <= 0 ? 0 : Math.Min(pend * 1000.0 / peakBps, 500);
+            double wireMs = peakBps <= 0 ? 0 : Math.Min(frameBytes * 1000.0 / peakBps, 500);
             double queue = rtt - minRtt - wireMs;
             // Delay above 60 ms, or half the minimum RTT if larger, cuts the window by a quarter,
             // at most once per max(minRtt, 60 ms).

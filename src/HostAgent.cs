@@ -239,7 +239,7 @@ namespace TeltaRio
                     if (identity == null) identity = HostCrypto.Identity();
                     // If registration fails but DevRegister allows it for this status, the loop
                     // still connects with the ID it already has.
-                    if (string.IsNullOrEmpty(DeviceId) || !hwSent) { try { await Register(); } catch (Exception e) when (DevRegister.ContinueWithKnownId(DeviceId, DevRegister.StatusOf(e))) { Log("registrace se ted nepovedla (" + e.Message + "), pripojuji se se znamym ID " + DeviceId); } }
+                    if (string.IsNullOrEmpty(DeviceId) || !registered) { try { await Register(); } catch (Exception e) when (DevRegister.ContinueWithKnownId(DeviceId, DevRegister.StatusOf(e))) { Log("registrace se ted nepovedla (" + e.Message + "), pripojuji se se znamym ID " + DeviceId); } }
                     await RunControl(tok);
                 }
                 catch (Exception) when (tok.IsCancellationRequested) { }
@@ -252,7 +252,7 @@ namespace TeltaRio
                     if (DevRegister.ForgetId(reason))
                     {
                         //Server no longer recognizes our key - register a new ID.
-                        DeviceId = ""; hwSent = false;
+                        DeviceId = ""; registered = false;
                         try { File.Delete(IdPath); } catch { }
                     }
                     //A wait ordered by the server replaces the usual backoff.
@@ -342,25 +342,25 @@ namespace TeltaRio
             catch { return ""; }
         }
 
-        /// hwSent = registration succeeded in this process.
-        bool hwSent;
+        /// registered = registration succeeded in this process.
+        bool registered;
 
         async Task Register()
         {
             bool portable = Program.Portable;
             string pub = PublicKey;
             string hw = portable ? "" : HardwareId();
-            string Populate(string m) => HostCrypto.Sign(identity, m);
-            string body = Json.Serialize(DevRegister.Body(pub, hw, portable, Populate, DevName(), OsName(), Program.Fast));
+            string Sign(string m) => HostCrypto.Sign(identity, m);
+            string body = Json.Serialize(DevRegister.Body(pub, hw, portable, Sign, DevName(), OsName(), Program.Fast));
             using (var http = new HttpClient())
             {
                 var r = await http.PostAsync(Broker + "/api/device/register", new StringContent(body, Encoding.UTF8, "application/json"));
                 //Portable Fast refused: retry as portable without Fast.
                 if (Program.Fast && portable && r.StatusCode == HttpStatusCode.BadRequest)
-                    r = await http.PostAsync(Broker + "/api/device/register", new StringContent(Json.Serialize(DevRegister.Body(pub, "", true, Populate, DevName(), OsName(), false)), Encoding.UTF8, "application/json"));
+                    r = await http.PostAsync(Broker + "/api/device/register", new StringContent(Json.Serialize(DevRegister.Body(pub, "", true, Sign, DevName(), OsName(), false)), Encoding.UTF8, "application/json"));
                 //Still refused: retry without the portable flag.
                 if (portable && r.StatusCode == HttpStatusCode.BadRequest)
-                    r = await http.PostAsync(Broker + "/api/device/register", new StringContent(Json.Serialize(DevRegister.Body(pub, "", false, Populate, DevName(), OsName(), false)), Encoding.UTF8, "application/json"));
+                    r = await http.PostAsync(Broker + "/api/device/register", new StringContent(Json.Serialize(DevRegister.Body(pub, "", false, Sign, DevName(), OsName(), false)), Encoding.UTF8, "application/json"));
                 if (r.StatusCode != HttpStatusCode.OK) throw new DevRegister.Failed((int)r.StatusCode);
                 string resp = await r.Content.ReadAsStringAsync();
                 var d = Json.Deserialize<Dictionary<string, object>>(resp);
@@ -369,9 +369,9 @@ namespace TeltaRio
                 if (d != null && d.TryGetValue("id", out var v) && v is string nid && nid.Length == 9)
                 {
                     if (nid != DeviceId) Log("zarizeni registrovano, ID " + nid);
-                    DeviceId = nid; hwSent = true;
+                    DeviceId = nid; registered = true;
                     if (Trust != null) Trust.DeviceId = nid;
-                    // hwSent is set before this write, so a failed write still counts as
+                    // registered is set before this write, so a failed write still counts as
                     // registered in this process and is not retried until the next process.
                     Program.HostWrite(IdPath, Encoding.UTF8.GetBytes(nid));
                     return;
@@ -441,8 +441,7 @@ namespace TeltaRio
                 case "challenge":
                 {
                     //Sign the server's nonce with the device key.
-                    var a = new Dictionary<string, object> { ["t"] = "auth", ["id"] = DeviceId, ["sig"] = HostCrypto.Sign(identity, "teltario-device-v1|" + DeviceId + "|" + S(o, "n")), ["name"] = DevName(), ["os"] = OsName(), ["caps"] = new[] { "view", "cpace1", "auth2", "accepted", "rebindack" } };
-                    await Send(a);
+                    await Send(new Dictionary<string, object> { ["t"] = "auth", ["id"] = DeviceId, ["sig"] = HostCrypto.Sign(identity, "teltario-device-v1|" + DeviceId + "|" + S(o, "n")), ["name"] = DevName(), ["os"] = OsName(), ["caps"] = new[] { "view", "cpace1", "auth2", "accepted", "rebindack" } });
                     break;
                 }
                 case "ok":
@@ -495,16 +494,16 @@ namespace TeltaRio
                         countsAsFailure = allowed;
                         var acctObj = o.TryGetValue("account", out var av) ? av as Dictionary<string, object> : null;
                         long acc = acctObj != null && acctObj.TryGetValue("id", out var ai) ? Convert.ToInt64(ai) : -1;
-                        if (acc > 0 && Cpace.ParseProof(pr, out string pacct, out byte[] pr2, out byte[] pm2))
+                        if (acc > 0 && Cpace.ParseProof(pr, out string kind, out byte[] pub, out byte[] tag))
                         {
                             //Interactive password - only while the user is at the PC, at most 5 attempts, then a pause and a new password.
-                            if (pacct == "p" && allowed && c.Pw == Password) isk = Cpace.Finish(c, pacct, pr2, pm2, acc);
+                            if (kind == "p" && allowed && c.Pw == Password) isk = Cpace.Finish(c, kind, pub, tag, acc);
                             //One-shot resume key
-                            string vt = pacct == "r" ? Resume.Valid(acc) : null;
+                            string vt = kind == "r" ? Resume.Valid(acc) : null;
                             // A resume key is accepted only if it is valid for this account and
                             // equals the key bound into the challenge. It is cleared after one
                             // successful use.
-                            if (vt != null && vt == c.Rt) { isk = Cpace.Finish(c, pacct, pr2, pm2, acc); if (isk != null) { Resume.Clear(); Log("navrat ovladajiciho jednorazovym klicem (po vypadku spojeni, odhlaseni/prihlaseni nebo restartu)"); } }
+                            if (vt != null && vt == c.Rt) { isk = Cpace.Finish(c, kind, pub, tag, acc); if (isk != null) { Resume.Clear(); Log("navrat ovladajiciho jednorazovym klicem (po vypadku spojeni, odhlaseni/prihlaseni nebo restartu)"); } }
                             okp = isk != null;
                             if (okp) proofAcct = acc;
                         }
@@ -533,16 +532,16 @@ namespace TeltaRio
                 {
                     //The refusal rules are in TrustStore.PairRefusal; TryBeginPair keeps one session to one asking.
                     var pacctObj = o.TryGetValue("account", out var acV) ? acV as Dictionary<string, object> : null;
-                    string pacct = pacctObj != null && pacctObj.TryGetValue("id", out var pid) ? Canon.Id(pid) : null;
-                    var psByMsg = Session;
+                    string pacct = pacctObj != null && pacctObj.TryGetValue("id", out var ai) ? Canon.Id(ai) : null;
+                    var ps = Session;
                     //Fast carries no retained access.
                     string pdeny = Program.Fast ? FastNoPair : Trust == null ? "duvera neni nactena"
-                        : TrustStore.PairRefusal(pacct, psByMsg != null && !psByMsg.IsClosed, psByMsg?.Mode, psByMsg?.PakeBound ?? false,
-                            psByMsg == null ? null : Canon.Id(psByMsg.AccId), psByMsg?.Auth2Acct, psByMsg?.PairAk);
+                        : TrustStore.PairRefusal(pacct, ps != null && !ps.IsClosed, ps?.Mode, ps?.PakeBound ?? false,
+                            ps == null ? null : Canon.Id(ps.AccId), ps?.Auth2Acct, ps?.PairAk);
                     bool already = false;
                     // One pairing request is allowed per session; a second request is refused and
                     // reported as "already_asked".
-                    if (pdeny == null && !psByMsg.TryBeginPair())
+                    if (pdeny == null && !ps.TryBeginPair())
                     {
                         pdeny = "v teto relaci uz byla zadost o sparovani";
                         already = true;
@@ -552,13 +551,12 @@ namespace TeltaRio
                         Log("sparovani uctu " + (pacct ?? "?") + " odmitnuto bez dotazu: " + pdeny);
                         // The reason sent to the server is reduced to fixed codes instead of the
                         // local Czech text.
-                        await Send(new Dictionary<string, object> { ["t"] = "pair!", ["req"] = req, ["ok"] = false, ["why"] = pdeny == "relace nema platne prihlaseni klicem technika (auth2)" ? "no_auth2" : already ? "already_asked" : pdeny == FastNoPair ? "fast" : "refused" });
+                        await Send(new Dictionary<string, object> { ["t"] = "pair!", ["req"] = req, ["ok"] = false, ["why"] = pdeny == TrustStore.NoAuth2 ? "no_auth2" : already ? "already_asked" : pdeny == FastNoPair ? "fast" : "refused" });
                         break;
                     }
-                    var askSession = psByMsg;
                     // PairAsync runs without awaiting, so the consent dialog does not block
                     // handling of further server messages.
-                    _ = Task.Run(() => PairAsync(askSession, pacct, req));
+                    _ = Task.Run(() => PairAsync(ps, pacct, req));
                     break;
                 }
 
@@ -706,7 +704,7 @@ namespace TeltaRio
                 // The extra 50 ms makes the timer fire after the deferral has expired, so
                 // LockDeadline's Expired check passes.
                 lockTimer = new Timer(_ => LockDeadline(), null, ms + 50, System.Threading.Timeout.Infinite);
-                Log("po odpojeni zamknout: ceka se na overeni noveho pripojeni tehoz technika (nejvys " + 30 + " s)");
+                Log("po odpojeni zamknout: ceka se na overeni noveho pripojeni tehoz technika (nejvys " + LockDefer.WindowMs / 1000 + " s)");
             }
             return true;
         }
@@ -831,9 +829,9 @@ namespace TeltaRio
             object akv, chv;
             string akpub = req != null && req.TryGetValue("akpub", out akv) ? akv as string : null;
             object chain = req != null && req.TryGetValue("chain", out chv) ? chv : null;
-            var live = Session; bool hasV = live != null && !live.IsClosed;
+            var live = Session; bool hasViewer = live != null && !live.IsClosed;
             //OwnerClaim.Ask combines the server's answer with the user's consent.
-            var (res, wire, reason) = await OwnerClaim.Ask(Trust, acct, akpub, chain, () => Claimer(acct, akpub), hasV, ClaimCoolingDown(), HostUI.AskClaim);
+            var (res, wire, reason) = await OwnerClaim.Ask(Trust, acct, akpub, chain, () => Claimer(acct, akpub), hasViewer, ClaimCoolingDown(), HostUI.AskClaim);
             if (res == null) { Log("prirazeni k uctu " + accId + " odmitnuto: " + reason); return new Dictionary<string, object> { ["err"] = wire }; }
             // The cooldown is checked again because a password session can start while the user is
             // answering.

@@ -80,14 +80,14 @@ namespace TeltaRio
         internal static string Issue(long acc)
         {
             string key = Convert.ToBase64String(HostCrypto.Random(24));
-            var e = (key, acc, Now() + Life);
+            var e = (key, acc, Until: Now() + Life);
             lock (g)
             {
                 mem = e;
                 string p = FilePath;
                 if (p != null)
                 {
-                    byte[] b = Encoding.UTF8.GetBytes("v1|" + acc + "|" + e.Item3.Ticks + "|" + key);
+                    byte[] b = Encoding.UTF8.GetBytes("v1|" + acc + "|" + e.Until.Ticks + "|" + key);
                     File.WriteAllBytes(p, ProtectedData.Protect(b, Entropy, DataProtectionScope.CurrentUser));
                 }
             }

@@ -112,19 +112,19 @@ namespace TeltaRio
         /// <summary>Klic sluzby pod services; null services = registr nejde cist.</summary>
         internal static SvcState.Kind Probe(bool inScm, RegistryKey services)
         {
-            bool? key = null;
+            bool? keyExists = null;
             bool deleteFlag = false;
             if (services != null)
                 try
                 {
                     using (var k = services.OpenSubKey(SvcName))
                     {
-                        key = k != null;
+                        keyExists = k != null;
                         deleteFlag = k != null && k.GetValue("DeleteFlag") is int f && f != 0;
                     }
                 }
-                catch { key = null; }
-            return SvcState.Decide(inScm, key, deleteFlag);
+                catch { keyExists = null; }
+            return SvcState.Decide(inScm, keyExists, deleteFlag);
         }
 
         // ----- instalace a odinstalace (skripty Elevate v PowerShellu) -----
