@@ -350,7 +350,7 @@ namespace TeltaRio
                 case "ack": Flow.OnAck(L(o, "b"), L(o, "pts", -1), Now); return;
                 case "chat": { string x = S(o, "text"); if (!string.IsNullOrWhiteSpace(x)) HostUI.Chat(this, x.Length > 2000 ? x.Substring(0, 2000) : x); return; }
                 case "mon": media?.SelectMonitor((int)L(o, "i")); return;
-                case "keyframe": media?.Full(); return;
+                case "keyframe": media?.ForceKey(); return;
                 case "quality": MediaCapture.Quality = (int)L(o, "q"); return;
                 case "cursor": MediaCapture.ShowCursor = B(o, "on"); return;
                 case "p2p": P2POffer(S(o, "sdp")); return;
@@ -381,7 +381,7 @@ namespace TeltaRio
                     else if (!restart) Send(new Dictionary<string, object> { ["t"] = "info", ["msg"] = Tr.T("host.info.shutdown") });
                     break;
                 }
-                case "up": xfer.Up_(o); break;
+                case "up": xfer.UpStart(o); break;
                 case "upend": xfer.UpEnd(o); break;
                 case "upcancel": xfer.UpCancel(o); break;
                 case "dl": xfer.Dl(o); break;

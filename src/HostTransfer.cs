@@ -58,7 +58,7 @@ namespace TeltaRio
             }
             return Path.Combine(parts);
         }
-        internal void Up_(Dictionary<string, object> o)
+        internal void UpStart(Dictionary<string, object> o)
         {
             uint id = Id(o);
             try

@@ -130,7 +130,7 @@ namespace TeltaRio
                 for (int i = 0; i < 5 && data == null; i++) { data = DataDirWin.ReadChecked(path); if (data == null) Thread.Sleep(80); }
                 // Only the last 1572864 bytes (1.5 MiB) of each file are kept, then redacted; an
                 // unreadable file yields a fixed notice instead of being left out.
-                files[name] = data == null ? "(soubor nejde bezpečně přečíst – vlastník nebo oprávnění nesedí, nebo se do něj právě zapisuje)" : (object)SupportLogs.Redact(SupportLogs.Tail(data, 1572864));
+                files[name] = data == null ? "(soubor nejde bezpečně přečíst – vlastník nebo oprávnění nesedí, nebo se do něj právě zapisuje)" : SupportLogs.Redact(SupportLogs.Tail(data, SupportLogs.MaxPerFile));
             }
             o["files"] = files;
             HostAgent.Log("logy pro podporu: " + files.Count + " souboru predano panelu (zredigovano)");
@@ -258,14 +258,14 @@ namespace TeltaRio
                 var f = new BannerForm { FormBorderStyle = FormBorderStyle.None, TopMost = true, ShowInTaskbar = false, StartPosition = FormStartPosition.Manual,
                     BackColor = Color.FromArgb(14, 26, 43), Width = 760, Height = 44, Text = Tr.T("banner.title"), AccessibleName = Tr.T("banner.name") };
                 Rectangle wa = Screen.PrimaryScreen.WorkingArea;
-                float dx = 96; try { using (Graphics gr = f.CreateGraphics()) dx = gr.DpiX; } catch { }
+                float dpi = 96; try { using (Graphics gr = f.CreateGraphics()) dpi = gr.DpiX; } catch { }
                 var flBanner = new Font("Segoe UI", 10, FontStyle.Bold); var foBanner = new Font("Segoe UI", 9); var foB = new Font("Segoe UI", 9, FontStyle.Bold);
                 int tabW = 0;
                 // Tab width is sized for the widest text in both languages and all three states,
                 // so switching language or state never clips the collapsed tab.
-                foreach (string key in new[] { "banner.tab", "banner.tab.ai", "banner.tab.blocked" }) tabW = Math.Max(tabW, Math.Max(Textwidth(Tr.In("cs", key) + " ▼", foB), Textwidth(Tr.In("en", key) + " ▼", foB)));
+                foreach (string key in new[] { "banner.tab", "banner.tab.ai", "banner.tab.blocked" }) tabW = Math.Max(tabW, Math.Max(TextWidth(Tr.In("cs", key) + " ▼", foB), TextWidth(Tr.In("en", key) + " ▼", foB)));
                 // Geometry is scaled by DPI over 96; e.g. at 144 DPI the factor is 1.5.
-                var g = BannerGeom.For(wa.Left, wa.Top, wa.Width, dx / 96.0, KeyWidth("banner.end", foBanner), KeyWidth("banner.report", foBanner), tabW);
+                var g = BannerGeom.For(wa.Left, wa.Top, wa.Width, dpi / 96.0, KeyWidth("banner.end", foBanner), KeyWidth("banner.report", foBanner), tabW);
                 f.Bounds = new Rectangle(g.X, g.Y, g.W, g.H);
                 var tip = new ToolTip();
                 var arrow = new GlyphButton { Text = BannerFold.ArrowName, Shown = "▲", Left = g.ArrowLeft, Top = g.BtnTop, Width = g.ArrowW, Height = g.BtnH,
@@ -425,8 +425,8 @@ namespace TeltaRio
             OnUi(() => { if (chatSession == s) { chat?.Close(); chat = null; chatSession = null; } });
         }
 
-        internal static int Textwidth(string t, Font fo) { try { return TextRenderer.MeasureText(t, fo).Width; } catch { return 0; } }
-        internal static int KeyWidth(string key, Font fo) => Math.Max(Textwidth(Tr.In("cs", key), fo), Textwidth(Tr.In("en", key), fo));
+        internal static int TextWidth(string t, Font fo) { try { return TextRenderer.MeasureText(t, fo).Width; } catch { return 0; } }
+        internal static int KeyWidth(string key, Font fo) => Math.Max(TextWidth(Tr.In("cs", key), fo), TextWidth(Tr.In("en", key), fo));
 
         internal static void BlockNotice(bool on)
         {
@@ -507,30 +507,30 @@ namespace TeltaRio
             {
                 uint seq = ClipNative.Sequence();
                 DateTime now = DateTime.UtcNow;
-                bool aService = MediaCapture.AsSystem;
+                bool asService = MediaCapture.AsSystem;
                 // Our own writes from SetClipboard are skipped so the technician's text is not
                 // echoed back.
                 if (clip.IsOwn(seq, ClipNative.Owner(), now)) return;
                 if (!clip.Due(seq, notified, now, clip.HeldLocked && UserFiles.Unlocked())) return;
-                ClipRoute route = ClipPolicy.Route(aService, s.ClipAllowed(), ConsentGate.Any, !aService || UserFiles.Unlocked());
+                ClipRoute route = ClipPolicy.Route(asService, s.ClipAllowed(), ConsentGate.Any, !asService || UserFiles.Unlocked());
                 if (route == ClipRoute.Skip) { clip.Skip(seq); return; }
                 string why;
                 if (route == ClipRoute.Locked) { clip.Hold(seq, "plocha je zamcena", true, out why); if (why != null) HostAgent.Log(why); return; }
                 // Direct reads run inline on the UI thread; other routes go through a helper on a
                 // worker.
-                if (route == ClipRoute.Direct) { ClipDone(clipGen, seq, ClipNative.ReadText(clipWnd?.Handle ?? IntPtr.Zero, out string de), de, false, false); return; }
+                if (route == ClipRoute.Direct) { ClipDone(clipGen, seq, ClipNative.ReadText(clipWnd?.Handle ?? IntPtr.Zero, out string err), err, false, false); return; }
                 // Limits how often the user-side helper may be started; a successful read refunds
                 // its allowance.
                 if (!clipGuard.Allow(now, out why)) { if (why != null) HostAgent.Log(why + ClipDiag(seq)); return; }
                 clipBusy = true; int gen = clipGen;
                 Task.Run(() =>
                 {
-                    string de = null, text = null; bool tooLong = false, noUser = false;
-                    try { text = ClipUser.Read(out de, out tooLong, out noUser); } catch (Exception x) { de = x.GetType().Name; }
-                    bool ok = de == null && !noUser && (text != null || tooLong);
+                    string err = null, text = null; bool tooLong = false, noUser = false;
+                    try { text = ClipUser.Read(out err, out tooLong, out noUser); } catch (Exception x) { err = x.GetType().Name; }
+                    bool ok = err == null && !noUser && (text != null || tooLong);
                     // If the UI is gone the result is dropped but the busy flag is still cleared
                     // so checks can resume.
-                    if (!OnUi(() => { clipBusy = false; if (ok) clipGuard.Refund(); ClipDone(gen, seq, text, de, tooLong, noUser); })) clipBusy = false;
+                    if (!OnUi(() => { clipBusy = false; if (ok) clipGuard.Refund(); ClipDone(gen, seq, text, err, tooLong, noUser); })) clipBusy = false;
                 });
             }
             catch (Exception x) { clipBusy = false; HostAgent.Log("schranka: " + x.Message); }

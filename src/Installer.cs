@@ -17,7 +17,7 @@ namespace TeltaRio
         const string UninstKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\TeltaRio";
         const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
 
-        static string Desktop => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "NS Remote.lnk");
+        static string DesktopLnk => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "NS Remote.lnk");
         static string MenuDir => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "PelroLia");
         static string MenuLnk => Path.Combine(MenuDir, "NS Remote.lnk");
 
@@ -67,7 +67,7 @@ namespace TeltaRio
             Directory.CreateDirectory(Program.InstallDir);
             // Running copies must be stopped before the exe is overwritten, otherwise File.Copy
             // fails on the locked file.
-            bool reboot = StopInstalled();
+            bool relaunch = StopInstalled();
             progress?.Invoke(30, Tr.T("setup.prog.copy"));
             File.Copy(self, Program.InstalledExe, true);
             progress?.Invoke(50, Tr.T("setup.prog.extract"));
@@ -75,7 +75,7 @@ namespace TeltaRio
             progress?.Invoke(70, Tr.T("setup.prog.shortcuts"));
             // Each option is applied both ways, so a reinstall with an option turned off removes
             // what an earlier install created.
-            if (o.Desktop) Shortcut(Desktop); else TryDelete(Desktop);
+            if (o.Desktop) Shortcut(DesktopLnk); else TryDelete(DesktopLnk);
             if (o.StartMenu) { Directory.CreateDirectory(MenuDir); Shortcut(MenuLnk); }
             else TryDelete(MenuLnk);
             using (RegistryKey run = Registry.CurrentUser.CreateSubKey(RunKey))
@@ -88,7 +88,7 @@ namespace TeltaRio
             progress?.Invoke(90, Tr.T("setup.prog.register"));
             Register();
             progress?.Invoke(100, Tr.T("setup.prog.done"));
-            return reboot;
+            return relaunch;
         }
 
         /// <summary>
@@ -97,7 +97,7 @@ namespace TeltaRio
         /// </summary>
         static bool StopInstalled()
         {
-            bool reboot = false;
+            bool relaunch = false;
             Process self = Process.GetCurrentProcess();
             foreach (Process p in Process.GetProcessesByName("TeltaRio"))
                 using (p)
@@ -111,7 +111,7 @@ namespace TeltaRio
                         if (p.Id == self.Id || !string.Equals(p.MainModule.FileName, Program.InstalledExe, StringComparison.OrdinalIgnoreCase)) continue;
                         // A copy in this session being stopped is what the caller receives as the
                         // return value of Install.
-                        if (p.SessionId == self.SessionId) reboot = true;
+                        if (p.SessionId == self.SessionId) relaunch = true;
                         p.Kill();
                         // The wait is capped at 3 seconds so a process that will not exit cannot
                         // block setup; the copy that follows may then fail on a locked file.
@@ -119,7 +119,7 @@ namespace TeltaRio
                     }
                     catch { }
                 }
-            return reboot;
+            return relaunch;
         }
 
         /// <summary>Entry in Programs and Features (uninstaller = TeltaRio.exe --uninstall).</summary>
@@ -231,7 +231,7 @@ namespace TeltaRio
             // Running copies are stopped before any file is deleted, so their exe and extracted
             // libraries are not held open.
             StopInstalled();
-            TryDelete(Desktop);
+            TryDelete(DesktopLnk);
             TryDelete(MenuLnk);
             // The menu folder is removed only when empty, since it can hold other entries.
             try { if (Directory.Exists(MenuDir) && Directory.GetFileSystemEntries(MenuDir).Length == 0) Directory.Delete(MenuDir); } catch { }
@@ -254,8 +254,8 @@ namespace TeltaRio
             string ucmd = Elevate.CleanupCmd(Environment.SystemDirectory, keepId ? Program.InstalledExe : Program.InstallDir, keepId);
             if (ucmd != null)
             {
-                ProcessStartInfo pu = new ProcessStartInfo(Path.Combine(Environment.SystemDirectory, "cmd.exe"), ucmd);
-                pu.CreateNoWindow = true; pu.UseShellExecute = false; pu.WorkingDirectory = Environment.SystemDirectory; Process.Start(pu)?.Dispose();
+                ProcessStartInfo si = new ProcessStartInfo(Path.Combine(Environment.SystemDirectory, "cmd.exe"), ucmd);
+                si.CreateNoWindow = true; si.UseShellExecute = false; si.WorkingDirectory = Environment.SystemDirectory; Process.Start(si)?.Dispose();
             }
             return true;
         }

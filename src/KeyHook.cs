@@ -199,7 +199,7 @@ namespace TeltaRio
             }
             if (sc >= Base.Length)
                 return null;
-            return Base[(int)sc];
+            return Base[sc];
         }
 
         public void Dispose()

@@ -35,8 +35,7 @@ namespace TeltaRio
         {
             this.spawn = spawn ?? (a =>
             {
-                var th = new Thread(() => a()) { IsBackground = true, Name = "input" };
-                th.Start();
+                new Thread(() => a()) { IsBackground = true, Name = "input" }.Start();
             });
         }
 

@@ -305,7 +305,7 @@ namespace TeltaRio
                     f.CopyTo(ms);
                     // Only the last 1572864 bytes (1.5 MiB) are kept, and they are redacted before
                     // they leave this method.
-                    return SupportLogs.Redact(SupportLogs.Tail(ms.ToArray(), 1572864));
+                    return SupportLogs.Redact(SupportLogs.Tail(ms.ToArray(), SupportLogs.MaxPerFile));
                 }
             }
             catch (Exception e) { return "(nejde přečíst: " + e.Message + ")"; }

@@ -22,7 +22,7 @@ namespace TeltaRio
         private byte[] prevSecure;
         private long lastCursor;
         internal bool Failed;			// DXGI nejde nikdy - ridi to JPEG
-        private string lastCur;
+        private string lastShape;
         private static nint[] curHandles;
         /// <summary>
         /// System cursor ids paired with the names sent to the viewer; ids 32512 and 32516 both map
@@ -63,7 +63,7 @@ namespace TeltaRio
         private System.Threading.Thread th;
 
         internal MediaCapture(HostSession s) { this.s = s; }
-        internal void Full() => forceKey = true;
+        internal void ForceKey() => forceKey = true;
         internal void SelectMonitor(int i) => wantMon = i;
 
         internal void Start()
@@ -117,8 +117,8 @@ namespace TeltaRio
                     if (ci.hCursor == curHandles[i]) { name = CurMap[i].Item2; break; }
             // A shape is sent only when it changes, so the check running every third loop turn
             // does not flood the channel.
-            if (name == lastCur) return;
-            lastCur = name;
+            if (name == lastShape) return;
+            lastShape = name;
             s.TextRt("{\"t\":\"cur\",\"c\":\"" + name + "\"}");
         }
 
@@ -136,13 +136,13 @@ namespace TeltaRio
         {
             nint cap = IntPtr.Zero, enc = IntPtr.Zero;
             int w = 0, h = 0, errs = 0;
-            byte[] bgra = null, cb = null, out0 = null;
+            byte[] bgra = null, cb = null, encOut = null;
             System.Runtime.InteropServices.GCHandle pin = default, pin2 = default;
             bool pending = false;
             double lastEnc = -1e9;
             double frameMs = 1000.0 / 30;
             double encSum = 0; int encN = 0;
-            double fpsAcc = 0; int fpsN = 0;
+            double statsAt = 0; int fpsN = 0;
             double rateAt = 0; int curKbps = 0, ruleKbps = 0, minKbps = 0;
 
             try
@@ -157,7 +157,7 @@ namespace TeltaRio
 
                     // Once per second, publishes the frame count, the average encode time and the
                     // current bitrate, then resets the counters.
-                    if (now - fpsAcc >= 1000) { s.CapFps = fpsN; s.EncMs = encN > 0 ? (int)Math.Round(encSum / encN) : 0; s.EncKbps = curKbps; fpsN = 0; encN = 0; encSum = 0; fpsAcc = now; }
+                    if (now - statsAt >= 1000) { s.CapFps = fpsN; s.EncMs = encN > 0 ? (int)Math.Round(encSum / encN) : 0; s.EncKbps = curKbps; fpsN = 0; encN = 0; encSum = 0; statsAt = now; }
 
                     // The bitrate is revised at most every 500 ms, and only while an encoder is
                     // open; curKbps changes only if the encoder accepts the new rate.
@@ -248,7 +248,7 @@ namespace TeltaRio
                                 if (pin2.IsAllocated) pin2.Free();
                                 bgra = new byte[w * h * 4];
                                 cb = new byte[w * h * 4];
-                                out0 = new byte[4 * 1024 * 1024];
+                                encOut = new byte[4 * 1024 * 1024];
                                 pin = GCHandle.Alloc(bgra, GCHandleType.Pinned);
                                 pin2 = GCHandle.Alloc(cb, GCHandleType.Pinned);
                                 // Width and height are rounded down to even numbers, matching the
@@ -327,7 +327,7 @@ namespace TeltaRio
                             // pts is in 100 ns units, taken from s.Now in milliseconds.
                             long pts = (long)(s.Now * 10000);
                             int len = Native.nsr_enc_frame(enc, pin2.AddrOfPinnedObject(), w * 4,
-                                pts, keyNow, out0, out0.Length, out int key);
+                                pts, keyNow, encOut, encOut.Length, out int key);
                             double done = s.Now;
                             encSum += done - now; encN++;
                             lastEnc = now;
@@ -341,7 +341,7 @@ namespace TeltaRio
                                 pkt[1] = (byte)(key != 0 ? 1 : 0);
                                 ulong ptsUs = (ulong)(pts / 10);
                                 for (int i = 0; i < 8; i++) pkt[2 + i] = (byte)(ptsUs >> (56 - 8 * i));
-                                Buffer.BlockCopy(out0, 0, pkt, 10, len);
+                                Buffer.BlockCopy(encOut, 0, pkt, 10, len);
                                 // The counted size adds 25 bytes to the packet length as framing
                                 // overhead.
                                 s.Flow.OnFrameSent((long)ptsUs, done, pkt.Length + 5 + 20);
@@ -379,11 +379,11 @@ namespace TeltaRio
             if (x < -64 || y < -64 || x > w || y > h) return;
             // Wraps the pinned buffer without copying, so DrawIconEx draws straight into the frame
             // handed to the encoder.
-            using var glue = new Bitmap(w, h, w * 4, PixelFormat.Format32bppRgb, px);
-            using var gg = Graphics.FromImage(glue);
-            nint hdc = gg.GetHdc();
+            using var bmp = new Bitmap(w, h, w * 4, PixelFormat.Format32bppRgb, px);
+            using var g = Graphics.FromImage(bmp);
+            nint hdc = g.GetHdc();
             try { DrawIconEx(hdc, x, y, ci.hCursor, 0, 0, 0, IntPtr.Zero, 3 /* DI_NORMAL */); }
-            finally { gg.ReleaseHdc(hdc); }
+            finally { g.ReleaseHdc(hdc); }
         }
     }
 
