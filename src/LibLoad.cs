@@ -219,7 +219,7 @@ namespace TeltaRio
 
         /// <summary>Skutečná cesta k souboru nebo složce podle otevřeného handle,
         /// bez předpony \\?\; null, když nejde zjistit.</summary>
-        internal static string Canon(string path, bool dir)
+        internal static string Canon(string path, bool isDir)
         {
             if (string.IsNullOrEmpty(path))
                 return null;
@@ -228,7 +228,7 @@ namespace TeltaRio
                 // 0x80 is read-attributes access, share 7 allows read, write and delete, and 3
                 // opens only an existing file. Backup semantics are needed to open a folder.
                 using (var h = CreateFileW(path, 0x80, 7, IntPtr.Zero, 3,
-                    (uint)(dir ? 0x02000000 /*FILE_FLAG_BACKUP_SEMANTICS*/ : 0), IntPtr.Zero))
+                    (uint)(isDir ? 0x02000000 /*FILE_FLAG_BACKUP_SEMANTICS*/ : 0), IntPtr.Zero))
                 {
                     if (h.IsInvalid)
                         return null;

@@ -53,7 +53,7 @@ namespace TeltaRio
             if (nCode >= 0)
             {
                 int msg = wParam.ToInt32();
-                if (Seen((Marshal.ReadInt32(lParam, 8) & LLKHF_INJECTED) != 0, msg == WM_KEYDOWN || msg == WM_SYSKEYDOWN)) return (IntPtr)1;
+                if (Drop((Marshal.ReadInt32(lParam, 8) & LLKHF_INJECTED) != 0, msg == WM_KEYDOWN || msg == WM_SYSKEYDOWN)) return (IntPtr)1;
             }
             return KeyHook.CallNextHookEx(keyHook, nCode, wParam, lParam);
         }
@@ -65,13 +65,13 @@ namespace TeltaRio
             {
                 int msg = wParam.ToInt32();
                 bool press = msg == WM_LBUTTONDOWN || msg == WM_RBUTTONDOWN || msg == WM_MBUTTONDOWN || msg == WM_XBUTTONDOWN;
-                if (Seen((Marshal.ReadInt32(lParam, 12) & LLMHF_INJECTED) != 0, press)) return (IntPtr)1;
+                if (Drop((Marshal.ReadInt32(lParam, 12) & LLMHF_INJECTED) != 0, press)) return (IntPtr)1;
             }
             return KeyHook.CallNextHookEx(mouseHook, nCode, wParam, lParam);
         }
 
         /// <summary>Vrací true, když se událost má zahodit.</summary>
-        static bool Seen(bool injected, bool press)
+        static bool Drop(bool injected, bool press)
         {
             if (!remoteOk) return injected;
             if (press) pairSource = injected ? 2 : 1;

@@ -136,13 +136,13 @@ namespace TeltaRio
             if (json.StartsWith("{\"t\":\"openb\""))
             {
                 Dictionary<string, object> o = Parse(json, 4 << 20);
-                string VS(string k) => o != null && o.TryGetValue(k, out var v) ? v as string : null;
+                string S(string k) => o != null && o.TryGetValue(k, out var v) ? v as string : null;
                 // A broker id must be exactly 9 characters; anything else is ignored without a
                 // reply.
-                string bid = VS("id"); if (bid == null || bid.Length != 9) return;
+                string bid = S("id"); if (bid == null || bid.Length != 9) return;
                 // Any mode other than "paired" is treated as "password", and a missing password
                 // becomes an empty string.
-                Program.OpenBroker(bid, VS("name"), VS("mode") == "paired" ? "paired" : "password", VS("pw") ?? "");
+                Program.OpenBroker(bid, S("name"), S("mode") == "paired" ? "paired" : "password", S("pw") ?? "");
                 return;
             }
             if (json.StartsWith("{\"t\":\"open\""))
@@ -314,10 +314,10 @@ namespace TeltaRio
         static string SvcJson()
         {
             Version sv = HostService.InstalledVersion;
-            bool i = HostService.Installed;
-            return "{\"t\":\"hostsvc\",\"installed\":" + (i ? "true" : "false") +
-                   ",\"running\":" + (i && HostService.Running ? "true" : "false") +
-                   ",\"update\":" + (i && sv != null && sv < Updater.Current ? "true" : "false") +
+            bool installed = HostService.Installed;
+            return "{\"t\":\"hostsvc\",\"installed\":" + (installed ? "true" : "false") +
+                   ",\"running\":" + (installed && HostService.Running ? "true" : "false") +
+                   ",\"update\":" + (installed && sv != null && sv < Updater.Current ? "true" : "false") +
                    (SvcState.Stuck(HostService.Probe()) ? ",\"stuck\":true" : "") + "}";
         }
         void PostSvc(bool force = false)

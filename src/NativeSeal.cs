@@ -22,7 +22,7 @@ namespace TeltaRio
         {
             // CreateNew: cokoli, co na cestě už leží, se nepřepisuje.
             using (var w = new FileStream(path, FileMode.CreateNew, FileSystemRights.Write, FileShare.None,
-                4096, FileOptions.None, NoDacl ? null : Sealed()))
+                4096, FileOptions.None, NoDacl ? null : SealedSd()))
                 w.Write(bytes, 0, bytes.Length);
             using (var f = LibLoad.Pin(path))
             {
@@ -38,7 +38,7 @@ namespace TeltaRio
         }
 
         // Vlastník = tento uživatel; uživatel a OWNER RIGHTS jen čtení a spuštění, SYSTEM a Administrators plně.
-        private static FileSecurity Sealed()
+        private static FileSecurity SealedSd()
         {
             var sd = new FileSecurity();
             sd.SetOwner(WindowsIdentity.GetCurrent().User);

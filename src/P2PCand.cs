@@ -46,10 +46,10 @@ namespace TeltaRio
         {
             // Lines that are not candidates are kept as they are, and the output always uses CRLF
             // line endings.
-            var a = (sdp ?? "").Split(new[] { "\r\n", "\n", "\r" },
+            var lines = (sdp ?? "").Split(new[] { "\r\n", "\n", "\r" },
                         StringSplitOptions.None);
-            var keep = new System.Collections.Generic.List<string>(a.Length);
-            foreach (var l in a)
+            var keep = new System.Collections.Generic.List<string>(lines.Length);
+            foreach (var l in lines)
             {
                 var t = l.Trim();
                 if (!t.StartsWith("a=candidate", StringComparison.OrdinalIgnoreCase)

@@ -57,9 +57,9 @@ namespace TeltaRio
         {
             get
             {
-                var x = dc; bool d;
+                var ch = dc; bool d;
                 lock (gate) d = dead;
-                return x == null || d ? 0 : x.Buffered;
+                return ch == null || d ? 0 : ch.Buffered;
             }
         }
 
@@ -78,16 +78,16 @@ namespace TeltaRio
         /// </summary>
         internal void Opened()
         {
-            bool hop;
+            bool cameUp;
             lock (gate)
             {
                 if (dead || dc == null) return;
                 opened = true; lastRx = now();
-                Raw(P2PWire.Tagged(17, new byte[] { 1 }, 0, -1));
-                hop = !pendingDown && MaybeUp();
+                SendRaw(P2PWire.Tagged(17, new byte[] { 1 }, 0, -1));
+                cameUp = !pendingDown && MaybeUp();
             }
             Flush();
-            if (hop) { var f = onPath; if (f != null) f("p2p", "open", false); }
+            if (cameUp) { var f = onPath; if (f != null) f("p2p", "open", false); }
         }
 
         bool MaybeUp()
@@ -100,7 +100,7 @@ namespace TeltaRio
         /// <summary>
         /// Caller holds gate and dc is set.
         /// </summary>
-        bool Raw(byte[] m)
+        bool SendRaw(byte[] m)
         {
             try { dc.Send(m); return true; }
             catch { pendingDown = true; if (pendingWhy == null) pendingWhy = "send"; return false; }
@@ -131,11 +131,11 @@ namespace TeltaRio
                 retxBytes += frame.Length;
                 // Tag 1 is a whole frame. Larger frames go in 16384-byte pieces: tag 2 for pieces,
                 // tag 3 for the last. Example: 40000 bytes becomes 16384 (2), 16384 (2), 7232 (3).
-                if (frame.Length <= 16384) Raw(P2PWire.Tagged(1, frame, 0, -1));
+                if (frame.Length <= 16384) SendRaw(P2PWire.Tagged(1, frame, 0, -1));
                 else for (int o = 0; o < frame.Length; o += 16384)
                     {
                         int len = Math.Min(16384, frame.Length - o);
-                        if (!Raw(P2PWire.Tagged(o + len >= frame.Length
+                        if (!SendRaw(P2PWire.Tagged(o + len >= frame.Length
                             ? (byte)3 : (byte)2, frame, o, len))) break;
                     }
                 P2POut++;
@@ -152,7 +152,7 @@ namespace TeltaRio
         /// </summary>
         internal byte[] Recv(byte[] m)
         {
-            bool hop = false;
+            bool cameUp = false;
             string why = null;
             byte[] got = null;
             lock (gate)
@@ -187,11 +187,11 @@ namespace TeltaRio
                         break;
                     case 17:
                         peerHello = true;
-                        hop = MaybeUp();
+                        cameUp = MaybeUp();
                         break;
                     case 18:
                         if (n != 8) break;
-                        Raw(P2PWire.Tagged(19, m, 1, 8));
+                        SendRaw(P2PWire.Tagged(19, m, 1, 8));
                         break;
                     case 19:
                         if (n != 8) break;
@@ -207,7 +207,7 @@ namespace TeltaRio
                 }
             }
             Flush();
-            if (hop) { var f = onPath; if (f != null) f("p2p", "open", false); }
+            if (cameUp) { var f = onPath; if (f != null) f("p2p", "open", false); }
             if (why != null) Down(why);
             return got;
         }
@@ -237,9 +237,9 @@ namespace TeltaRio
                 // Acks are sent only when the counter has changed, at most every 100 ms. Pings go
                 // every 2 s, and 8 s of silence ends the link.
                 if (recvNext != lastAck && n - lastAckAt >= 100)
-                { lastAck = recvNext; lastAckAt = n; Raw(P2PWire.Tagged(16, P2PWire.U64(recvNext), 0, -1)); }
+                { lastAck = recvNext; lastAckAt = n; SendRaw(P2PWire.Tagged(16, P2PWire.U64(recvNext), 0, -1)); }
                 if (n - lastPing >= 2000)
-                { lastPing = n; Raw(P2PWire.Tagged(18, P2PWire.U64((ulong)n), 0, -1)); }
+                { lastPing = n; SendRaw(P2PWire.Tagged(18, P2PWire.U64((ulong)n), 0, -1)); }
                 timeout = n - lastRx > 8000;
             }
             Flush();
@@ -253,7 +253,7 @@ namespace TeltaRio
         internal void Down(string why)
         {
             List<byte[]> tail;
-            bool wasUp; IP2PChannel x; bool sayBye;
+            bool wasUp; IP2PChannel ch; bool sayBye;
             lock (gate)
             {
                 if (dead) return;
@@ -262,19 +262,19 @@ namespace TeltaRio
                 foreach (var kv in retx) tail.Add(kv.Value);
                 retx.Clear(); retxBytes = 0;
                 Resent += tail.Count;
-                x = dc;
+                ch = dc;
                 // Bye is not echoed back to a peer that already said bye, and is not sent on a
                 // channel that never opened.
                 sayBye = why != "bye" && opened;
             }
             foreach (var f in tail) relay(f);
-            if (x != null)
+            if (ch != null)
             {
-                if (sayBye) try { x.Send(new byte[] { 20 }); } catch { }
-                try { x.Close(); } catch { }
+                if (sayBye) try { ch.Send(new byte[] { 20 }); } catch { }
+                try { ch.Close(); } catch { }
             }
-            var f2 = onPath;
-            if (f2 != null) f2("relay", why, wasUp);
+            var cb = onPath;
+            if (cb != null) cb("relay", why, wasUp);
         }
     }
 }
