@@ -202,8 +202,8 @@ namespace TeltaRio
                         if (s != null) files.Add(new KeyValuePair<string, string>("panel/" + n, s));
                     }
                     // průběh instalátoru (v %TEMP%)
-                    string setup = ReadShared(Path.Combine(Path.GetTempPath(), "TeltaRio-Setup.log"));
-                    if (setup != null) files.Add(new KeyValuePair<string, string>("instalace/TeltaRio-Setup.log", setup));
+                    string setup = ReadShared(Path.Combine(Path.GetTempPath(), SetupGate.LogName));
+                    if (setup != null) files.Add(new KeyValuePair<string, string>("instalace/" + SetupGate.LogName, setup));
 
                     // Logy služby (pod session 0) si přečte služba sama a vrátí je přes rouru.
                     bool svcLogs = false, svcSession = false;

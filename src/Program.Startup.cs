@@ -29,8 +29,8 @@ namespace TeltaRio
             // Same folder as InstallDir, used for language and library loading.
             string appData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TeltaRio");
 
-            bool svcLang = ServiceArgs(args);
-            Tr.UseFile(svcLang ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "TeltaRio", "lang") : Path.Combine(appData, "lang"));
+            bool svc = ServiceArgs(args);
+            Tr.UseFile(svc ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "TeltaRio", "lang") : Path.Combine(appData, "lang"));
 
             string mePath = System.Reflection.Assembly.GetExecutingAssembly().Location;
             string instFull = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "TeltaRio");
@@ -51,16 +51,16 @@ namespace TeltaRio
             }
             if (dm == LibPaths.DllMode.Safe)
                 try { LibLoad.HardenDllSearch(appData); LibLoad.RefuseConfig(mePath); }
-                catch (Exception e) { if (SetupGate.Silent(args)) { SilentLog(args, "NS Remote se nepodařilo spustit: " + e.Message); return 1; } if (!svcLang) MessageBox.Show(Tr.F("app.err.start", e.Message), "NS Remote", MessageBoxButtons.OK, MessageBoxIcon.Error); return 1; }
+                catch (Exception e) { if (SetupGate.Silent(args)) { SilentLog(args, "NS Remote se nepodařilo spustit: " + e.Message); return 1; } if (!svc) MessageBox.Show(Tr.F("app.err.start", e.Message), "NS Remote", MessageBoxButtons.OK, MessageBoxIcon.Error); return 1; }
             else if (early)
                 try { LibLoad.AllowExeDir(exeDir); }
-                catch (Exception e) { if (SetupGate.Silent(args)) { SilentLog(args, "NS Remote se nepodařilo spustit: " + e.Message); return 1; } if (!svcLang) MessageBox.Show(Tr.F("app.err.start", e.Message), "NS Remote", MessageBoxButtons.OK, MessageBoxIcon.Error); return 1; }
+                catch (Exception e) { if (SetupGate.Silent(args)) { SilentLog(args, "NS Remote se nepodařilo spustit: " + e.Message); return 1; } if (!svc) MessageBox.Show(Tr.F("app.err.start", e.Message), "NS Remote", MessageBoxButtons.OK, MessageBoxIcon.Error); return 1; }
             if (dm == LibPaths.DllMode.InstalledPreload)
-                try { LibLoad.PreloadInstalled(exeDir, early, !svcLang); } catch { }
+                try { LibLoad.PreloadInstalled(exeDir, early, !svc); } catch { }
 
             // Service processes skip this; they may run in an account without this user's app
             // data.
-            if (!svcLang) LibLoad.Register(appData);
+            if (!svc) LibLoad.Register(appData);
             return Start(args);
         }
         static bool ServiceArgs(string[] args)
@@ -81,10 +81,10 @@ namespace TeltaRio
             {
                 AttachConsole(-1);
                 var lines = new System.Text.StringBuilder();
-                int rc0 = TrustSelfTest.Run(l => { lines.AppendLine(l); try { Console.WriteLine(l); } catch { } });
+                int rc = TrustSelfTest.Run(l => { lines.AppendLine(l); try { Console.WriteLine(l); } catch { } });
                 // vysledek se zapise i do souboru
                 try { File.WriteAllText(Path.Combine(Path.GetTempPath(), "teltario-selftest-trust.txt"), lines.ToString()); } catch { }
-                return rc0;
+                return rc;
             }
             // Only an exact single argument starts the clipboard child.
             if (args.Length == 1 && args[0] == "--clip-read") return ClipNative.ChildRead();
@@ -135,12 +135,12 @@ namespace TeltaRio
                 var opt = new SetupOptions();
                 bool portable = false;
                 // A newer installed version stops setup with code 3 and changes nothing.
-                Version ripe = Installer.NewerInstalled();
-                if (ripe != null)
+                Version newer = Installer.NewerInstalled();
+                if (newer != null)
                 {
-                    if (silent) Installer.Log(SetupGate.NewerText(ripe, "cs") + " Nic se nezměnilo (kód " + 3 + ").");
-                    else MessageBox.Show(SetupGate.NewerText(ripe, null), "NS Remote", MessageBoxButtons.OK, MessageBoxIcon.Information);
-                    return 3;
+                    if (silent) Installer.Log(SetupGate.NewerText(newer, "cs") + " Nic se nezměnilo (kód " + SetupGate.ExitNewer + ").");
+                    else MessageBox.Show(SetupGate.NewerText(newer, null), "NS Remote", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                    return SetupGate.ExitNewer;
                 }
                 try
                 {
@@ -150,16 +150,16 @@ namespace TeltaRio
                         Installer.Log("tichá instalace začíná (" + string.Join(" ", args) + ")");
                         bool launch;
                         try { launch = Installer.Install(self, opt, null); }
-                        catch (NewerInstalledException nx) { Installer.Log(SetupGate.NewerText(nx.Installed, "cs") + " Nic se nezměnilo (kód " + 3 + ")."); return 3; }
+                        catch (NewerInstalledException nx) { Installer.Log(SetupGate.NewerText(nx.Installed, "cs") + " Nic se nezměnilo (kód " + SetupGate.ExitNewer + ")."); return SetupGate.ExitNewer; }
                         Installer.Log("panel nainstalovaný v " + InstallDir);
-                        int rc = 0;
+                        int rc = SetupGate.ExitOk;
                         // Silent exit codes: 0 done, 1 install failed, 2 panel installed but the
                         // service not, 3 a newer version is present.
                         if (Elevate.SilentService(args))
                         {
-                            int si = HostService.InstallFromCode(InstalledExe, !HostService.IsAdmin(), true);
-                            Installer.Log(si == 0 ? "služba nainstalovaná" : "služba se nenainstalovala: " + SetupGate.ScriptExitText(si) + " (návratový kód " + 2 + ")");
-                            if (si != 0) rc = 2;
+                            int svcCode = HostService.InstallFromCode(InstalledExe, !HostService.IsAdmin(), true);
+                            Installer.Log(svcCode == 0 ? "služba nainstalovaná" : "služba se nenainstalovala: " + SetupGate.ScriptExitText(svcCode) + " (návratový kód " + SetupGate.ExitService + ")");
+                            if (svcCode != 0) rc = SetupGate.ExitService;
                         }
                         else Installer.Log("/noservice: služba se neinstaluje");
                         if (launch) try { LaunchInstalled(true); } catch { }
@@ -172,7 +172,7 @@ namespace TeltaRio
                     {
                         var wizard = new Wizard(opt, self);
                         // A closed wizard gives 3 when it found a newer version, otherwise 1.
-                        if (wizard.ShowDialog() != DialogResult.OK) return wizard.Newer ? 3 : 1;
+                        if (wizard.ShowDialog() != DialogResult.OK) return wizard.Newer ? SetupGate.ExitNewer : SetupGate.ExitFailed;
                     }
                     if (opt.RunOnly)
                     {
@@ -186,13 +186,13 @@ namespace TeltaRio
                         LibLoad.PreloadNative(InstallDir);
                         Run(); return 0;
                     }
-                    return 0;
+                    return SetupGate.ExitOk;
                 }
                 catch (Exception e)
                 {
-                    if (silent) Installer.Log("instalace se nepovedla: " + e.Message + " (návratový kód " + 1 + ")");
+                    if (silent) Installer.Log("instalace se nepovedla: " + e.Message + " (návratový kód " + SetupGate.ExitFailed + ")");
                     else MessageBox.Show(Tr.F(portable ? "app.err.start" : "app.err.install", e.Message), "NS Remote", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                    return 1;
+                    return SetupGate.ExitFailed;
                 }
             }
             // The installed copy refreshes its payload and registration on every start before the
@@ -272,7 +272,7 @@ namespace TeltaRio
             string dest = null, fallback = null;
             // Falls back to a temp file when no log path was given or it is invalid.
             try { string lf = SetupGate.LogArg(args); if (lf != null) dest = Path.GetFullPath(lf); } catch { }
-            try { fallback = Path.Combine(Path.GetTempPath(), "TeltaRio-Setup.log"); } catch { }
+            try { fallback = Path.Combine(Path.GetTempPath(), SetupGate.LogName); } catch { }
             Installer.OpenLog(dest, fallback);
         }
         static void SilentLog(string[] args, string text) { OpenSilentLog(args); Installer.Log(text); }

@@ -41,7 +41,7 @@ namespace TeltaRio
                     k.SetValue("Pending", val, RegistryValueKind.String);
                 // The ticket is written first so Handle already finds it. Custom service command
                 // codes must lie in 128–255, which 200–202 do.
-                using (var sc = new ServiceController("TeltaRioHost"))
+                using (var sc = new ServiceController(HostService.SvcName))
                     sc.ExecuteCommand(cmd);
                 return true;
             }

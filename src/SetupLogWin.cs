@@ -56,10 +56,10 @@ namespace TeltaRio
         static extern uint GetLongPathNameW(string shortPath, StringBuilder buf, uint len);
 
         [DllImport("kernel32.dll", SetLastError = true)]
-        static extern bool GetFileInformationByHandle(SafeFileHandle h, out Bhfi info);
+        static extern bool GetFileInformationByHandle(SafeFileHandle h, out BY_HANDLE_FILE_INFORMATION info);
 
         [StructLayout(LayoutKind.Sequential)]
-        struct Bhfi
+        struct BY_HANDLE_FILE_INFORMATION
         {
             public uint Attributes;
             public System.Runtime.InteropServices.ComTypes.FILETIME Created;
@@ -220,8 +220,8 @@ namespace TeltaRio
                 if (dir == null) { notes.Add(full + ": bez slozky"); return null; }
                 // The expected file path is built from the long form of the folder, so a short 8.3
                 // folder name still matches the final path of the handle.
-                string dirLong = Path.Combine(LongPath(dir), Path.GetFileName(full));
-                int err; bool created; string why; Bhfi info;
+                string fullLong = Path.Combine(LongPath(dir), Path.GetFileName(full));
+                int err; bool created; string why; BY_HANDLE_FILE_INFORMATION info;
                 if (checkDir)
                 {
                     // OpenReparsePoint opens a junction or link itself rather than its target, so
@@ -231,7 +231,7 @@ namespace TeltaRio
                         ShareRead | ShareWrite, IntPtr.Zero, OpenExisting,
                         BackupSemantics | OpenReparsePoint, IntPtr.Zero);
                     if (d.IsInvalid) { notes.Add(dir + ": slozka nejde otevrit (" + Marshal.GetLastWin32Error() + ")"); return null; }
-                    Bhfi di;
+                    BY_HANDLE_FILE_INFORMATION di;
                     if (!GetFileInformationByHandle(d, out di)) { notes.Add(dir + ": nejde cist"); return null; }
                     var dsec = Security(d);
                     string dp = SetupGate.LogDirProblem((di.Attributes & AttrDirectory) != 0,
@@ -253,7 +253,7 @@ namespace TeltaRio
                 if (!GetFileInformationByHandle(f, out info)) why = "nejde cist";
                 else why = SetupGate.LogFileProblem((info.Attributes & AttrDirectory) != 0,
                     (info.Attributes & AttrReparse) != 0, info.Links,
-                    Security(f).owner, dirLong, FinalPath(f), SelfSid());
+                    Security(f).owner, fullLong, FinalPath(f), SelfSid());
                 if (why != null)
                 {
                     // Only a file this call created is marked for deletion. A pre-existing file
@@ -295,7 +295,7 @@ namespace TeltaRio
                     return;
                 }
                 byte[] data = enc.GetBytes(text);
-                Bhfi info;
+                BY_HANDLE_FILE_INFORMATION info;
                 // Bom jen u noveho souboru. Jinak by rozbil pokracovani staroho logu.
                 if (GetFileInformationByHandle(h, out info) && info.SizeHigh == 0 && info.SizeLow == 0)
                     data = Concat(new byte[] { 0xEF, 0xBB, 0xBF }, data);
