@@ -87,7 +87,7 @@ namespace TeltaRio
         // Spolecny zamek pro vsechny operace nad souborem a pameti.
         private readonly object gate = new object();
         internal bool LegacyActive { get { return now() < LegacyUntil; } }
-        private long Unix { get { return (long)(now() - Epoch0).TotalSeconds; } }
+        private long Unix { get { return (long)(now() - Epoch).TotalSeconds; } }
         // Deadline pro tento konkretni pocitac - viz LegacyUntil.
         internal DateTime LegacyDeadline
         {
@@ -99,7 +99,7 @@ namespace TeltaRio
                 // The deadline is the earlier of taken + 30 days and LegacyUntil. For example, a
                 // snapshot taken on 2027-01-20 ends at LegacyUntil on 2027-01-31, not on
                 // 2027-02-19.
-                DateTime byTaken = Epoch0.AddSeconds(LegacyTakenAt) + TofuWindow;
+                DateTime byTaken = Epoch.AddSeconds(LegacyTakenAt) + TofuWindow;
                 return byTaken < LegacyUntil ? byTaken : LegacyUntil;
             }
         }
@@ -115,7 +115,7 @@ namespace TeltaRio
             using (SHA256 sha = SHA256.Create())
                 return Convert.ToBase64String(sha.ComputeHash(raw));
         }
-        private bool Rv(string k) { return k != null && Revoked.Contains(KeyHash(k)); }
+        private bool IsRevokedLocked(string k) { return k != null && Revoked.Contains(KeyHash(k)); }
 
         internal void Load(bool upgrade)
         {
@@ -188,7 +188,7 @@ namespace TeltaRio
                         Signer = Canon.Str(e, "signer"),
                         Sig = Canon.Str(e, "sig"),
                         Chain = e.TryGetValue("chain", out var ch) && ch is ArrayList ? (ArrayList)ch
-                            : new ArrayList(ch is IEnumerable && !(ch is string) && !(ch is IDictionary) ? ((IEnumerable)ch).Cast<object>().ToList() : (List<object>)new List<object>()),
+                            : new ArrayList(ch is IEnumerable && !(ch is string) && !(ch is IDictionary) ? ((IEnumerable)ch).Cast<object>().ToList() : new List<object>()),
                         Got = Convert.ToInt64(e.TryGetValue("got", out var g) && g != null ? g : 0) });
                 }
                 foreach (var item in Arr(d, "revoked"))
@@ -198,9 +198,9 @@ namespace TeltaRio
                     if (s != null) Revoked.Add(s.StartsWith("p256:", StringComparison.Ordinal) ? KeyHash(s) : s);
                 }
                 RevokedFull = d.TryGetValue("revokedFull", out var rf) && rf is bool && (bool)rf;
-                object dum;
-                if (d.TryGetValue("seen", out dum) && dum is IDictionary<string, object>)
-                    foreach (var kv in (IDictionary<string, object>)dum)
+                object dseen;
+                if (d.TryGetValue("seen", out dseen) && dseen is IDictionary<string, object>)
+                    foreach (var kv in (IDictionary<string, object>)dseen)
                     {
                         long t;
                         if (long.TryParse(Canon.Id(kv.Value) ?? "", out t)) Seen[kv.Key] = t;
@@ -212,9 +212,9 @@ namespace TeltaRio
                         long t;
                         if (long.TryParse(Canon.Id(kv.Value) ?? "", out t)) Tomb[kv.Key] = t;
                     }
-                object dom;
-                if (d.TryGetValue("orgmem", out dom) && dom is IDictionary<string, object>)
-                    foreach (var kv in (IDictionary<string, object>)dom)
+                object dorgmem;
+                if (d.TryGetValue("orgmem", out dorgmem) && dorgmem is IDictionary<string, object>)
+                    foreach (var kv in (IDictionary<string, object>)dorgmem)
                     {
                         long t;
                         if (long.TryParse(Canon.Id(kv.Value) ?? "", out t)) OrgMemTs[kv.Key] = t;
@@ -224,11 +224,11 @@ namespace TeltaRio
                 object v2;
                 long p2;
                 PwLast = long.TryParse(Canon.Id(d.TryGetValue("pwlast", out v2) ? v2 : null) ?? "", out p2) ? p2 : 0;
-                int cli;
-                long clags;
+                int denies;
+                long denyLast;
                 // The stored counter is clamped to 1000, the same ceiling AddClaimDeny keeps.
-                ClaimDenies = int.TryParse(Canon.Id(d.TryGetValue("clmiss", out v2) ? v2 : null) ?? "", out cli) ? Math.Min(cli, 1000) : 0;
-                ClaimDenyLast = long.TryParse(Canon.Id(d.TryGetValue("clmisslast", out v2) ? v2 : null) ?? "", out clags) ? clags : 0;
+                ClaimDenies = int.TryParse(Canon.Id(d.TryGetValue("clmiss", out v2) ? v2 : null) ?? "", out denies) ? Math.Min(denies, 1000) : 0;
+                ClaimDenyLast = long.TryParse(Canon.Id(d.TryGetValue("clmisslast", out v2) ? v2 : null) ?? "", out denyLast) ? denyLast : 0;
                 object lg;
                 if (d.TryGetValue("legacy", out lg) && lg is IDictionary<string, object>)
                 {
@@ -332,7 +332,7 @@ namespace TeltaRio
         internal HashSet<string> AccountClosure(string acct, IEnumerable<string> roots, List<Cert> certs)
         {
             // Revoked or null roots never start the closure.
-            var trusted = new HashSet<string>(roots.Where(r => r != null && !Rv(r)));
+            var trusted = new HashSet<string>(roots.Where(r => r != null && !IsRevokedLocked(r)));
             bool grew = true;
             // The list is scanned repeatedly until a full pass adds nothing, so chains are
             // accepted in any order. Each pass adds at least one key or stops, so the loop ends
@@ -342,7 +342,7 @@ namespace TeltaRio
                 grew = false;
                 foreach (var c in certs)
                     if (c.Type == "tk" && c.Acct == acct && !trusted.Contains(c.Pub)
-                        && trusted.Contains(c.Signer) && !Rv(c.Pub) && c.Valid())
+                        && trusted.Contains(c.Signer) && !IsRevokedLocked(c.Pub) && c.Valid())
                     {
                         trusted.Add(c.Pub);
                         grew = true;
@@ -376,20 +376,20 @@ namespace TeltaRio
         internal Dictionary<string, (string acct, string role)> OrgClosure(string org, string orgAk, List<Cert> certs, string leafAcct = null)
         {
             var t = new Dictionary<string, (string acct, string role)>();
-            if (orgAk == null || Rv(orgAk)) return t;
+            if (orgAk == null || IsRevokedLocked(orgAk)) return t;
             // The org root key stands for the org owner, with no account.
             t[orgAk] = (null, "owner");
             // Accounts whose tk is signed directly by the org key get no orgmem role. Their role
             // comes only from that direct key.
             var members = new HashSet<string>(certs.Where(c => c.Type == "tk" && c.Signer == orgAk
-                                           && c.Acct != null && !Rv(c.Pub) && c.Valid()).Select(c => c.Acct));
+                                           && c.Acct != null && !IsRevokedLocked(c.Pub) && c.Valid()).Select(c => c.Acct));
             bool grew = true;
             while (grew)
             {
                 grew = false;
                 foreach (var c in certs)
                 {
-                    if (t.ContainsKey(c.Pub) || Rv(c.Pub)) continue;
+                    if (t.ContainsKey(c.Pub) || IsRevokedLocked(c.Pub)) continue;
                     (string acct, string role) signer;
                     if (!t.TryGetValue(c.Signer, out signer)) continue;
                     string why;
@@ -433,7 +433,7 @@ namespace TeltaRio
             chain = Cert.ParseChain(g.Chain, out chainOk);
             if (!chainOk)  { err = "neplatny retez"; return false; }
             // Signer key must chain to the owner key (owner's TOFU pin)
-            if (Rv(g.Signer) || !AccountClosure(Owner.Acct, new[] { Owner.Ak }, chain).Contains(g.Signer))
+            if (IsRevokedLocked(g.Signer) || !AccountClosure(Owner.Acct, new[] { Owner.Ak }, chain).Contains(g.Signer))
             { err = "podepsal klic, ktery neretezi k majiteli"; return false; }
             if (!TrustCrypto.Verify(g.Signer, payload, g.Sig)) { err = "spatny podpis"; return false; }
             long gts;
@@ -464,28 +464,28 @@ namespace TeltaRio
             return dropped.Count > 0;
         }
 
-        internal bool IsRevoked(string k) { lock (gate) { return Rv(k); } }
+        internal bool IsRevoked(string k) { lock (gate) { return IsRevokedLocked(k); } }
 
         // ---- aplikace dat dorucenych ze serveru ----
         private static Grant GrantFrom(IDictionary<string, object> item)
         {
-            var sendRoot = item.TryGetValue("grant", out var gv) ? gv as IDictionary<string, object> : null;
-            if (sendRoot == null) return null;
+            var grantObj = item.TryGetValue("grant", out var gv) ? gv as IDictionary<string, object> : null;
+            if (grantObj == null) return null;
             object chain;
             // The chain is taken from inside the grant first and from the item only as a fallback.
-            object rawChain = sendRoot.TryGetValue("chain", out chain) ? chain : item.TryGetValue("chain", out var tc) ? tc : null;
+            object rawChain = grantObj.TryGetValue("chain", out chain) ? chain : item.TryGetValue("chain", out var tc) ? tc : null;
             var chainList = rawChain as ArrayList
                 ?? (rawChain is IEnumerable chainSeq && !(rawChain is string) && !(rawChain is IDictionary) ? new ArrayList(chainSeq.Cast<object>().ToList()) : new ArrayList());
             return new Grant
             {
-                Device = Canon.Str(sendRoot, "device"),
-                Kind = Canon.Str(sendRoot, "kind"),
-                Target = Canon.Str(sendRoot, "target"),
-                RootPub = Canon.Str(sendRoot, "rootpub"),
-                Role = Canon.Str(sendRoot, "role"),
-                Ts = Canon.Str(sendRoot, "ts"),
-                Signer = Canon.Str(sendRoot, "signer", "signerPub"),
-                Sig = Canon.Str(sendRoot, "sig"),
+                Device = Canon.Str(grantObj, "device"),
+                Kind = Canon.Str(grantObj, "kind"),
+                Target = Canon.Str(grantObj, "target"),
+                RootPub = Canon.Str(grantObj, "rootpub"),
+                Role = Canon.Str(grantObj, "role"),
+                Ts = Canon.Str(grantObj, "ts"),
+                Signer = Canon.Str(grantObj, "signer", "signerPub"),
+                Sig = Canon.Str(grantObj, "sig"),
                 Chain = chainList,
             };
         }
@@ -592,19 +592,19 @@ namespace TeltaRio
                     {
                         // The tombstone is set to at least now − 600 s and above every stored
                         // membership ts, so all older orgmem for that account becomes stale.
-                        long now = Unix - EpochSkew;
-                        foreach (var kv in OrgMemTs) if (kv.Key.EndsWith("|" + ua, StringComparison.Ordinal) && kv.Value > now) now = kv.Value;
+                        long cutoff = Unix - EpochSkew;
+                        foreach (var kv in OrgMemTs) if (kv.Key.EndsWith("|" + ua, StringComparison.Ordinal) && kv.Value > cutoff) cutoff = kv.Value;
                         string k = "orgmem|" + ua;
                         long old;
-                        if (!Tomb.TryGetValue(k, out old) || now > old)
+                        if (!Tomb.TryGetValue(k, out old) || cutoff > old)
                         {
-                            Tomb[k] = now; changed = true;
+                            Tomb[k] = cutoff; changed = true;
                             log("duvera: clen organizace " + ua + " odebran, jeho starsi clenstvi uz neplati");
                         }
                     }
-                    var lv = new HashSet<string>(orgItems.Select(ItemAcct).Where(a => a != null), StringComparer.Ordinal);
-                    if (!lv.SetEquals(OrgListed))
-                    { OrgListed.Clear(); OrgListed.UnionWith(lv.Take(SeenCap)); changed = true; }
+                    var listed = new HashSet<string>(orgItems.Select(ItemAcct).Where(a => a != null), StringComparer.Ordinal);
+                    if (!listed.SetEquals(OrgListed))
+                    { OrgListed.Clear(); OrgListed.UnionWith(listed.Take(SeenCap)); changed = true; }
                 }
                 foreach (var item in list)
                 {
@@ -619,12 +619,12 @@ namespace TeltaRio
                     // A grant already held with the same signature and root is skipped, so its Got
                     // time is not reset.
                     if (old != null && old.Sig == g.Sig && old.RootPub == g.RootPub) continue;
-                    long gts2, gotT;
-                    if (Tomb.TryGetValue(g.Kind + "|" + g.Target, out gotT))
+                    long gts2, tombTs;
+                    if (Tomb.TryGetValue(g.Kind + "|" + g.Target, out tombTs))
                     {
                         // A grant whose ts is at or below the tombstone is refused. A grant with
                         // an unparsable ts passes this check and is left to GrantValid.
-                        if (long.TryParse(g.Ts ?? "", out gts2) && gts2 <= gotT)
+                        if (long.TryParse(g.Ts ?? "", out gts2) && gts2 <= tombTs)
                         { log("duvera: grant pro " + g.Kind + " " + g.Target + " odmitnut: starsi nez odebrani"); continue; }
                     }
                     string fail;
@@ -764,7 +764,7 @@ namespace TeltaRio
             {
                 // Only orgmem that the closure itself accepted for the same account, with a
                 // trusted signer, is recorded.
-                if (c.Type != "orgmem" || c.Org != org || !t.TryGetValue(c.Pub, out var lane) || lane.acct != c.Acct || !t.ContainsKey(c.Signer) || !c.Valid()) continue;
+                if (c.Type != "orgmem" || c.Org != org || !t.TryGetValue(c.Pub, out var who) || who.acct != c.Acct || !t.ContainsKey(c.Signer) || !c.Valid()) continue;
                 long ts;
                 string why;
                 if (!long.TryParse(c.Ts ?? "", out ts) || OrgMemStale(c, acct, out why)) continue;
@@ -844,7 +844,7 @@ namespace TeltaRio
         {
             long u;
             return long.TryParse(ts ?? "", out u) && u > 0
-                ? Epoch0.AddSeconds(u).ToString("yyyy-MM-dd HH:mm 'UTC'", CultureInfo.InvariantCulture) : "?";
+                ? Epoch.AddSeconds(u).ToString("yyyy-MM-dd HH:mm 'UTC'", CultureInfo.InvariantCulture) : "?";
         }
 
         // Dvojice (acct, ak) majitele pod jednim zamkem.
@@ -960,7 +960,7 @@ namespace TeltaRio
                 // another session.
                 if (blob == null || TrustCrypto.ParsePub(tk) == null || !TrustCrypto.Verify(tk, blob, Canon.Str(auth2, "sig")))
                     return new Verdict { Why = "spatny podpis relace" };
-                if (Rv(tk))
+                if (IsRevokedLocked(tk))
                     return new Verdict { Why = "klic technika je odvolany" };
                 List<Cert> chain;
                 bool chOk;
@@ -1004,11 +1004,10 @@ namespace TeltaRio
                                      : cnd.Any(m => m.Value.Item2 == "view") ? "view" : cnd[0].Value.Item2;
                             string leaf = chain.FirstOrDefault(c => c.Type == "orgmem" && c.Acct == acct && t.ContainsKey(c.Pub))?.Pub;
                             if (leaf == null) leaf = role == "owner" ? g.RootPub : null;
-                            string leafAk = leaf;
                             if (MarkSeen(t.Keys) | MarkOrgMem(g.Target, chain, t, acct)) Save();
                             // View applies if either the membership role or the org grant is
                             // "view".
-                            return new Verdict { Ok = true, Via = "org", TechAk = leafAk, View = role == "view" || g.Role == "view" };
+                            return new Verdict { Ok = true, Via = "org", TechAk = leaf, View = role == "view" || g.Role == "view" };
                         }
                     }
                 }
@@ -1026,13 +1025,13 @@ namespace TeltaRio
             var ks = new string[] { Canon.Str(auth2, "ak", "akpub") };
             foreach (var k in ks)
             {
-                if (TrustCrypto.ParsePub(k) == null || k == tk || Rv(k)) continue;
+                if (TrustCrypto.ParsePub(k) == null || k == tk || IsRevokedLocked(k)) continue;
                 if (AccountClosure(acct, new[] { k }, chain).Contains(tk)) return k;
             }
             return null;
         }
 
-        private static readonly DateTime Epoch0 = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+        private static readonly DateTime Epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
         // Overeni auth2 v relaci heslem; vraci klic uctu k pripnuti nebo null.
         internal string VerifyPasswordAuth2(string sid, string devE2E, string panelE2E, string acct,
                                             IDictionary<string, object> auth2)
@@ -1045,7 +1044,7 @@ namespace TeltaRio
                 // Unlike VerifySession, tk is not parsed first, so this relies on Verify failing
                 // for a malformed tk.
                 if (blob == null || !TrustCrypto.Verify(tk, blob, Canon.Str(auth2, "sig"))) return null;
-                if (Rv(tk)) return null;
+                if (IsRevokedLocked(tk)) return null;
                 List<Cert> chain;
                 bool chOk;
                 chain = Cert.ParseChain(auth2.TryGetValue("chain", out var ch) ? ch : null, out chOk);

@@ -16,7 +16,7 @@ namespace TeltaRio
 
         // Novejsi verze ceka, az skonci pripojeni.
         static bool pending;
-        static Timer web;
+        static Timer webTimer;
 
         internal static async Task<(Version Ver, string Sig)> Latest()
         {
@@ -61,17 +61,17 @@ namespace TeltaRio
         /// </summary>
         internal static void StartWebCheck()
         {
-            if (Program.Portable || web != null) return;
-            web = new Timer { Interval = SvcUpdate.PanelWebMs(true) };
-            web.Tick += async (s, e) =>
+            if (Program.Portable || webTimer != null) return;
+            webTimer = new Timer { Interval = SvcUpdate.PanelWebMs(true) };
+            webTimer.Tick += async (s, e) =>
             {
-                web.Stop();
+                webTimer.Stop();
                 try { await WebCheck(); }
                 catch (Exception x) { HostAgent.Log("aktualizace: " + x.Message); }
-                web.Interval = SvcUpdate.PanelWebMs(pending);
-                web.Start();
+                webTimer.Interval = SvcUpdate.PanelWebMs(pending);
+                webTimer.Start();
             };
-            web.Start();
+            webTimer.Start();
         }
 
         static async Task WebCheck()

@@ -156,11 +156,11 @@ namespace TeltaRio
                 using (var pipe = new AnonymousPipeServerStream(PipeDirection.In, HandleInheritability.Inheritable))
                 {
                     // STARTF_USESTDHANDLES: dítě dostane jen zapisovací konec roury jako stdout
-                    var si = new Wallpaper.SI { cb = Marshal.SizeOf(typeof(Wallpaper.SI)), desktop = @"winsta0\default", flags = 0x100,
-                        o = pipe.ClientSafePipeHandle.DangerousGetHandle() };
+                    var si = new Wallpaper.StartupInfo { cb = Marshal.SizeOf(typeof(Wallpaper.StartupInfo)), lpDesktop = @"winsta0\default", dwFlags = 0x100,
+                        hStdOutput = pipe.ClientSafePipeHandle.DangerousGetHandle() };
                     // 0x08000000 CREATE_NO_WINDOW, 0x0400 CREATE_UNICODE_ENVIRONMENT
                     if (!Wallpaper.CreateProcessAsUser(tok, exe, "\"" + exe + "\" --clip-read", IntPtr.Zero, IntPtr.Zero, true,
-                            0x08000000 | 0x0400, env, Path.GetDirectoryName(exe), ref si, out Wallpaper.PI pi))
+                            0x08000000 | 0x0400, env, Path.GetDirectoryName(exe), ref si, out Wallpaper.ProcInfo pi))
                         throw new Win32Exception(Marshal.GetLastWin32Error());
                     // vlastní kopie zapisovacího konce pryč, jinak čtení nikdy neskončí
                     pipe.DisposeLocalCopyOfClientHandle();
@@ -178,15 +178,15 @@ namespace TeltaRio
                             }
                             return true;
                         });
-                        if (!copy.Wait(TimeoutMs)) { TerminateProcess(pi.hp, 1); err = "ctecka schranky neodpovedela do " + TimeoutMs / 1000 + " s"; return null; }
-                        if (!copy.Result) { TerminateProcess(pi.hp, 1); err = "ctecka schranky: ramec je prilis dlouhy"; return null; }
-                        Wallpaper.WaitForSingleObject(pi.hp, 2000);
-                        GetExitCodeProcess(pi.hp, out int code);
+                        if (!copy.Wait(TimeoutMs)) { TerminateProcess(pi.hProcess, 1); err = "ctecka schranky neodpovedela do " + TimeoutMs / 1000 + " s"; return null; }
+                        if (!copy.Result) { TerminateProcess(pi.hProcess, 1); err = "ctecka schranky: ramec je prilis dlouhy"; return null; }
+                        Wallpaper.WaitForSingleObject(pi.hProcess, 2000);
+                        GetExitCodeProcess(pi.hProcess, out int code);
                         if (code == 2) { err = "ctecka schranky nema kam psat (kod 2)"; return null; }
                         if (code == 3) { err = "ctecka schranky nezapsala vysledek (kod 3)"; return null; }
                         return ClipWire.Decode(buf.ToArray(), out err, out tooLong);
                     }
-                    finally { UserFiles.CloseHandle(pi.ht); UserFiles.CloseHandle(pi.hp); }
+                    finally { UserFiles.CloseHandle(pi.hThread); UserFiles.CloseHandle(pi.hProcess); }
                 }
             }
             finally

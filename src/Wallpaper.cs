@@ -80,9 +80,9 @@ namespace TeltaRio
         }
 
         [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-        static extern bool SystemParametersInfo(uint a, uint b, StringBuilder c, uint d);
+        static extern bool SystemParametersInfo(uint uiAction, uint uiParam, StringBuilder pvParam, uint fWinIni);
         [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-        static extern bool SystemParametersInfo(uint a, uint b, string c, uint d);
+        static extern bool SystemParametersInfo(uint uiAction, uint uiParam, string pvParam, uint fWinIni);
 
         [DllImport("wtsapi32.dll", SetLastError = true)]
         static extern bool WTSQueryUserToken(int session, out IntPtr token);
@@ -98,17 +98,17 @@ namespace TeltaRio
         internal static extern bool DestroyEnvironmentBlock(IntPtr env);
 
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-        internal struct SI
+        internal struct StartupInfo
         {
-            public int cb; public string r; public string desktop; public string title;
-            public int x, y, w, h, cx, cy, fill, flags;
-            public short show, r2; public IntPtr r3, i, o, e;
+            public int cb; public string lpReserved; public string lpDesktop; public string lpTitle;
+            public int dwX, dwY, dwXSize, dwYSize, dwXCountChars, dwYCountChars, dwFillAttribute, dwFlags;
+            public short wShowWindow, cbReserved2; public IntPtr lpReserved2, hStdInput, hStdOutput, hStdError;
         }
         [StructLayout(LayoutKind.Sequential)]
-        internal struct PI { public IntPtr hp, ht; public int pid, tid; }
+        internal struct ProcInfo { public IntPtr hProcess, hThread; public int dwProcessId, dwThreadId; }
         [DllImport("advapi32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
         internal static extern bool CreateProcessAsUser(IntPtr tok, string app, string cmd, IntPtr pa, IntPtr ta,
-            bool inherit, uint flags, IntPtr env, string dir, ref SI si, out PI pi);
+            bool inherit, uint flags, IntPtr env, string dir, ref StartupInfo si, out ProcInfo pi);
 
         // Runs this same executable in the user's session and waits for it briefly.
         static void RunAsUser(string mode)
@@ -122,17 +122,17 @@ namespace TeltaRio
                 // that user, so both helpers agree on the saved path.
                 CreateEnvironmentBlock(out env, token, false);
                 string exe = Application.ExecutablePath;
-                var si = new SI { cb = Marshal.SizeOf(typeof(SI)), desktop = @"winsta0\default" };
+                var si = new StartupInfo { cb = Marshal.SizeOf(typeof(StartupInfo)), lpDesktop = @"winsta0\default" };
                 // 0x08000000 is CREATE_NO_WINDOW; 0x0400 is CREATE_UNICODE_ENVIRONMENT, which the
                 // block from CreateEnvironmentBlock requires.
                 if (!CreateProcessAsUser(token, exe, "\"" + exe + "\" --wallpaper " + mode,
                         IntPtr.Zero, IntPtr.Zero, false, 0x08000000 | 0x0400, env,
-                        Path.GetDirectoryName(exe), ref si, out PI pi))
+                        Path.GetDirectoryName(exe), ref si, out ProcInfo pi))
                     throw new Win32Exception(Marshal.GetLastWin32Error());
                 // Waits up to eight seconds, keeping the lock held until the helper finishes. A
                 // slower helper keeps running unobserved.
-                WaitForSingleObject(pi.hp, 8000);
-                CloseHandle(pi.ht); CloseHandle(pi.hp);
+                WaitForSingleObject(pi.hProcess, 8000);
+                CloseHandle(pi.hThread); CloseHandle(pi.hProcess);
             }
             finally
             {
