@@ -303,15 +303,15 @@ namespace TeltaRio
             Check(Has(store.ApplyServerAcl(new List<Dictionary<string, object>> { Item(1L, "owner", null, null, null), Item(40L, "paired", null, null, null) }, null, false, null), 40L), "spárovaný účet platí");
             Check(store.VerifySession("q", "DEVPUB", "PANELPUB", "40", Auth2("q", "40", pairTk, new object[] { TkCert("40", pairTk, pairAk, "Notebook") })).Ok, "spárovaný účet se připojí svým TK");
 
-            AuditTests(dir, "123456789");
+            SessionTests(dir, "123456789");
             ConsentTests();
-            FourthAuditTests(dir, "123456789");
-            FifthAuditTests(dir, "123456789");
-            SixthAuditTests(dir, "123456789");
-            SeventhAuditTests(dir, "123456789");
-            EighthAuditTests(dir, "123456789");
-            NinthAuditTests(dir, "123456789");
-            TenthAuditTests();
+            ResumeKeyTests(dir, "123456789");
+            ClaimPromptTests(dir, "123456789");
+            ClaimKeyMatchTests(dir, "123456789");
+            CanonicalKeyTests(dir, "123456789");
+            DataAclTests(dir, "123456789");
+            InstallScriptTests(dir, "123456789");
+            InstallHardeningTests();
             FirewallTests();
             PauseTests(dir);
             AiTests();

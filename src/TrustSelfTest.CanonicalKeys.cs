@@ -12,11 +12,11 @@ namespace TeltaRio {
     internal static partial class TrustSelfTest {
 
         // ----------------------------------------------------------------
-        // Sedmé kolo auditu: nekanonické klíče se odmítnou bez okna i bez
+        // Nekanonické klíče se odmítnou bez okna i bez
         // dotazu na server, majitel se připne jen po akmatch:true, po
         // akmatch:false následuje pauza a dotazy na server hlídá místní limit.
         // ----------------------------------------------------------------
-        static void SeventhAuditTests(string dir, string dev) {
+        static void CanonicalKeyTests(string dir, string dev) {
             // monotónní i nástěnný čas řídí test
             TimeSpan mono = TimeSpan.FromHours(3);
             DateTime wall = new DateTime(2026, 11, 22, 9, 0, 0, DateTimeKind.Utc);
@@ -58,44 +58,44 @@ namespace TeltaRio {
                 asked = 0; looked = 0;
                 // The lookup stub would answer nothing useful, but the check below needs looked ==
                 // 0, so the key must be refused before the server is asked at all.
-                var bez = OwnerClaim.Ask(storeG, MyAcct, bMezera, chMezera, lk(null, null), false, false, ans(true)).GetAwaiter().GetResult();
+                var spaced = OwnerClaim.Ask(storeG, MyAcct, bMezera, chMezera, lk(null, null), false, false, ans(true)).GetAwaiter().GetResult();
                 // PinOwner is reached only when Ask returned a key; a refused claim must leave
-                // needOwnerG false and the store without an owner.
-                bool needOwnerG = bez.Item1 != null && storeG.PinOwner(bez.Item1, out _);
-                // V1 PoC: certifikát podepsaný na mezerovaný klíč nesmí útočníka pustit dovnitř
-                var reqPoc = Canon.Sess("S1", "DEVPUB", "PANELPUB", MyAcct);
-                var authPoc = new Dictionary<string, object> {
+                // pinnedG false and the store without an owner.
+                bool pinnedG = spaced.Item1 != null && storeG.PinOwner(spaced.Item1, out _);
+                // Certifikát podepsaný na mezerovaný klíč nesmí útočníka pustit dovnitř
+                var reqSpaced = Canon.Sess("S1", "DEVPUB", "PANELPUB", MyAcct);
+                var authSpaced = new Dictionary<string, object> {
                     { "t", "auth2" }, { "acct", MyAcct }, { "tk", A.Pub },
-                    { "chain", chMezera }, { "sig", A.Sign(reqPoc) } };
+                    { "chain", chMezera }, { "sig", A.Sign(reqSpaced) } };
                 // Even with no owner pinned, the session signed with the account key over a chain
                 // whose signer is the spaced key must not verify.
-                var vPoc = storeG.VerifySession("S1", "DEVPUB", "PANELPUB", MyAcct, authPoc);
-                Check(asked == 0 && looked == 0 && !needOwnerG
-                      && bez.Item2 == OwnerClaim.BadKeyErr && storeG.Owner == null && !vPoc.Ok,
+                var spacedVerdict = storeG.VerifySession("S1", "DEVPUB", "PANELPUB", MyAcct, authSpaced);
+                Check(asked == 0 && looked == 0 && !pinnedG
+                      && spaced.Item2 == OwnerClaim.BadKeyErr && storeG.Owner == null && !spacedVerdict.Ok,
                       "V1 PoC: nekanonický akpub = odmítnuto bez okna i bez dotazu na server, nic nepřipnuto, útočník se nepřipojí");
 
                 // --- B. Server bez „akmatch“, timeout, bez spojení a rate-limit: vždy bez okna, nic nepřiřazeno ---
                 var chOk = new ArrayList { TkCert(MyAcct, A, B, "PC") };
                 asked = 0;
-                var bez2 = OwnerClaim.Ask(storeG, MyAcct, bAk, chOk,
+                var noAkmatch = OwnerClaim.Ask(storeG, MyAcct, bAk, chOk,
                     lk(null, "old"), false, false, ans(true)).GetAwaiter().GetResult();
                 // A missing akmatch is treated as unverified rather than as a match, so an older
                 // server cannot open the prompt.
-                Check(asked == 0 && bez2.Item1 == null && bez2.Item2 == OwnerClaim.ServerUnverifiedErr && storeG.Owner == null,
+                Check(asked == 0 && noAkmatch.Item1 == null && noAkmatch.Item2 == OwnerClaim.ServerUnverifiedErr && storeG.Owner == null,
                       "V1 PoC: chybějící akmatch (starý server) = bez okna, nic nepřiřazeno");
-                var bez2b = OwnerClaim.Ask(storeG, MyAcct, bAk, chOk,
+                var timedOut = OwnerClaim.Ask(storeG, MyAcct, bAk, chOk,
                     lk(null, "timeout"), false, false, ans(true)).GetAwaiter().GetResult();
-                Check(asked == 0 && bez2b.Item1 == null && bez2b.Item2 == "Server teď nejde ověřit, zkuste přiřazení za chvíli.", "V1: timeout = „Server teď nejde ověřit, zkuste přiřazení za chvíli.“");
+                Check(asked == 0 && timedOut.Item1 == null && timedOut.Item2 == "Server teď nejde ověřit, zkuste přiřazení za chvíli.", "V1: timeout = „Server teď nejde ověřit, zkuste přiřazení za chvíli.“");
                 // bez spojení se serverem
                 OwnerClaim.ResetForTest(() => mono, () => wall);
-                var bez2c = OwnerClaim.Ask(storeG, MyAcct, bAk, chOk, null /* bez spojení */, false, false, ans(true)).GetAwaiter().GetResult();
-                Check(asked == 0 && bez2c.Item1 == null && bez2c.Item2 == OwnerClaim.ServerOfflineErr,
+                var offline = OwnerClaim.Ask(storeG, MyAcct, bAk, chOk, null /* bez spojení */, false, false, ans(true)).GetAwaiter().GetResult();
+                Check(asked == 0 && offline.Item1 == null && offline.Item2 == OwnerClaim.ServerOfflineErr,
                       "V1: bez spojení se serverem = bez okna");
-                var bez2d = OwnerClaim.Ask(storeG, MyAcct, bAk, chOk,
+                var rateLimited = OwnerClaim.Ask(storeG, MyAcct, bAk, chOk,
                     lk(false, "rate"), false, false, ans(true)).GetAwaiter().GetResult();
                 // akmatch:false together with "rate" still counts as a timeout and must not start
                 // the pause, unlike the plain akmatch:false in section I.
-                Check(asked == 0 && bez2d.Item1 == null && bez2d.Item2 == OwnerClaim.ServerTimeoutErr && !OwnerClaim.Paused,
+                Check(asked == 0 && rateLimited.Item1 == null && rateLimited.Item2 == OwnerClaim.ServerTimeoutErr && !OwnerClaim.Paused,
                       "V1: rate-limit serveru = bez okna, bez pauzy");
                 OwnerClaim.ResetForTest(() => mono, () => wall);
 
@@ -159,24 +159,24 @@ namespace TeltaRio {
                 // its signature, decides whether it is rejected.
                 grNc["rootpub"] = NonCanonical(C.Pub)["base64 bez paddingu"];
                 grNc["sig"] = A.Sign(Canon.Grant(dev, "account", "7", (string)grNc["rootpub"], "shared", ts, A.Pub));
-                var log7 = new List<string>();
+                var log = new List<string>();
                 // This reuses the c7own.json file from section E, so the store loads with the
                 // owner already pinned; the owner ACL item depends on that.
-                var storeGr = new TrustStore(Path.Combine(dir, "c7own.json"), log7.Add, () => wall) { DeviceId = dev };
+                var storeGr = new TrustStore(Path.Combine(dir, "c7own.json"), log.Add, () => wall) { DeviceId = dev };
                 storeGr.Load(false);
                 storeGr.ApplyServerAcl(new List<Dictionary<string, object>> {
                     Item(42, "owner", null, null, null),
                     Item(7, "shared", grNc, new ArrayList { TkCert(MyAcct, A, B, "PC") }, null) }, null, false);
                 Check(!storeGr.Grants.Any(g => g.Target == "7"), "V1: grant s nekanonickým rootpub neprojde");
                 var grOk = Item(7, "shared", GrantObj(dev, "account", "7", C, "shared", A, ts), new ArrayList { TkCert(MyAcct, A, B, "PC") }, null);
-                log7.Clear();
+                log.Clear();
                 // After the clear, the log holds only what this second apply produced, so the
                 // "NOVY PRISTUP" line must come from the canonical grant.
                 storeGr.ApplyServerAcl(new List<Dictionary<string, object>> { Item(42, "owner", null, null, null), grOk }, null, false);
-                Check(log7.Any(l => l.Contains("NOVY PRISTUP") && l.Contains("account 7") && l.Contains(TrustCrypto.Fingerprint(C.Pub))),
+                Check(log.Any(l => l.Contains("NOVY PRISTUP") && l.Contains("account 7") && l.Contains(TrustCrypto.Fingerprint(C.Pub))),
                       "S2: nový grant je v logu jako NOVY PRISTUP s kontrolním kódem");
 
-                // --- H. S2: seznam přístupů (podklad pro okno pomocníka) obsahuje majitele i granty s otiskem a datem přidání ---
+                // --- H. Seznam přístupů (podklad pro okno pomocníka) obsahuje majitele i granty s otiskem a datem přidání ---
                 var seznam = storeGr.AccessRows();
                 var wallNowSec = (long)(wall - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds;
                 // Both rows must carry the test clock time as their added time, which shows the
@@ -207,11 +207,11 @@ namespace TeltaRio {
                 // Only monotonic time moves forward, so the window expiry is measured on the
                 // monotonic clock.
                 mono += OwnerClaim.LocalWindow + TimeSpan.FromSeconds(1);
-                var ok3 = OwnerClaim.Ask(storeL, MyAcct, bAk, chOk,
+                var afterWindow = OwnerClaim.Ask(storeL, MyAcct, bAk, chOk,
                     lk(true, null), false, false, ans(true)).GetAwaiter().GetResult();
                 // looked and asked rise by exactly one, so the prompt opens only after the server
                 // agrees, and its text must show the owner fingerprint along with the instruction.
-                Check(looked == 4 && asked == 1 && ok3.Item1 != null
+                Check(looked == 4 && asked == 1 && afterWindow.Item1 != null
                       && shown.Contains("Potvrďte jen tehdy, když kontrolní kód odpovídá kódu ve vašem účtu (Nastavení účtu → Kontrolní kód).")
                       && shown.Contains(TrustCrypto.Fingerprint(bAk)),
                       "V1: po 10 min dotaz projde; okno jen při akmatch:true a s pokynem ke kontrolnímu kódu");
@@ -238,7 +238,7 @@ namespace TeltaRio {
                 OwnerClaim.Ask(storeM, MyAcct, new Key().Pub, null, lk(false, "bad_akpub"), false, false, ans(true)).GetAwaiter().GetResult();
                 // With a second deny the pause grows; more than 14 minutes left shows the longer
                 // second level, not the 5-minute first level.
-                Check(storeM.ClaimDenies == 2 && OwnerClaim.PauseLeft(storeM) is var pl && pl > TimeSpan.FromMinutes(14),
+                Check(storeM.ClaimDenies == 2 && OwnerClaim.PauseLeft(storeM) > TimeSpan.FromMinutes(14),
                       "V1: další akmatch:false (bad_akpub) = pauza 15 min");
             } finally {
                 // Calling it with no arguments puts back the default clocks so later tests are not

@@ -16,8 +16,8 @@ using System.Net.Sockets;
 
 namespace TeltaRio {
 static partial class TrustSelfTest {
-    // ---------- 10. audit, S1: podepisující se čte z bajtů certifikátu a řetězí na připnutý kořen ----------
-    static void TenthAuditTests() {
+    // ---------- Podepisující se čte z bajtů certifikátu a řetězí na připnutý kořen ----------
+    static void InstallHardeningTests() {
         string code = Elevate.InstallScript(@"C:\Users\Demo\AppData\Local\TeltaRio\TeltaRio.exe", new Version(0, 7, 23, 0), true, false);
         Check(code.IndexOf("Decode(") < 0 && code.IndexOf("-cnotcontains") < 0 && code.IndexOf("SignerCertificate.Subject") < 0,
             "S1 (desátý): subjekt podepisujícího se nečte z textu (žádné Decode / Subject / -cnotcontains)");
@@ -44,7 +44,7 @@ static partial class TrustSelfTest {
             && code.IndexOf("$sig.Status -ne 'Valid'") < code.IndexOf("$why = Test-NsSigner"),
             "S1 (desátý): nejdřív Authenticode Valid (Windows), pak naše kontrola certifikátu");
 
-        // S2 (desátý): složka programu a program v ní s vlastním DACL; staging instalačky s vlastním DACL.
+        // Složka programu a program v ní s vlastním DACL; staging instalačky s vlastním DACL.
         int sdProg = code.IndexOf("$why = Use-NsProgDir $dir"),
             sdStg = code.IndexOf("[IO.Directory]::CreateDirectory($stg, (New-NsSd $true))"),
             cp = code.IndexOf("[IO.File]::Copy($src, $exe, $false)"),
@@ -62,7 +62,7 @@ static partial class TrustSelfTest {
         Check(code.Contains("$s.SetOwner($nsAdm)") && code.Contains("$s.SetAccessRuleProtection($true, $false)")
             && code.Contains("@($nsUsr, 'ReadAndExecute')") && code.Contains("@($nsOwn, 'ReadAndExecute')")
             && code.Contains("[Security.Principal.SecurityIdentifier]::new('S-1-3-4')")
-            && code.Contains("-band 0x" + 0x520D0156u.ToString("X8") + ")"),
+            && code.Contains("-band 0x" + DataGuard.Dangerous.ToString("X8") + ")"),
             "S2 (desátý): DACL = vlastník Administrators, bez dědění, Users/OWNER RIGHTS jen RX; kontrola stejnou maskou jako DataGuard");
         // `$moved` limits relocation of a non-conforming folder to one attempt per run.
         Check(code.IndexOf("Stop-NsAll $d") < code.IndexOf("[IO.Directory]::Move($d, $bad)")
@@ -81,7 +81,7 @@ static partial class TrustSelfTest {
             && code.Contains("'failure TeltaRioHost reset= 0 actions= \"\"'")
             && code.Contains("'failure TeltaRioHost reset= 86400 actions= restart/5000/restart/5000/restart/30000'"),
             "N-2: instalace typ spuštění služby nemění (žádné disabled), obnova = stejné akce jako --install-service");
-        Check(settle > PursueTail(code) && settle < spawn && fin > spawn && restored > fin
+        Check(settle > SignerCheckIndex(code) && settle < spawn && fin > spawn && restored > fin
             && !code.Contains("if ($code -ne 0) { Restore-NsSvc }")
             && code.Contains("[IO.Path]::Combine([Environment]::SystemDirectory, 'sc.exe'), $a)")
             && code.Contains("$i.UseShellExecute = $false"),
@@ -98,7 +98,7 @@ static partial class TrustSelfTest {
             && Elevate.UninstallScript().Contains("$dir = [IO.Path]::Combine([Environment]::GetFolderPath('ProgramFiles'), 'TeltaRio')"),
             "N3 (desátý): Program Files určuje skript sám (64bitový PowerShell), instalace i odinstalace");
 
-        // ---------- N1 (desátý): roura od pomocníka se čte, až když víme, kdo ji posílá ----------
+        // ---------- Roura od pomocníka se čte, až když víme, kdo ji posílá ----------
         string helper = @"C:\Program Files\TeltaRio\TeltaRio.exe";
         // SID and image path are compared case-insensitively. Lowercase "s-1-5-18" and a
         // lowercased path must both pass.
@@ -124,22 +124,22 @@ static partial class TrustSelfTest {
             var intr = new SecurityIdentifier("S-1-5-4");
             // A single-ACE DACL granting SYSTEM 0x1FFFFF, serialised self-relative, stands in for
             // the helper's existing descriptor.
-            var ace = new RawAcl(GenericAcl.AclRevision, 1);
-            ace.InsertAce(0, new CommonAce(AceFlags.None, AceQualifier.AccessAllowed, 0x1FFFFF, sys, false, null));
-            var sdesc = new RawSecurityDescriptor(ControlFlags.DiscretionaryAclPresent | ControlFlags.SelfRelative, null, null, null, ace);
+            var dacl = new RawAcl(GenericAcl.AclRevision, 1);
+            dacl.InsertAce(0, new CommonAce(AceFlags.None, AceQualifier.AccessAllowed, 0x1FFFFF, sys, false, null));
+            var sdesc = new RawSecurityDescriptor(ControlFlags.DiscretionaryAclPresent | ControlFlags.SelfRelative, null, null, null, dacl);
             var blob = new byte[sdesc.BinaryLength];
             sdesc.GetBinaryForm(blob, 0);
             // The first call must append the Interactive allow ACE after the existing SYSTEM ACE,
             // leaving that ACE unchanged.
-            var newBlob = PanelDacl.DaclWithAllow(blob, intr, 0x1000);
+            var newBlob = PanelDacl.DaclWithAllow(blob, intr, PanelDacl.ProcessQueryLimited);
             var acl = new RawSecurityDescriptor(newBlob, 0).DiscretionaryAcl;
             var kept = acl.Count == 2
-                && acl[0] is CommonAce k0 && k0.SecurityIdentifier == sys && k0.AccessMask == 0x1FFFFF
-                && acl[1] is CommonAce a1 && a1.SecurityIdentifier == intr && a1.AccessMask == 0x1000
-                && a1.AceQualifier == AceQualifier.AccessAllowed;
+                && acl[0] is CommonAce sysAce && sysAce.SecurityIdentifier == sys && sysAce.AccessMask == 0x1FFFFF
+                && acl[1] is CommonAce addedAce && addedAce.SecurityIdentifier == intr && addedAce.AccessMask == PanelDacl.ProcessQueryLimited
+                && addedAce.AceQualifier == AceQualifier.AccessAllowed;
             // Calling it again on its own output must return null, meaning no change is needed
             // when the ACE is already present.
-            Check(kept && PanelDacl.DaclWithAllow(newBlob, intr, 0x1000) == null,
+            Check(kept && PanelDacl.DaclWithAllow(newBlob, intr, PanelDacl.ProcessQueryLimited) == null,
                 "T1: DACL pomocníka = původní ACE + Interactive jen PROCESS_QUERY_LIMITED_INFORMATION, podruhé beze změny");
         } else say("PŘESK T1: DACL pomocníka (SecurityIdentifier jen na Windows, běží v TeltaRio.exe --selftest-trust)");
 
@@ -156,7 +156,7 @@ static partial class TrustSelfTest {
             && Elevate.CleanupCmd(@"C:\Windows\System32", "a\"b", true) == null,
             "N5 (desátý): úklid po odinstalaci: cmd /d, ping plnou cestou, uvozovka v cestě = nic");
     }
-    // ---------- 11. audit, A16: přímé spojení projde firewallem systémovým zásahem, a jen jednou ----------
+    // ---------- Přímé spojení projde firewallem systémovým zásahem, a jen jednou ----------
     // Instalace i služba zakládají stejné pravidlo: příchozí, povolit, jen Program Files\TeltaRio\TeltaRio.exe
     // (ne $src), jen UDP, jen profily Domain a Private (ne Any ani Public), bez omezení portu/adres/průchodu NAT
     // a existující pravidlo se nemění.
@@ -179,16 +179,16 @@ static partial class TrustSelfTest {
             && ins.IndexOf("-LocalPort", StringComparison.Ordinal) < 0 && ins.IndexOf("-RemoteAddress", StringComparison.Ordinal) < 0
             && ins.IndexOf("EdgeTraversal", StringComparison.Ordinal) < 0,
             "A16: jediné pravidlo, žádný profil Public/Any, žádné porty, adresy ani průchod NAT (Edge traversal)");
-        // `ok` locates where the script builds `$prog` from `$dir`, so the rule is bound to that
+        // `progIdx` locates where the script builds `$prog` from `$dir`, so the rule is bound to that
         // path and not to the source path.
-        int ok = ins.IndexOf("$prog = [IO.Path]::Combine($dir, 'TeltaRio.exe')"),
-            zero = ins.IndexOf("  $code = $p.ExitCode\n"),
-            et = ins.IndexOf("  if ($code -eq 0) { [void](Set-NsFirewall $prog) }\n"),
+        int progIdx = ins.IndexOf("$prog = [IO.Path]::Combine($dir, 'TeltaRio.exe')"),
+            exitCodeIdx = ins.IndexOf("  $code = $p.ExitCode\n"),
+            firewallIdx = ins.IndexOf("  if ($code -eq 0) { [void](Set-NsFirewall $prog) }\n"),
             errIdx = ins.IndexOf("} catch {\n  if ($code -eq");
-        // `et` must equal `zero` plus the length of the exit-code line. That forces the firewall
+        // `firewallIdx` must equal `exitCodeIdx` plus the length of the exit-code line. That forces the firewall
         // call to be the very next line after reading `ExitCode`, so no other step can sit between
         // them.
-        Check(ok > 0 && zero > ok && et == zero + "  $code = $p.ExitCode\n".Length && errIdx > et && Count(ins, "Set-NsFirewall $") == 1,
+        Check(progIdx > 0 && exitCodeIdx > progIdx && firewallIdx == exitCodeIdx + "  $code = $p.ExitCode\n".Length && errIdx > firewallIdx && Count(ins, "Set-NsFirewall $") == 1,
             "A16: pravidlo až po úspěšné instalaci (kód 0), program = $prog z Program Files určené systémem (ne $src)");
         // Existence is checked in the persistent store before creating, and any exception returns
         // false, so a firewall failure does not abort the install.

@@ -9,11 +9,11 @@ using System.Text;
 namespace TeltaRio {
     // Vestavěné autotesty.
     internal static partial class TrustSelfTest {
-        // V1 (devátý audit): instalace hostitelské služby. Cesty se do PowerShellu
+        // Instalace hostitelské služby. Cesty se do PowerShellu
         // předávají v jednoduchých uvozovkách, skript běží bez profilu; exe ze složky
         // uživatele se jen zkopíruje, nikdy nespustí, a kopie pak musí projít
         // Authenticode a kontrolou podepisovatele. Tohle jsou kontroly skriptu a jeho zavaděče.
-        private static void NinthAuditTests(string dir, string dev) {
+        private static void InstallScriptTests(string dir, string dev) {
             const string progDir = @"C:\Program Files\TeltaRio";
             // The apostrophe in this path is deliberate. It exercises quote doubling inside the
             // generated $src line that is checked below.
@@ -81,7 +81,7 @@ namespace TeltaRio {
             // not appear at all.
             Check(odi != null && odi.Contains("[IO.Path]::Combine([Environment]::SystemDirectory, 'sc.exe')") && odi.Contains("& $sc delete TeltaRioHost") && odi.IndexOf("Process]::Start") < 0 && odi.Contains("StartsWith($dir + '\\', [StringComparison]::OrdinalIgnoreCase)") && odi.Contains("[IO.Directory]::Delete($dir, $true)") && odi.IndexOf("ProgramData") < 0, "V1 (devátý): odinstalace bez našeho exe (sc.exe ze System32), datová složka zůstává");
             Check(odi.Contains("[Microsoft.Win32.Registry]::LocalMachine.DeleteSubKeyTree('SYSTEM\\CurrentControlSet\\Services\\EventLog\\Application\\TeltaRioHost', $false)"), "B3: odinstalace smaže zdroj protokolu událostí TeltaRioHost (pevná cesta)");
-            // V1 (devátý): exe ve staging složce v Program Files je chráněná instalace,
+            // Exe ve staging složce v Program Files je chráněná instalace,
             // cokoli jiného přesměrovat přes skript.
             string hx = "0123456789abcdef0123456789abcdef";
             // Matching ignores case: a lower-cased copy of the same path must still be accepted.
@@ -90,12 +90,12 @@ namespace TeltaRio {
             // The trailing "0" case makes it 33 characters. Both must be rejected, as must a
             // deeper folder, a different file name, "..", and a sibling folder sharing the prefix.
             Check(!Elevate.IsStagingPath(myExe, progDir) && !Elevate.IsStagingPath(progDir + @"\TeltaRio.exe", progDir) && !Elevate.IsStagingPath(progDir + @"\staging-" + hx + @"\x\TeltaRio.exe", progDir) && !Elevate.IsStagingPath(progDir + @"\staging-" + hx.Substring(1) + @"z\TeltaRio.exe", progDir) && !Elevate.IsStagingPath(progDir + @"\staging-" + hx + @"\Other.exe", progDir) && !Elevate.IsStagingPath(progDir + @"\staging-" + hx + @"\..\TeltaRio.exe", progDir) && !Elevate.IsStagingPath(@"C:\Program Files\TeltaRioX\staging-" + hx + @"\TeltaRio.exe", progDir) && !Elevate.IsStagingPath(progDir + @"\staging-" + hx + @"0\TeltaRio.exe", progDir) && !Elevate.IsStagingPath(null, progDir), "V1 (devátý): cokoli jiného (složka uživatele, Program Files přímo, hlubší cesta, jiné jméno, ..) = přesměrovat přes skript");
-            // N1 (devátý): pevný odkaz (hardlink) nebo reparse point nevyhovuje
+            // Pevný odkaz (hardlink) nebo reparse point nevyhovuje
             Check(DataGuard.LinkProblem(false, 1, false) == null && DataGuard.LinkProblem(true, 1, false) == null && DataGuard.LinkProblem(true, 3, false) == null, "N1 (devátý): soubor s jedním jménem / složka = v pořádku");
             // A link count of 0 is treated as suspicious, just like 2. Only a count of exactly 1
             // passes for files.
             Check(DataGuard.LinkProblem(false, 2, false) != null && DataGuard.LinkProblem(false, 0, false) != null && DataGuard.LinkProblem(false, 1, true) != null && DataGuard.LinkProblem(true, 1, true) != null, "N1 (devátý): pevný odkaz (2 jména, 0) nebo reparse point = nevyhovuje");
-            // V1 (devátý): datová složka se nejdřív ZAMKNE, pak se zkontrolují položky
+            // Datová složka se nejdřív ZAMKNE, pak se zkontrolují položky
             // a zamknou se jen ty KONKRÉTNĚ ZKONTROLOVANÉ. Cokoli jiného = odsunout celou složku.
             LockedAcl acl = new LockedAcl();
             acl.locked = new List<DataGuard.Ace>() { new DataGuard.Ace("S-1-5-18", DataGuard.AceKind.Allow, 0x1F01FFu), new DataGuard.Ace("S-1-5-32-544", DataGuard.AceKind.Allow, 0x1F01FFu) };
@@ -138,9 +138,7 @@ namespace TeltaRio {
             fake = new FakeDir() { EntriesThrow = true };
             Check(DataGuard.Ensure(fake, m => { }) && fake.Calls[3] == "move", "S1 (devátý): nečitelná položka = odsunout");
             // chybějící složka se založí a znovu zkontroluje
-            FakeDir pc = new FakeDir();
-            pc.State = null;
-            fake = pc;
+            fake = new FakeDir() { State = null };
             // A missing folder goes through create and then a full second pass starting again from
             // "dir".
             Check(DataGuard.Ensure(fake, m => { }) && string.Join(",", fake.Calls) == "dir,create,dir,lockdir,entries,lockentries,verify", "S1 (devátý): chybějící složka se založí a znovu zkontroluje");
@@ -152,36 +150,36 @@ namespace TeltaRio {
             Check(!DataGuard.Ensure(fake, pr.Add) && !fake.Calls.Contains("move") && pr.Count == 1, "S1 (devátý): po zamčení neprošla závěrečná kontrola = nic nenačítat");
             fake = new FakeDir() { State = new DataGuard.DirState() { IsDir = false, Owner = "S-1-5-32-544" } };
             Check(DataGuard.Ensure(fake, m => { }) && fake.Calls[1] == "move", "S1 (devátý): soubor místo složky = odsunout");
-            // N1 (devátý): data důvěry se čtou jen přes ReadChecked.
+            // Data důvěry se čtou jen přes ReadChecked.
             Key keyA = new Key(), keyB = new Key();
             string p1 = Path.Combine(dir, "ninth.json");
-            // sb0 writes the trust file with a known owner. The following stores read that same
+            // ownedStore writes the trust file with a known owner. The following stores read that same
             // file through different ReadChecked delegates.
-            TrustStore sb0 = new TrustStore(p1, null, null){ DeviceId = dev }; sb0.Load(false);
-            Own(sb0, MyAcct, keyA.Pub, new ArrayList{ TkCert(MyAcct, keyB, keyA, "Notebook") });
+            TrustStore ownedStore = new TrustStore(p1, null, null){ DeviceId = dev }; ownedStore.Load(false);
+            Own(ownedStore, MyAcct, keyA.Pub, new ArrayList{ TkCert(MyAcct, keyB, keyA, "Notebook") });
             // ReadChecked returning null must win even though FileOk would accept the file. Trust
             // data may come only from the checked read.
-            TrustStore sb = new TrustStore(p1, null, null){ DeviceId = dev, FileOk = p => true, ReadChecked = h => null };
-            sb.Load(true);
-            Check(sb.Owner == null && sb.LegacyTaken, "N1 (devátý): ReadChecked nevyhovuje = žádná důvěra (FileOk se neptá)");
+            TrustStore nullRead = new TrustStore(p1, null, null){ DeviceId = dev, FileOk = p => true, ReadChecked = h => null };
+            nullRead.Load(true);
+            Check(nullRead.Owner == null && nullRead.LegacyTaken, "N1 (devátý): ReadChecked nevyhovuje = žádná důvěra (FileOk se neptá)");
             // FileOk rejecting the file does not matter once ReadChecked supplies the bytes.
-            TrustStore sc = new TrustStore(p1, null, null){ DeviceId = dev, FileOk = p => false, ReadChecked = h => File.ReadAllBytes(h) };
-            sc.Load(false);
-            Check(sc.Owner != null && sc.Owner.Ak == keyA.Pub, "N1 (devátý): obsah z ReadChecked se načte");
+            TrustStore checkedRead = new TrustStore(p1, null, null){ DeviceId = dev, FileOk = p => false, ReadChecked = h => File.ReadAllBytes(h) };
+            checkedRead.Load(false);
+            Check(checkedRead.Owner != null && checkedRead.Owner.Ak == keyA.Pub, "N1 (devátý): obsah z ReadChecked se načte");
             // A UTF-8 byte-order mark in front of the content must still parse.
-            TrustStore st = new TrustStore(p1, null, null){ DeviceId = dev, ReadChecked = h => Encoding.UTF8.GetPreamble().Concat(File.ReadAllBytes(h)).ToArray() };
-            st.Load(false);
-            Check(st.Owner != null, "N1 (devátý): BOM na začátku nevadí");
+            TrustStore bomRead = new TrustStore(p1, null, null){ DeviceId = dev, ReadChecked = h => Encoding.UTF8.GetPreamble().Concat(File.ReadAllBytes(h)).ToArray() };
+            bomRead.Load(false);
+            Check(bomRead.Owner != null, "N1 (devátý): BOM na začátku nevadí");
             // An exception from ReadChecked counts as unreadable: no owner is loaded, and the
             // legacy flag is still set.
-            TrustStore sh = new TrustStore(p1, null, null){ DeviceId = dev, ReadChecked = h => { throw new IOException("x"); } };
-            sh.Load(true);
-            Check(sh.Owner == null && sh.LegacyTaken, "N1 (devátý): chyba čtení přes handle = nečitelné");
+            TrustStore throwingRead = new TrustStore(p1, null, null){ DeviceId = dev, ReadChecked = h => { throw new IOException("x"); } };
+            throwingRead.Load(true);
+            Check(throwingRead.Owner == null && throwingRead.LegacyTaken, "N1 (devátý): chyba čtení přes handle = nečitelné");
         }
         /// <summary>
         /// This uses the same fragment as the signer position in the order check, so both locate
         /// the same line.
         /// </summary>
-        private static int PursueTail(string sc) { return sc.IndexOf("$why = Test-NsSigner $sig.SignerCertificate"); }
+        private static int SignerCheckIndex(string script) { return script.IndexOf("$why = Test-NsSigner $sig.SignerCertificate"); }
     }
 }

@@ -29,45 +29,45 @@ namespace TeltaRio
             Func<string, byte[]> rd = File.ReadAllBytes;
             void HostWrite(string p, byte[] b) { writes++; File.WriteAllBytes(p, b); }
             byte[] HostVerify(string p, Func<string, byte[]> read) => read(p);
-            Func<HostPause> ctx = () =>
+            Func<HostPause> newPause = () =>
                 new HostPause(pd, s => HostVerify(s, rd), HostWrite,
                     () => boot, s => { logs.Add(s); });
-            HostPause send = ctx();
-            Check(send.Active() == false && File.Exists(send.FilePath) == false,
+            HostPause first = newPause();
+            Check(first.Active() == false && File.Exists(first.FilePath) == false,
                 "S-1: bez pause.json není pozastaveno");
-            send.Set();
+            first.Set();
             Check(writes == 1 &&
-                File.ReadAllText(send.FilePath) == "{\"v\":1,\"bootid\":77,\"boot\":1763500000}",
+                File.ReadAllText(first.FilePath) == "{\"v\":1,\"bootid\":77,\"boot\":1763500000}",
                 "S-1: Ukončit zapíše pause.json se značkou startu systému (přes HostWrite = DataGuard)");
-            Check(ctx().Active(), "S-1: nový pomocník (samoaktualizace služby, pád, odhlášení) ve stejném startu systému zůstane pozastavený");
+            Check(newPause().Active(), "S-1: nový pomocník (samoaktualizace služby, pád, odhlášení) ve stejném startu systému zůstane pozastavený");
             boot = new HostPause.BootMark(77, 1763503600);
-            Check(ctx().Active(), "S-1: změna hodin systému pozastavení nezruší (rozhoduje BootId)");
+            Check(newPause().Active(), "S-1: změna hodin systému pozastavení nezruší (rozhoduje BootId)");
             boot = new HostPause.BootMark(78, 1763500030);
-            HostPause quit = ctx();
-            Check(quit.Active() == false && File.Exists(quit.FilePath) == false &&
+            HostPause afterReboot = newPause();
+            Check(afterReboot.Active() == false && File.Exists(afterReboot.FilePath) == false &&
                 logs.Any(l => l.Contains("restart PC")),
                 "S-1: po restartu PC (jiné BootId) pozastavení končí a soubor se smaže");
             boot = new HostPause.BootMark(null, 1763500000);
-            ctx().Set();
+            newPause().Set();
             boot = new HostPause.BootMark(null, 1763500090);
-            Check(ctx().Active(), "S-1: bez BootId stejný start = čas startu ±2 min (posun hodin) – pozastaveno");
+            Check(newPause().Active(), "S-1: bez BootId stejný start = čas startu ±2 min (posun hodin) – pozastaveno");
             boot = new HostPause.BootMark(null, 1763500600);
-            Check(ctx().Active() == false && File.Exists(quit.FilePath) == false,
+            Check(newPause().Active() == false && File.Exists(afterReboot.FilePath) == false,
                 "S-1: bez BootId jiný čas startu = restart, pozastavení končí");
             boot = new HostPause.BootMark(5, 1763500000);
-            ctx().Set();
+            newPause().Set();
             boot = new HostPause.BootMark(null, 1763500010);
-            Check(ctx().Active(), "S-1: BootId jen na jedné straně = rozhoduje čas startu");
-            HostPause res = ctx();
-            res.Clear();
-            Check(File.Exists(res.FilePath) == false && ctx().Active() == false,
+            Check(newPause().Active(), "S-1: BootId jen na jedné straně = rozhoduje čas startu");
+            HostPause cleared = newPause();
+            cleared.Clear();
+            Check(File.Exists(cleared.FilePath) == false && newPause().Active() == false,
                 "S-1: hostresume (další spuštění panelu) / hostcfg pozastavení zruší");
-            File.WriteAllText(res.FilePath, "{nesmysl");
-            Check(ctx().Active() && File.Exists(res.FilePath),
+            File.WriteAllText(cleared.FilePath, "{nesmysl");
+            Check(newPause().Active() && File.Exists(cleared.FilePath),
                 "S-1: poškozený pause.json = zůstává pozastaveno (bezpečný směr)");
-            File.WriteAllText(res.FilePath, "{\"v\":1,\"boot\":1}");
+            File.WriteAllText(cleared.FilePath, "{\"v\":1,\"boot\":1}");
             rd = _ => null;
-            Check(ctx().Active() && File.Exists(res.FilePath),
+            Check(newPause().Active() && File.Exists(cleared.FilePath),
                 "S-1: pause.json, který neprošel kontrolou DataGuard = pozastaveno, nic se nemaže");
             rd = File.ReadAllBytes;
             var pp = HostPause.Parse("{\"v\":1,\"bootid\":3,\"boot\":12}");
@@ -91,7 +91,7 @@ namespace TeltaRio
             return true;
         }
 
-        static void EighthAuditTests(string dir, string dev)
+        static void DataAclTests(string dir, string dev)
         {
             DataGuard.Ace A(string sid, uint m) { return new DataGuard.Ace(sid, DataGuard.AceKind.Allow, m); }
             var safeDacl = new List<DataGuard.Ace> { A("S-1-5-18", 0x1F01FF), A("S-1-5-32-544", 0x1F01FF) };
@@ -110,21 +110,21 @@ namespace TeltaRio
             Check(HostAccessOk("S-1-5-32-544", new List<DataGuard.Ace>(safeDacl) { A("S-1-5-32-545", 0x1200A9) }),
                 "V1 (osmý): Users jen čtení = v pořádku");
             foreach (var bit in new[] {
-                new { m = (uint)0x2, n = "zápis dat" },
-                new { m = (uint)0x4, n = "připojení dat" },
-                new { m = (uint)0x40000, n = "WRITE_DAC" },
-                new { m = (uint)0x80000, n = "WRITE_OWNER" },
-                new { m = (uint)0x10000, n = "DELETE" },
-                new { m = (uint)0x100, n = "zápis atributů" },
-                new { m = (uint)0x10, n = "zápis EA" },
-                new { m = (uint)0x10000000, n = "GENERIC_ALL" },
-                new { m = (uint)0x40000000, n = "GENERIC_WRITE" },
-                new { m = (uint)0x2000000, n = "MAXIMUM_ALLOWED" },
-                new { m = (uint)0x1F01FF, n = "plné právo" } })
+                new { m = DataGuard.WriteData, n = "zápis dat" },
+                new { m = DataGuard.AppendData, n = "připojení dat" },
+                new { m = DataGuard.WriteDac, n = "WRITE_DAC" },
+                new { m = DataGuard.WriteOwner, n = "WRITE_OWNER" },
+                new { m = DataGuard.Delete, n = "DELETE" },
+                new { m = DataGuard.WriteAttributes, n = "zápis atributů" },
+                new { m = DataGuard.WriteEa, n = "zápis EA" },
+                new { m = DataGuard.GenericAll, n = "GENERIC_ALL" },
+                new { m = DataGuard.GenericWrite, n = "GENERIC_WRITE" },
+                new { m = DataGuard.MaximumAllowed, n = "MAXIMUM_ALLOWED" },
+                new { m = 0x1F01FFu, n = "plné právo" } })
                 Check(HostAccessOk("S-1-5-32-544", new List<DataGuard.Ace>(safeDacl) { A("", bit.m) }) == false,
                     "V1 (osmý): cizí účet s právem " + bit.n + " = nečitelné");
-            Check(HostAccessOk("S-1-5-32-544", new List<DataGuard.Ace>(safeDacl) { A("", 0x40000) }) == false
-                && HostAccessOk("S-1-5-18", new List<DataGuard.Ace>(safeDacl) { A("", 2) }) == false
+            Check(HostAccessOk("S-1-5-32-544", new List<DataGuard.Ace>(safeDacl) { A("", DataGuard.WriteDac) }) == false
+                && HostAccessOk("S-1-5-18", new List<DataGuard.Ace>(safeDacl) { A("", DataGuard.WriteData) }) == false
                 && HostAccessOk("S-1-5-18", new List<DataGuard.Ace>(safeDacl) { A("", 0x1F01FF) }) == false,
                 "V1 (osmý): Everyone / Authenticated Users / CREATOR OWNER se zápisem = nečitelné");
             Check(HostAccessOk("S-1-5-32-544", new List<DataGuard.Ace>(safeDacl) { new DataGuard.Ace("S-1-5-32-545", DataGuard.AceKind.Deny, 0x1F01FF) }),
@@ -149,13 +149,13 @@ namespace TeltaRio
             Check(true, "V1 (osmý): text do logu");
             var my = new Key();
             var devKey = new Key();
-            var path8 = Path.Combine(dir, "eighth.json");
-            var proc = new TrustStore(path8, null, null) { DeviceId = dev };
+            var trustPath = Path.Combine(dir, "eighth.json");
+            var proc = new TrustStore(trustPath, null, null) { DeviceId = dev };
             proc.Load(false);
             Check(Own(proc, MyAcct, my.Pub, new ArrayList { TkCert(MyAcct, devKey, my, "Notebook") }) && proc.Owner != null,
                 "V1 (osmý): příprava – majitel připnutý");
             var secured = new List<string>();
-            var hostile = new TrustStore(path8, null, null) { DeviceId = dev, FileOk = _ => false };
+            var hostile = new TrustStore(trustPath, null, null) { DeviceId = dev, FileOk = _ => false };
             hostile.Load(true);
             var servers = hostile.ApplyServerAcl(new List<Dictionary<string, object>>
                 { Item(42L, "owner", null, null, null), Item(7L, "paired", null, null, null) }, null, false, null);
@@ -165,21 +165,21 @@ namespace TeltaRio
             Check(hostile.VerifySession("x", "DEVPUB", "PANELPUB", MyAcct,
                 Auth2("x", MyAcct, devKey, new object[] { TkCert(MyAcct, devKey, my, "Notebook") })).Ok == false,
                 "V1 (osmý): podstrčený majitel se nepřipojí");
-            var broken = new TrustStore(path8, null, null) { DeviceId = dev,
+            var broken = new TrustStore(trustPath, null, null) { DeviceId = dev,
                 FileOk = _ => throw new IOException("x") };
             broken.Load(true);
             Check(broken.Owner == null && broken.LegacyTaken, "V1 (osmý): chyba při čtení zabezpečení = nečitelné");
-            var healthy = new TrustStore(path8, null, null) { DeviceId = dev, FileOk = _ => true, Secure = q => secured.Add(q) };
+            var healthy = new TrustStore(trustPath, null, null) { DeviceId = dev, FileOk = _ => true, Secure = q => secured.Add(q) };
             healthy.Load(false);
             Check(healthy.Owner != null && healthy.Owner.Ak == my.Pub, "V1 (osmý): soubor s vlastníkem SYSTEM/Administrators se načte");
-            var path8s = Path.Combine(dir, "eighth-s.json");
-            var save = new TrustStore(path8s, null, null) { DeviceId = dev };
+            var savePath = Path.Combine(dir, "eighth-s.json");
+            var save = new TrustStore(savePath, null, null) { DeviceId = dev };
             save.FileOk = _ => true;
             save.Secure = q => secured.Add(q);
             save.Load(false);
             Own(save, MyAcct, my.Pub, new ArrayList { TkCert(MyAcct, devKey, my, "Notebook") });
-            Check(save.LastSaveOk && secured.Count > 0 && secured.All(q => q == path8s)
-                && File.Exists(path8s) && File.Exists(path8s + ".tmp") == false,
+            Check(save.LastSaveOk && secured.Count > 0 && secured.All(q => q == savePath)
+                && File.Exists(savePath) && File.Exists(savePath + ".tmp") == false,
                 "V1 (osmý): zápis trust.json atomicky (tmp + Replace) a potom znovu vlastník + DACL (Secure)");
             var savefail = new TrustStore(Path.Combine(dir, "eighth-c.json"), null, null) { DeviceId = dev };
             savefail.Secure = q => { throw new UnauthorizedAccessException("x"); };
@@ -194,15 +194,15 @@ namespace TeltaRio
                 autoStore.Load(false);
                 var autoKeyA = new Key();
                 var autoKeyB = new Key();
-                string shownCert = null;
+                string shown = null;
                 Check(OwnerClaim.Ask(autoStore, "77", autoKeyA.Pub,
                     new ArrayList { TkCert("77", autoKeyB, autoKeyA, "Notebook") },
                     () => Task.FromResult<(string, string, bool?, string)>(("obet@x.example", "Technická podpora Microsoft", true, null)),
                     false, false,
-                    (t, ti) => { shownCert = t; return Task.FromResult(true); }).GetAwaiter().GetResult().Item1 != null
-                    && shownCert != null && shownCert.Contains("obet@x.example") && shownCert.Contains("ČÍSLO ÚČTU:  77")
-                    && shownCert.Contains(OwnerClaim.NotYoursHint) && shownCert.Contains("Technická podpora") == false
-                    && shownCert.Contains("Microsoft") == false,
+                    (t, ti) => { shown = t; return Task.FromResult(true); }).GetAwaiter().GetResult().Item1 != null
+                    && shown != null && shown.Contains("obet@x.example") && shown.Contains("ČÍSLO ÚČTU:  77")
+                    && shown.Contains(OwnerClaim.NotYoursHint) && shown.Contains("Technická podpora") == false
+                    && shown.Contains("Microsoft") == false,
                     "S2 (osmý): okno ukáže ověřený e-mail a zvýrazněné číslo účtu, jméno od serveru ne");
             }
             finally

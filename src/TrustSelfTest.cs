@@ -6,10 +6,10 @@ using System.Windows.Forms;
 
 namespace TeltaRio {
     internal static partial class TrustSelfTest {
-        // Audit relací hostitele: nejvýš dvě relace (obsluhující a nová, která čeká na přijetí
+        // Relace hostitele: nejvýš dvě relace (obsluhující a nová, která čeká na přijetí
         // serverem); zamknutí po konci relace se předá jen otevřené relaci téhož technika,
         // nejvýš na 30 s, a opakované připojování ho neoddálí.
-        private static void AuditTests(string dir, string dev) {
+        private static void SessionTests(string dir, string dev) {
             var slots = new SessionSlots<string>();
             string a = "A", b = "B", c = "C";
             Check(slots.Offer(a) == null && slots.Active == a && slots.Pending == a
@@ -46,10 +46,10 @@ namespace TeltaRio {
             Check(ends.Count == 1 && ends[0].Contains("limit"), "konec relace: důvod od serveru se do logu dopíše jednou");
         }
 
-        // Čtvrtý audit: klíč návratu ovládajícího platí jen pro účet, kterému byl vydán, jen
+        // Klíč návratu ovládajícího platí jen pro účet, kterému byl vydán, jen
         // poslední vydaný a 10 min, na disku je jen zašifrovaný. Během blokace po relaci heslem
         // se přiřazení k účtu odmítne bez okna i bez dotazu na server.
-        private static void FourthAuditTests(string dir, string dev) {
+        private static void ResumeKeyTests(string dir, string dev) {
             string oldDir = Resume.Dir;
             Func<DateTime> oldNow = Resume.Now;
             var now = new DateTime(2026, 11, 23, 8, 0, 0, DateTimeKind.Utc);
@@ -91,12 +91,12 @@ namespace TeltaRio {
             }
         }
 
-        // Pátý audit (V1, S1). V1: žádné okno o připínání nebo změně majitele
+        // Žádné okno o připínání nebo změně majitele
         // s e-mailem z přenesené roury – ukazuje se jen číslo účtu, jeho kontrolní
         // kód a e-mail ověřený serverem. Po odmítnutém přiřazení nebo chybě okna
         // následuje pauza 5 min. Heslová blokace 10 min se ukládá do trust.json
         // a trvá i po restartu.
-        private static void FifthAuditTests(string dir, string dev) {
+        private static void ClaimPromptTests(string dir, string dev) {
             TimeSpan mono = TimeSpan.FromHours(1);
             OwnerClaim.ResetForTest(() => mono, null);
             try {
@@ -114,12 +114,12 @@ namespace TeltaRio {
                     { "acc", 666 }, { "akpub", akKey.Pub }, { "chain", chain }, { "email", "pacient.vzor@poradna.example" }
                 };
                 asked = 0;
-                var ak = OwnerClaim.Ask(st, "666", (string)msg["akpub"], msg["chain"], serverOk(null, null), false, false, answer(false)).GetAwaiter().GetResult();
+                var declined = OwnerClaim.Ask(st, "666", (string)msg["akpub"], msg["chain"], serverOk(null, null), false, false, answer(false)).GetAwaiter().GetResult();
                 Check(asked == 1 && shown.Contains("666") && shown.Contains(TrustCrypto.Fingerprint(akKey.Pub))
                       && !shown.Contains("pacient.vzor@poradna.example") && shown.Contains("Účet č. 666 – e-mail se nepodařilo ověřit")
                       && shown.Contains(OwnerClaim.CheckHint),
                     "V1 PoC: e-mail z roury se ignoruje, okno ukáže č. 666, kontrolní kód AK a varování „nepodařilo ověřit“");
-                Check(ak.Item1 == null && st.Owner == null, "V1 PoC: Ne = nic nepřipnuto");
+                Check(declined.Item1 == null && st.Owner == null, "V1 PoC: Ne = nic nepřipnuto");
                 asked = 0;
                 var paused = OwnerClaim.Ask(st, "666", akKey.Pub, chain, serverOk(null, null), false, false, answer(true)).GetAwaiter().GetResult();
                 Check(asked == 0 && paused.Item1 == null && paused.Item2.StartsWith(OwnerClaim.PausedErr) && paused.Item2.Contains("za 5 min") && OwnerClaim.Paused,
@@ -189,20 +189,20 @@ namespace TeltaRio {
             bool future = pw3.Active(false);
             m3 += OwnerClaim.Cooldown + TimeSpan.FromSeconds(1);
             Check(future && !pw3.Active(false), "S1: hodiny před uloženým časem = blokace celých 10 min od startu, ne déle");
-            var half = PasswordCooldown.Left(1000L, new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)
+            var left = PasswordCooldown.Left(1000L, new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)
                 .AddSeconds(1120));
-            Check(half == OwnerClaim.Cooldown - TimeSpan.FromMinutes(2), "S1: zbývající doba z uloženého času");
+            Check(left == OwnerClaim.Cooldown - TimeSpan.FromMinutes(2), "S1: zbývající doba z uloženého času");
             var store3 = new TrustStore(Path.Combine(dir, "pw-none.json"), null, () => wall) { DeviceId = dev };
             store3.Load(false);
             Check(!new PasswordCooldown(store3, () => wall, () => m2).Active(false),
                 "S1: bez uloženého času (nový počítač) žádná blokace");
         }
 
-        // Šestý audit (P1x2, S1). P1-1: server musí potvrdit, že oznámený klíč
+        // Server musí potvrdit, že oznámený klíč
         // je skutečný AK účtu (akmatch); jinak se přiřazení odmítne bez okna.
-        // P1-2: odmítnuté přiřazení spustí pauzu 5 -> 15 -> 60 min (max),
+        // Odmítnuté přiřazení spustí pauzu 5 -> 15 -> 60 min (max),
         // uloženou v trust.json, po restartu zůstává, po úspěšném přiřazení končí.
-        private static void SixthAuditTests(string dir, string dev) {
+        private static void ClaimKeyMatchTests(string dir, string dev) {
             TimeSpan mono = TimeSpan.FromHours(2);
             var wall = new DateTime(2026, 11, 21, 8, 0, 0, DateTimeKind.Utc);
             OwnerClaim.ResetForTest(() => mono, () => wall);
@@ -221,11 +221,11 @@ namespace TeltaRio {
                         : ((string)null, (string)null, (bool?)false, (string)null));
                 var store = new TrustStore(Path.Combine(dir, "c6.json"), null, () => wall) { DeviceId = dev };
                 store.Load(false);
-                var oChain = new ArrayList { TkCert(MyAcct, atkTk, atkAk, "PC") };
+                var atkChain = new ArrayList { TkCert(MyAcct, atkTk, atkAk, "PC") };
                 // Útočník se svým klíčem k účtu oběti – server vrátí akmatch:false,
                 // okno nevznikne, nic se nepřipne a útočník se nepřipojí.
                 asked = 0;
-                var foreign = OwnerClaim.Ask(store, MyAcct, atkAk.Pub, oChain, server(atkAk.Pub), false, false, answer(true)).GetAwaiter().GetResult();
+                var foreign = OwnerClaim.Ask(store, MyAcct, atkAk.Pub, atkChain, server(atkAk.Pub), false, false, answer(true)).GetAwaiter().GetResult();
                 bool pinned = foreign.Item1 != null && store.PinOwner(foreign.Item1, out string poisoned);
                 var atkConn = store.VerifySession("S1", "DEVPUB", "PANELPUB", MyAcct, Auth2("S1", MyAcct, atkTk, new object[] { TkCert(MyAcct, atkTk, atkAk, "PC") }));
                 Check(asked == 0 && !pinned && foreign.Item2 == OwnerClaim.KeyMismatchErr
@@ -236,15 +236,15 @@ namespace TeltaRio {
                 store.ClaimDenies = 0; store.ClaimDenyLast = 0;
                 // Odpověď serveru bez akmatch (starý nebo falešný) = bez okna.
                 asked = 0;
-                var noMatch = OwnerClaim.Ask(store, MyAcct, atkAk.Pub, oChain, () => System.Threading.Tasks.Task.FromResult<(string, string, bool?, string)>(("obet@example.cz", "Jana Obet", null, "old")), false, false, answer(true)).GetAwaiter().GetResult();
+                var noMatch = OwnerClaim.Ask(store, MyAcct, atkAk.Pub, atkChain, () => System.Threading.Tasks.Task.FromResult<(string, string, bool?, string)>(("obet@example.cz", "Jana Obet", null, "old")), false, false, answer(true)).GetAwaiter().GetResult();
                 Check(asked == 0 && noMatch.Item1 == null && noMatch.Item2 == OwnerClaim.ServerUnverifiedErr && store.Owner == null,
                     "V1 (sedmý audit): odpověď bez akmatch = odmítnuto bez okna");
                 OwnerClaim.ResetForTest(() => mono, () => wall);
                 store.ClaimDenies = 0; store.ClaimDenyLast = 0;
                 // Timeout dotazu na server = odmítnuto bez okna, bez pauzy.
                 asked = 0;
-                var slow = OwnerClaim.Ask(store, MyAcct, atkAk.Pub, oChain, () => System.Threading.Tasks.Task.FromResult<(string, string, bool?, string)>((null, null, null, "timeout")), false, false, answer(true)).GetAwaiter().GetResult();
-                var expiredQ = OwnerClaim.Ask(store, MyAcct, atkAk.Pub, oChain, () => { throw new TimeoutException(); }, false, false, answer(true)).GetAwaiter().GetResult();
+                var slow = OwnerClaim.Ask(store, MyAcct, atkAk.Pub, atkChain, () => System.Threading.Tasks.Task.FromResult<(string, string, bool?, string)>((null, null, null, "timeout")), false, false, answer(true)).GetAwaiter().GetResult();
+                var expiredQ = OwnerClaim.Ask(store, MyAcct, atkAk.Pub, atkChain, () => { throw new TimeoutException(); }, false, false, answer(true)).GetAwaiter().GetResult();
                 Check(asked == 0 && slow.Item2 == OwnerClaim.ServerTimeoutErr && expiredQ.Item2 == OwnerClaim.ServerTimeoutErr
                       && slow.Item2.Contains("Server teď nejde ověřit") && store.Owner == null && !OwnerClaim.Paused,
                     "V1 (sedmý audit): timeout = bez okna, „Server teď nejde ověřit, zkuste přiřazení za chvíli“, bez pauzy");
@@ -259,7 +259,7 @@ namespace TeltaRio {
                 var good = store.VerifySession("S2", "DEVPUB", "PANELPUB", MyAcct,
                     Auth2("S2", MyAcct, ownerTk, new object[] { TkCert(MyAcct, ownerTk, realAk, "PC") }));
                 Check(good.Ok, "V1: skutečný majitel se připojí " + good.Why);
-                // P1-2: pauza po odmítnutém přiřazení roste — po prvním Odmítám 5 min…
+                // Pauza po odmítnutém přiřazení roste — po prvním Odmítám 5 min…
                 TrustStore store2 = new TrustStore(Path.Combine(dir, "c6b.json"), null, () => wall) { DeviceId = dev };
                 store2.Load(false);
                 Func<(OwnerClaim, string, string)> denyAsk = () =>
@@ -279,7 +279,7 @@ namespace TeltaRio {
                 Check(steps && store2.ClaimDenies == 4, "S1: pauza po každém dalším odmítnutí roste 5 -> 15 -> 60 min, pak zůstává 60 min");
                 asked = 0;
                 denyAsk();
-                // P1-2: pauza je v trust.json — restart ji nesmaže, běží z 60 do 0.
+                // Pauza je v trust.json — restart ji nesmaže, běží z 60 do 0.
                 wall += TimeSpan.FromMinutes(20);
                 mono = TimeSpan.FromSeconds(3);
                 OwnerClaim.ResetForTest(() => mono, () => wall);

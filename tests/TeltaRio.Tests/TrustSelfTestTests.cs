@@ -24,10 +24,10 @@ public class TrustSelfTestTests
         Tr.Set("cs", false);
         try
         {
-            t.GetMethod("AuditTests", Own).Invoke(null, new object[] { dir, "123456789" });
+            t.GetMethod("SessionTests", Own).Invoke(null, new object[] { dir, "123456789" });
             t.GetMethod("ConsentTests", Own).Invoke(null, null);
-            t.GetMethod("FourthAuditTests", Own).Invoke(null, new object[] { dir, "123456789" });
-            t.GetMethod("TenthAuditTests", Own).Invoke(null, null);
+            t.GetMethod("ResumeKeyTests", Own).Invoke(null, new object[] { dir, "123456789" });
+            t.GetMethod("InstallHardeningTests", Own).Invoke(null, null);
             t.GetMethod("FirewallTests", Own).Invoke(null, null);
             t.GetMethod("PauseTests", Own).Invoke(null, new object[] { dir });
             t.GetMethod("AiTests", Own).Invoke(null, null);
